@@ -1,0 +1,9 @@
+using System.Collections.Concurrent;
+using UnityEngine;
+
+/// <summary>
+/// Declares no members.
+/// </summary>
+public class UnityMainThreadDispatcher : MonoBehaviour
+{
+}
