@@ -1,6 +1,4 @@
-using Assets.Script;
 using Cysharp.Threading.Tasks;
-using NKStudio;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +6,6 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
 using static ApplicationData;

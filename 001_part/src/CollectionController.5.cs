@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using System; 
 using System.Data;
 using System.Data.Common;
-using RenderHeads.Media.AVProVideo;
-using SimpleFileBrowser;
-using SQLite;
 using Mono.Data.Sqlite;
 using SQL;
 using System.Diagnostics;
@@ -17,13 +14,9 @@ using UnityEngine.UIElements;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Debug = UnityEngine.Debug;
-using Ookii.Dialogs;
 using System.Linq;
 using UnityEngine.EventSystems;
-using FMODUnity;
 using System.Threading;
-using Unity.VisualScripting;
-using NKStudio;
 
 public partial class CollectionController : MonoBehaviour
 {

@@ -6,16 +6,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using PimDeWitte.UnityMainThreadDispatcher;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;
 using TMPro;
 using SFB;
 using Cysharp.Threading.Tasks;
-using DG.Tweening;
-using NKStudio.DragDrop.Runtime;
-using Ookii.Dialogs;
 using SQL;
 
 

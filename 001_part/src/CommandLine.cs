@@ -5,15 +5,12 @@ using System.Globalization;
 using System.IO;
 using System.Net.NetworkInformation;
 using Cysharp.Threading.Tasks;
-using FMOD;
 using SQL;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Debug = UnityEngine.Debug;
 using TagLib;
 using File = TagLib.File;
-using PimDeWitte.UnityMainThreadDispatcher;
 
 public class CommandLine : MonoBehaviour
 {

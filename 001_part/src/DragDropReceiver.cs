@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using B83.Win32;
-using NKStudio.DragDrop.Runtime;
 using UnityEngine;
 
 public class DragDropReceiver : MonoBehaviour

@@ -3,14 +3,11 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using SQL;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Triggers;
 using TMPro;
-using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
-using VocaLyric;
 using File = TagLib.File;
 using TextAsset = UnityEngine.TextAsset;
 
