@@ -93,7 +93,7 @@ public partial class CollectionController : MonoBehaviour
 
     void MoveTrackUp(string name, string path)
     {
-        int currentIndex = _allTracksPlaylist.FindIndex(track => track.Name == name && track.Path == path);
+        int currentIndex = _allTracksPlaylist.FindIndex(track => track.name == name && track.path == path);
         if (currentIndex > 0)
         {
             var swap = _allTracksPlaylist[currentIndex - 1];
@@ -110,7 +110,7 @@ public partial class CollectionController : MonoBehaviour
 
     void MoveTrackOrderUp(string name, string path)
     {
-        int currentIndex = _allTracksOrder.FindIndex(track => track.Name == name && track.Path == path);
+        int currentIndex = _allTracksOrder.FindIndex(track => track.name == name && track.path == path);
         if (currentIndex > 0)
         {
             var swap = _allTracksOrder[currentIndex - 1];
@@ -127,7 +127,7 @@ public partial class CollectionController : MonoBehaviour
 
     void MoveTrackDown(string name, string path)
     {
-        int currentIndex = _allTracksPlaylist.FindIndex(track => track.Name == name && track.Path == path);
+        int currentIndex = _allTracksPlaylist.FindIndex(track => track.name == name && track.path == path);
         if (currentIndex >= 0 && currentIndex < _allTracksPlaylist.Count - 1)
         {
             var swap = _allTracksPlaylist[currentIndex + 1];
@@ -142,7 +142,7 @@ public partial class CollectionController : MonoBehaviour
 
     void MoveTrackOrderDown(string name, string path)
     {
-        int currentIndex = _allTracksOrder.FindIndex(track => track.Name == name && track.Path == path);
+        int currentIndex = _allTracksOrder.FindIndex(track => track.name == name && track.path == path);
         if (currentIndex >= 0 && currentIndex < _allTracksOrder.Count - 1)
         {
             var swap = _allTracksOrder[currentIndex + 1];
@@ -165,7 +165,7 @@ public partial class CollectionController : MonoBehaviour
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
 
-        bool isFav = _allTracksFavourite.list.Any(i => i.Path == path);
+        bool isFav = _allTracksFavourite.list.Any(i => i.path == path);
 
         PrefabContextMenu prefabContextMenu = menu.GetComponent<PrefabContextMenu>();
         prefabContextMenu.FavChange(isFav);
@@ -365,7 +365,7 @@ public partial class CollectionController : MonoBehaviour
 
         // This removes every entry with the same name and path, duplicates included, but only from
         // the current collection.
-        _currentCollection.list.RemoveAll(track => track.Name == name && track.Path == path);
+        _currentCollection.list.RemoveAll(track => track.name == name && track.path == path);
         _listViewCollection.itemsSource = null;
         _listViewCollection.itemsSource = _currentCollection.list;
 
@@ -436,7 +436,7 @@ public partial class CollectionController : MonoBehaviour
         ApplicationData.KARAOKECONTROLLER.StartKFN(path);
     }
 
-    public void AddToPlaylist(string name, string path, string created, string teamName = "")
+    public void AddToPlaylist(string name, string path, string created = null, string teamName = "")
     {
         // The track is added to the queue before the name check, so a nameless or "._" entry is
         // still queued and counted; the check only skips the log, the redraw and the counter
@@ -702,7 +702,7 @@ public partial class CollectionController : MonoBehaviour
             // This runs when the search was dropped above or threw, so the status bar is not left
             // in its running state; it only touches the operation this call started, since a newer
             // operation bumps the version.
-            if (operationTokens.Version == _collectionFilterOperationVersion && _isCollectionFilterOperationRunning)
+            if (operationTokens.filterVersion == _collectionFilterOperationVersion && _isCollectionFilterOperationRunning)
             {
                 CompleteCollectionFilterOperation(
                     operationTokens,

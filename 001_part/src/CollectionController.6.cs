@@ -65,7 +65,7 @@ public partial class CollectionController : MonoBehaviour
 
                     ApplicationData.StringInfo.text = ApplicationData.ENGLISH ? "LRC cleared from file" : "LRC очищен из файла";
                     item.Q<Label>("online-label").text = "";
-                    buttons[8].gameObject.SetActive(false);
+                    menu.GetComponentsInChildren<UnityEngine.UI.Button>(true)[8].gameObject.SetActive(false);
                 }
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ using Cysharp.Threading.Tasks;
 using SQL;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Cursor = UnityEngine.Cursor;
 
 public partial class CollectionController
 {
@@ -32,12 +33,12 @@ public partial class CollectionController
 
                 foreach (var track in tracks)
                 {
-                    if (string.IsNullOrEmpty(track.pth))
+                    if (string.IsNullOrEmpty(track.path))
                         continue;
 
                     // If a path appears in several qualifying playlists, the one enumerated last
                     // wins.
-                    _onlineCollectionNameByPath[track.pth] = listType;
+                    _onlineCollectionNameByPath[track.path] = listType;
                 }
             }
         }

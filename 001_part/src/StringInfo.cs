@@ -9,7 +9,7 @@ public class StringInfo:MonoBehaviour{
 	// Start is called before the first frame update
 	void Start()
 	{
-
+		ApplicationData.StringInfo = text;
 	}
 
 }

@@ -5,16 +5,16 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Draws CD+G packets into a 300x216 color buffer and copies it to a texture. The coroutine paces
-/// packets at 300 per second of elapsed Time.time.
+/// Draws CD+G packets into a 300x216 buffer of palette indexes and maps it through the palette
+/// into a texture. The coroutine paces packets at 300 per second of elapsed Time.time.
 /// </summary>
 public class CDGPlayer : MonoBehaviour
 {
     /// <summary>
     /// Row-major, with the pixel at index y * 300 + x. The size must equal the texture's 300 * 216
-    /// so SetPixels covers it exactly.
+    /// so SetPixels covers it exactly. Each entry is a palette index.
     /// </summary>
-    private Color[] screenBuffer = new Color[300 * 216];
+    private byte[] screenBuffer = new byte[300 * 216];
     private Color[] palette = new Color[16];
     private byte[] cdgData;
     private Color borderColor = Color.black;
@@ -94,7 +94,7 @@ public class CDGPlayer : MonoBehaviour
             int targetPacket = (int)(currentTime * 300); // CDG: 300 packets/second
             
             // 处理必要的packet
-            while (currentPacket < targetPacket && currentPacket * 24 < cdgData.Length - 24)
+            while (currentPacket < targetPacket && currentPacket * 24 <= cdgData.Length - 24)
             {
                 ProcessPacket(currentPacket);
                 currentPacket++;
@@ -123,25 +123,22 @@ public class CDGPlayer : MonoBehaviour
         int offset = packetIndex * 24;
         if (offset + 24 > cdgData.Length) return;
 
-        byte command = cdgData[offset];
-        byte instruction = cdgData[offset + 1];
+        byte command = (byte)(cdgData[offset] & 0x3F);
+        byte instruction = (byte)(cdgData[offset + 1] & 0x3F);
 
-        // Only packets whose first two bytes are 0x09 and 0x01 reach the decoder. All other
+        // Only CD+G packets (command 9 in the low 6 bits of byte 0) reach the decoder. All other
         // packets are skipped.
-        if (command == 0x09 && instruction == 0x01)
+        if (command == 0x09)
         {
             byte[] packetData = new byte[16];
             // The payload is packet bytes 4 to 19, so data[0] in ParseCDGCommand is packet byte 4.
             Array.Copy(cdgData, offset + 4, packetData, 0, 16);
-            ParseCDGCommand(packetData);
+            ParseCDGCommand(instruction, packetData);
         }
     }
 
-    private void ParseCDGCommand(byte[] data)
+    private void ParseCDGCommand(byte instruction, byte[] data)
     {
-        // The low 6 bits of the first payload byte select the command.
-        byte instruction = (byte)(data[0] & 0x3F);
-        
         switch (instruction)
         {
             case 1: // Memory Preset
@@ -156,23 +153,23 @@ public class CDGPlayer : MonoBehaviour
                 TileBlock(data, false);
                 break;
                 
-            case 7: // Tile Block XOR
+            case 38: // Tile Block XOR
                 TileBlock(data, true);
                 break;
                 
-            case 20: // Load Color Table (High)
+            case 30: // Load Color Table (Low)
                 LoadColorTable(data, 0);
                 break;
                 
-            case 21: // Load Color Table (Low)
+            case 31: // Load Color Table (High)
                 LoadColorTable(data, 8);
                 break;
                 
-            case 28: // Scroll Preset
+            case 20: // Scroll Preset
                 ScrollPreset(data);
                 break;
                 
-            case 30: // Scroll Copy
+            case 24: // Scroll Copy
                 ScrollCopy(data);
                 break;
                 
@@ -186,13 +183,12 @@ public class CDGPlayer : MonoBehaviour
     private void MemoryPreset(byte[] data)
     {
         // The 0x0F mask keeps the index within the 16-entry palette.
-        byte color = (byte)(data[1] & 0x0F);
+        byte color = (byte)(data[0] & 0x0F);
         
         // 整个屏幕填充指定颜色
-        Color fillColor = palette[color];
         for (int i = 0; i < screenBuffer.Length; i++)
         {
-            screenBuffer[i] = fillColor;
+            screenBuffer[i] = color;
         }
         
         Debug.Log($"Memory Preset: Color {color}");
@@ -200,18 +196,18 @@ public class CDGPlayer : MonoBehaviour
 
     private void BorderPreset(byte[] data)
     {
-        byte color = (byte)(data[1] & 0x0F);
+        byte color = (byte)(data[0] & 0x0F);
         borderColor = palette[color];
         
-        // 设置边框颜色 (边框厚度为6像素)
+        // 设置边框颜色 (左右6像素, 上下12像素)
         for (int y = 0; y < 216; y++)
         {
             for (int x = 0; x < 300; x++)
             {
                 // 检查是否在边框区域
-                if (x < 6 || x >= 294 || y < 6 || y >= 210)
+                if (x < 6 || x >= 294 || y < 12 || y >= 204)
                 {
-                    screenBuffer[y * 300 + x] = borderColor;
+                    screenBuffer[y * 300 + x] = color;
                 }
             }
         }
@@ -221,21 +217,18 @@ public class CDGPlayer : MonoBehaviour
 
     private void TileBlock(byte[] data, bool xor)
     {
-        byte color1 = (byte)(data[1] & 0x0F);
-        byte color2 = (byte)(data[2] & 0x0F);
-        // A row can reach 31, which gives y up to 31 * 12 + 5 = 377. The bounds check below clips
+        byte color1 = (byte)(data[0] & 0x0F);
+        byte color2 = (byte)(data[1] & 0x0F);
+        // A row can reach 31, which gives y up to 31 * 12 + 11 = 383. The bounds check below clips
         // such pixels one by one instead of rejecting the whole packet.
-        byte row = (byte)(data[3] & 0x1F);
-        byte col = (byte)(data[4] & 0x3F);
+        byte row = (byte)(data[2] & 0x1F);
+        byte col = (byte)(data[3] & 0x3F);
         
-        Color c1 = palette[color1];
-        Color c2 = palette[color2];
-        
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < 12; i++)
         {
-            byte tileData = data[5 + i];
+            byte tileData = data[4 + i];
             
-            for (int j = 0; j < 12; j++)
+            for (int j = 0; j < 6; j++)
             {
                 int x = col * 6 + j;
                 int y = row * 12 + i;
@@ -243,7 +236,7 @@ public class CDGPlayer : MonoBehaviour
                 if (x < 300 && y < 216)
                 {
                     int pixelIndex = y * 300 + x;
-                    Color pixelColor = (tileData & (1 << (11 - j))) != 0 ? c2 : c1;
+                    byte pixelColor = (tileData & (1 << (5 - j))) != 0 ? color2 : color1;
                     
                     if (xor)
                     {
@@ -265,14 +258,14 @@ public class CDGPlayer : MonoBehaviour
         // 8个颜色条目，每个通道4位
         for (int i = 0; i < 8; i++)
         {
-            // Each entry is two bytes, high byte first. For example, i = 2 reads data[5] and
-            // data[6].
-            int colorCode = (data[(2*i)+1] << 8) | data[(2*i)+2];
+            // Each entry is two bytes, high byte first. For example, i = 2 reads data[4] and
+            // data[5].
+            int colorCode = (data[2*i] << 8) | data[(2*i)+1];
             
-            // Each 4-bit channel is scaled by 17 to reach 0 to 255. For example, bytes 0x0A and
-            // 0x5F give r = 170, g = 85 and b = 255.
-            int r = ((colorCode >> 8) & 0x0F) * 17;
-            int g = ((colorCode >> 4) & 0x0F) * 17;  
+            // The bytes pack xxRRRRGG xxGGBBBB; each 4-bit channel is scaled by 17 to reach 0 to
+            // 255. For example, bytes 0x0A and 0x1F give r = 34, g = 153 and b = 255.
+            int r = ((colorCode >> 10) & 0x0F) * 17;
+            int g = (((colorCode >> 6) & 0x0C) | ((colorCode >> 4) & 0x03)) * 17;
             int b = (colorCode & 0x0F) * 17;
             
             // Alpha defaults to 1, so loaded colors are opaque.
@@ -284,9 +277,9 @@ public class CDGPlayer : MonoBehaviour
 
     private void ScrollPreset(byte[] data)
     {
-        byte color = (byte)(data[1] & 0x0F);
-        byte horizontalScroll = (byte)(data[2] & 0x3F);
-        byte verticalScroll = (byte)(data[3] & 0x3F);
+        byte color = (byte)(data[0] & 0x0F);
+        byte horizontalScroll = (byte)(data[1] & 0x3F);
+        byte verticalScroll = (byte)(data[2] & 0x3F);
         
         Color fillColor = palette[color];
         
@@ -295,26 +288,22 @@ public class CDGPlayer : MonoBehaviour
 
     private void ScrollCopy(byte[] data)
     {
-        byte horizontalScroll = (byte)(data[2] & 0x3F);
-        byte verticalScroll = (byte)(data[3] & 0x3F);
+        byte horizontalScroll = (byte)(data[1] & 0x3F);
+        byte verticalScroll = (byte)(data[2] & 0x3F);
         
         Debug.Log($"Scroll Copy: H: {horizontalScroll}, V: {verticalScroll}");
     }
 
-    private Color BlendXOR(Color existing, Color newColor)
+    private byte BlendXOR(byte existing, byte newColor)
     {
-        return new Color(
-            (existing.r != newColor.r) ? 1f : 0f,
-            (existing.g != newColor.g) ? 1f : 0f,
-            (existing.b != newColor.b) ? 1f : 0f
-        );
+        return (byte)(existing ^ newColor);
     }
 
     private void ClearScreen()
     {
         for (int i = 0; i < screenBuffer.Length; i++)
         {
-            screenBuffer[i] = Color.black;
+            screenBuffer[i] = 0;
         }
         UpdateTexture();
     }
@@ -323,7 +312,7 @@ public class CDGPlayer : MonoBehaviour
     {
         if (cdgTexture != null)
         {
-            cdgTexture.SetPixels(screenBuffer);
+            cdgTexture.SetPixels(Array.ConvertAll(screenBuffer, i => palette[i]));
             // Apply uploads the whole 300x216 buffer on every call.
             cdgTexture.Apply();
         }
@@ -345,7 +334,7 @@ public class CDGPlayer : MonoBehaviour
             // 非实时播放模式：根据音频时间手动处理
             currentPacket = (int)(audioTime * 300);
             
-            if (currentPacket * 24 < cdgData.Length - 24)
+            if (currentPacket * 24 <= cdgData.Length - 24)
             {
                 ProcessPacket(currentPacket);
                 UpdateTexture();

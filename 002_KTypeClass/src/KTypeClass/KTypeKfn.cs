@@ -487,9 +487,9 @@ namespace KTypeClass {
 						var propValue = prop.Value;
 						if (prop.Key == "SORC") {
 							sourcesIsSet = true;
-							// Commas are removed from the source name because the config's Source
-							// line uses commas as field separators.
-							propValue = (prop.Value as string).Replace(",", "");
+							// Commas are removed from the source name only, because the config's Source
+							// line uses commas as field separators; the "1,I," prefix is kept.
+							propValue = "1,I," + Regex.Replace((string)prop.Value, "^1,I,", "").Replace(",", "");
 						}
 
 						content.AddRange(WriteProperty(fourCC, propValue));
@@ -942,7 +942,9 @@ namespace KTypeClass {
 					if (NeedsInvisibleDelimiter(lyric, i, current))
 						text += "/";
 				} else {
-					text += current;
+					// An empty token is written as an empty syllable, "/", which Decode pairs with
+					// its sync and reads as the previous word's end time.
+					text += "/";
 				}
 			}
 
@@ -1053,7 +1055,7 @@ namespace KTypeClass {
 			return PropName;
 		}
 
-		private string GetResourceType(int type) {
+		internal string GetResourceType(int type) {
 			if (fileTypes.TryGetValue(type, out var name))
 				return name;
 			return "Unknown (" + type + ")";
@@ -1076,7 +1078,7 @@ namespace KTypeClass {
 		/// True when start..start+length lies inside the stream. For example, with a length-100
 		/// stream, start 90 and length 10 fit, but length 11 does not.
 		/// </summary>
-		private static bool IsWithinStream(Stream stream, long start, long length) {
+		internal static bool IsWithinStream(Stream stream, long start, long length) {
 			return start >= 0 && length >= 0 && start <= stream.Length && length <= stream.Length - start;
 		}
 
@@ -1084,7 +1086,7 @@ namespace KTypeClass {
 		/// AES-128 in ECB mode with no padding. The data length must be a whole number of 16-byte
 		/// blocks.
 		/// </summary>
-		private byte[] DecryptData(byte[] data, byte[] Key) {
+		internal byte[] DecryptData(byte[] data, byte[] Key) {
 			var rk = new RijndaelManaged {
 				KeySize = 128,
 				Padding = PaddingMode.None,

@@ -1,0 +1,16 @@
+using UnityEngine;
+
+namespace ViewPrefController
+{
+    /// <summary>
+    /// Typed helpers over PlayerPrefs.
+    /// </summary>
+    public static class PlayerPrefsHelper
+    {
+        /// <summary>A bool kept as an int (1 true, 0 false); defaultValue when the key is absent.</summary>
+        public static bool GetBool(string key, bool defaultValue)
+        {
+            return PlayerPrefs.GetInt(key, defaultValue ? 1 : 0) != 0;
+        }
+    }
+}

@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using KFNLibrary;
+using KTypeClass;
+using Xunit;
+using K = KARAOKECONTROLLER;
+
+namespace Player.Tests
+{
+    // The KFN library (issue 3): test data is made here, mostly with KTypeKfn.Encode.
+    public class KfnTests
+    {
+        static readonly byte[] Mp3 = { 0x49, 0x44, 0x33, 1, 2, 3, 4, 5 };
+
+        static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory("kfn-").FullName, name);
+
+        // "Hello " 1000-1500 ms, a gap, then "world" at 2000 ms; a second audio "other.mp3" comes after the main one.
+        static byte[] Encode(KMCoreParams p = null)
+        {
+            var kar = new KMKaraoke { Audio = new KMMedia { FileName = "song.mp3", Data = Mp3 } };
+            kar.Media.Add(new KMMedia { FileName = "other.mp3", Data = new byte[] { 9, 9 } });
+            kar.Properties["SORC"] = "1,I,song.mp3";
+            kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "Hello ", stime = 1000, etime = 1500 });
+            kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "world", stime = 2000, etime = 2400, eol = true });
+            var result = new KTypeKfn().Encode(kar, "song.kfn", p ?? new KMCoreParams());
+            Assert.Null(result.EnodeError);
+            return result.Media[0].Data;
+        }
+
+        static KMKaraoke Decode(byte[] data)
+        {
+            var path = Temp("song.kfn");
+            File.WriteAllBytes(path, data);
+            return new KTypeKfn().Decode(new FileInfo(path), new KMCoreParams());
+        }
+
+        [Fact]
+        public void RoundTrip_KeepsSourceAudioAndWordTimesAfterAGap()
+        {
+            var kar = Decode(Encode());
+            Assert.Null(kar.SourceError);
+            Assert.Equal("1,I,song.mp3", kar.Properties["SORC"]);
+            Assert.Equal("song.mp3", kar.Audio.FileName);
+            Assert.Equal(Mp3, kar.Audio.Data);
+            Assert.Equal("other.mp3", Assert.Single(kar.Media).FileName);
+            Assert.Equal(new[] { "Hello ", "world" }, kar.Lyric.Words.Select(w => w.word));
+            Assert.Equal(1500u, kar.Lyric.Words[0].etime);
+            Assert.Equal(2000u, kar.Lyric.Words[1].stime);
+            Assert.Equal("Hello world\n", kar.Lyric.Example);
+        }
+
+        [Fact]
+        public void Encode_SourceKeepsPrefixAndStripsCommasFromTheName()
+        {
+            var back = Decode(new KTypeKfn().Encode(Song("a,b.mp3", "SORC", "1,I,a,b.mp3"), "x.kfn").Media[0].Data);
+            Assert.Equal("1,I,ab.mp3", back.Properties["SORC"]);
+            Assert.Equal("ab.mp3", back.Audio.FileName);
+        }
+
+        static KMKaraoke Song(string audio, string prop, string value)
+        {
+            var kar = new KMKaraoke { Audio = new KMMedia { FileName = audio, Data = Mp3 } };
+            kar.Properties[prop] = value;
+            kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "Secret", stime = 100, etime = 200, eol = true });
+            return kar;
+        }
+
+        // Flags the Song.ini resource encrypted (AES-ECB, no padding) with the FLID key.
+        static byte[] EncryptConfig(byte[] kfn, byte[] key)
+        {
+            var at = kfn.AsSpan().IndexOf("Song.ini"u8) + 8;
+            var len = BitConverter.ToInt32(kfn, at + 4);
+            var plain = kfn.Skip(kfn.Length - len).ToArray();
+            Array.Resize(ref plain, (len + 15) / 16 * 16);
+            using var aes = Aes.Create();
+            aes.Key = key;
+            var secret = aes.EncryptEcb(plain, PaddingMode.None);
+            var result = kfn.Take(kfn.Length - len).Concat(secret).ToArray();
+            BitConverter.GetBytes(secret.Length).CopyTo(result, at + 12);
+            BitConverter.GetBytes(1).CopyTo(result, at + 16);
+            return result;
+        }
+
+        [Fact]
+        public void EncryptedConfig_IsDecryptedWithTheFlidKey()
+        {
+            var key = Encoding.ASCII.GetBytes("0123456789ABCDEF");
+            var data = EncryptConfig(new KTypeKfn().Encode(Song("song.mp3", "FLID", "0123456789ABCDEF"), "x.kfn").Media[0].Data, key);
+            Assert.Equal("Secret", Assert.Single(Decode(data).Lyric.Words).word);
+            var kfn = new KFN(data, "x.kfn");
+            var ini = Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces.Single(r => r.FileType == "Lyrics")));
+            Assert.StartsWith("[General]", ini);
+            Assert.Contains("Text0=Secret", ini);
+        }
+
+        // 0xCA "FNB", an audio block from "ID3" to its 128-byte "TAG", then the settings to the end.
+        static byte[] OlderVariant() =>
+            new byte[] { 0xCA, (byte)'F', (byte)'N', (byte)'B' }.Concat(Mp3).Concat("TAG"u8.ToArray()).Concat(new byte[125])
+                .Concat(Encoding.ASCII.GetBytes("[General]\nSource=1,I,old.mp3\n[Eff1]\nID=2\nSync0=100,200\nText0=Hi there\n")).ToArray();
+
+        [Fact]
+        public void OlderVariant_IsDecodedAndOpened()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var kar = Decode(OlderVariant());
+            Assert.Null(kar.SourceError);
+            Assert.Equal("old_1.mp3", kar.Audio.FileName);
+            Assert.Equal(new[] { "Hi ", "there" }, kar.Lyric.Words.Select(w => w.word));
+            Assert.Equal(2000u, kar.Lyric.Words[1].stime);
+            var kfn = new KFN(OlderVariant(), "old.kfn");
+            Assert.Equal(new[] { "Audio", "Lyrics" }, kfn.Resorces.Select(r => r.FileType));
+            Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resorces[0]).Take(Mp3.Length));
+            Assert.StartsWith("[General]", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[1])));
+        }
+
+        [Fact]
+        public void Kfn_OpensAFileAndBytesAlikeAndThrowsOnABrokenFile()
+        {
+            var data = Encode();
+            var path = Temp("song.kfn");
+            File.WriteAllBytes(path, data);
+            foreach (var kfn in new[] { new KFN(path), new KFN(data, path) })
+            {
+                Assert.Equal(new[] { "song.mp3", "other.mp3", "Song.ini" }, kfn.Resorces.Select(r => r.FileName));
+                Assert.Equal(new[] { "Audio", "Audio", "Lyrics" }, kfn.Resorces.Select(r => r.FileType));
+                Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resorces[0]));
+                Assert.Contains("Source=1,I,song.mp3", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[2])));
+            }
+            Assert.ThrowsAny<Exception>(() => new KFN(data.Take(data.Length - 10).ToArray(), path));
+            Assert.ThrowsAny<Exception>(() => new KFN(new byte[] { 1, 2, 3, 4, 5 }, path));
+        }
+
+        [Fact]
+        public void DetectKFNType_ReadsTheSignature()
+        {
+            Assert.Equal(K.KFNFormatType.Binary, K.DetectKFNType(Encode()));
+            Assert.Equal(K.KFNFormatType.Binary, K.DetectKFNType(OlderVariant()));
+            Assert.Equal(K.KFNFormatType.Zip, K.DetectKFNType(new byte[] { 0x50, 0x4B, 3, 4, 0 }));
+            Assert.Equal(K.KFNFormatType.Zip, K.DetectKFNType(new byte[] { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C }));
+            Assert.Equal(K.KFNFormatType.Unknown, K.DetectKFNType((byte[])null));
+            Assert.Equal(K.KFNFormatType.Unknown, K.DetectKFNType(Temp("missing.kfn")));
+            var path = Temp("song.kfn");
+            File.WriteAllBytes(path, Encode());
+            Assert.Equal(K.KFNFormatType.Binary, K.DetectKFNType(path));
+        }
+
+        [Fact]
+        public void Vkz_DecodesNothingSoItsTypeIsUnknown()
+        {
+            Assert.Equal(K.KFNFormatType.Unknown, K.DetectKFNType(K.DecodeVKZtoKFNBytes(Temp("song.vkz")).Result));
+        }
+
+        [Fact]
+        public void ReadZipKFN_GivesTheSourceAudioAndSongIni()
+        {
+            var path = Temp("song.kfn");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (var (name, bytes) in new[] { ("first.ogg", new byte[] { 7 }), ("song.mp3", Mp3), ("Song.ini", Encoding.UTF8.GetBytes("[General]\r\nSource=1,I,song.mp3\r\n")) })
+                    using (var s = zip.CreateEntry(name).Open())
+                        s.Write(bytes);
+            }
+            Assert.Equal(K.KFNFormatType.Zip, K.DetectKFNType(path));
+            var data = K.ReadZipKFN(path);
+            Assert.Equal(Mp3, data.AudioData);
+            Assert.StartsWith("[General]", data.LyricsText);
+        }
+    }
+}
