@@ -172,7 +172,7 @@ namespace UnityEngine
         {
             foreach (var g in SelfAndDescendants())
             {
-                if (g.destroyed || !includeInactive && !g.activeInHierarchy) continue;
+                if (g.destroyed || !includeInactive && g != this && !g.activeInHierarchy) continue; // the object itself is always searched
                 foreach (var c in g.components) if (!c.destroyed && type.IsInstanceOfType(c)) yield return c;
             }
         }

@@ -684,7 +684,7 @@ namespace KTypeClass {
 		/// For example, 1234 becomes 12340 ms. Each sync is paired with the next text token in
 		/// order.
 		/// </summary>
-		private static List<KMLyric.LyricWord> ParseLyric(string lyricBlock) {
+		internal static List<KMLyric.LyricWord> ParseLyric(string lyricBlock) {
 			var lyric = new List<KMLyric.LyricWord>();
 			var textLinePattern = KFNLyricTextRegex();
 			var tagSyncPattern = KFNLyricSyncRegex();
