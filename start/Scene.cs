@@ -59,6 +59,7 @@ public sealed class StartScene
         var marquee = Panel("MarqueeContainer", Canvas, 1f);
         var marqueeText = Tmp("MarqueeText", marquee, "Vocalise");
         Add<TextMarquee>(marqueeText.gameObject);
+        var tracksPanel = Node("TracksPanel", Canvas);
         var cdgPanel = Node("CdgPanel", Canvas);
         var cdgImage = Node("CdgImage", cdgPanel, typeof(RawImage));
         cdgPanel.SetActive(false);
@@ -73,12 +74,13 @@ public sealed class StartScene
             ("closeButton", Button("DialogCloseButton", dialogPrefab, "Закрыть", "Close", null)));
         var contextMenu = Prefab("ContextMenu");
         var menuTitle = Tmp("ContextMenuTitle", contextMenu, "");
-        // Indexes as ShowContextMenu uses them: 0 close … 9.
+        // Indexes as ShowContextMenu uses them: 0 close … 9 (hidden), 10 pre-listen, 11 delete from the database.
         var rowButtons = new[] { ("MenuClose", "Закрыть", "Close"), ("MenuPlay", "Воспроизвести", "Play"),
             ("MenuOpenFolder", "Открыть папку", "Open folder"), ("MenuAddToQueue", "Добавить в очередь", "Add to queue"),
             ("MenuEditLyrics", "Редактировать текст", "Edit lyrics"), ("MenuRemove", "Удалить", "Remove"),
             ("MenuDownload", "Скачать", "Download"), ("MenuFavourite", "Добавить в избранное", "Add to favourites"),
-            ("MenuLrc", "Создать LRC", "Create LRC"), ("MenuExtra", "Прослушать", "Pre-listen") };
+            ("MenuLrc", "Создать LRC", "Create LRC"), ("MenuExtra", "Ещё", "More"),
+            ("MenuPreListen", "Прослушать", "Pre-listen"), ("MenuDeleteFromDatabase", "Удалить из базы", "Delete from database") };
         Button favButton = null;
         foreach (var (name, ru, en) in rowButtons)
         {
@@ -93,12 +95,12 @@ public sealed class StartScene
             Button(name, itemMenu, ru, en, null);
         Add<PrefabContextMenu>(itemMenu, ("title", itemMenuTitle));
         var addExtForm = Prefab("AddExtForm");
-        Tmp("AddExtTitle", addExtForm, "");
-        foreach (var field in new[] { "AddExtName", "AddExtAddress", "AddExtLogin", "AddExtPassword" })
-            Tmp(field, addExtForm, "");
-        Button("AddExtConfirm", addExtForm, "Добавить", "Add", null);
-        Button("AddExtCancel", addExtForm, "Отмена", "Cancel", null);
-        Add<AddExtCollectionFromPrefab>(addExtForm);
+        // The address field shows the web-collection server given by --web-server, if any.
+        Add<AddExtCollectionFromPrefab>(addExtForm, ("title", Tmp("AddExtTitle", addExtForm, "")),
+            ("nameField", Tmp("AddExtName", addExtForm, "")), ("addressField", Tmp("AddExtAddress", addExtForm, StartSettings.WebServer ?? "")),
+            ("loginField", Tmp("AddExtLogin", addExtForm, "")), ("passwordField", Tmp("AddExtPassword", addExtForm, "")),
+            ("confirmButton", Button("AddExtConfirm", addExtForm, "Добавить", "Add", null)),
+            ("cancelButton", Button("AddExtCancel", addExtForm, "Отмена", "Cancel", null)));
         var dragGhost = Prefab("DragGhost", typeof(Image));
         Tmp("DragGhostName", dragGhost, "");
         Tmp("DragGhostSource", dragGhost, "");
@@ -108,6 +110,8 @@ public sealed class StartScene
         Set(cdg, "displayImage", cdgImage);
         Set(cdg, "displayPanel", cdgPanel);
         var transposer = Root("AudioTransposer", typeof(AudioSource));
+        // Its output goes to a mixer group whose mixer exposes "Speed" and "Transpose".
+        transposer.GetComponent<AudioSource>().outputAudioMixerGroup = new UnityEngine.Audio.AudioMixer("TransposerMixer").FindMatchingGroups("Master")[0];
         transposer.AddComponent<AudioTransposer>();
 
         // The objects behind ApplicationData's members (background music and video, recorders, score…).
@@ -126,7 +130,8 @@ public sealed class StartScene
             ("panelCountdown", panelCountdown), ("panelTimeline", panelTimeline), ("panelText", panelText),
             ("panelLyrics_Duet", panelDuet), ("marqueeContainer", marquee), ("logoImage", logo),
             ("cdgOverlay", cdg), ("dialogPrefab", dialogPrefab), ("dialogContainer", DialogCanvas),
-            ("tickerContainer", ticker), ("tickerTemplate", tickerTemplate), ("scoreKarManager", score));
+            ("tickerContainer", ticker), ("tickerTemplate", tickerTemplate), ("scoreKarManager", score),
+            ("tracksContainer", tracksPanel));
 
         Settings = Root("Settings", typeof(Canvas));
         Collection = Root("CollectionController").AddComponent<CollectionController>();
@@ -147,6 +152,10 @@ public sealed class StartScene
             Caption(Tmp(name + "Caption", tab, ru).gameObject, en);
         }
         score.modeDropdown = Node("ScoreModeDropdown", Find(tabs, "GeneralTab"), typeof(TMP_Dropdown)).GetComponent<TMP_Dropdown>();
+        // The setting "download the tracks of web collections" (ApplicationData.DownloadWebPlaylist).
+        var downloadWeb = Node("DownloadWebPlaylistToggle", Find(tabs, "CollectionsTab"), typeof(Toggle)).GetComponent<Toggle>();
+        Caption(Tmp("DownloadWebPlaylistLabel", downloadWeb.gameObject, "Скачивать треки web-коллекций").gameObject, "Download web collection tracks");
+        downloadWeb.onValueChanged.AddListener(on => ApplicationData.DownloadWebPlaylist = on);
         var link = Tmp("AboutLink", Find(tabs, "AboutTab"), "<link=\"https://example.org/\">example.org</link>");
         Add<TMP_LinkOpener>(link.gameObject);
         SetAll(Add<TabsController>(Settings), ("canvasOfTabs", tabs.GetComponent<Canvas>()), ("canvasOfButtons", tabButtons));
@@ -185,6 +194,10 @@ public sealed class StartScene
         // The scene is loaded: every root but the settings panel becomes active, in build order.
         foreach (var r in roots)
             if (r != Settings && r != editor) r.SetActive(true);
+        // The stand-in lays nothing out: the two lists get the places the document gives them (the
+        // collection 70% of the width, the queue 30%), where drags and OS drops are tested.
+        UI.collectionList.SetWorldBound(new Rect(0f, 60f, Screen.width * 0.7f, Screen.height - 100f));
+        UI.playlistList.SetWorldBound(new Rect(Screen.width * 0.7f, 90f, Screen.width * 0.3f, Screen.height - 130f));
     }
 
     // ---- building helpers ----

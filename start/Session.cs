@@ -95,7 +95,9 @@ public sealed class StartSession : IDisposable
         {
             if (!go.activeInHierarchy) { output.AppendLine("error: " + name + " is not shown"); return; }
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1, position = Centre(go) };
-            foreach (var handler in go.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(data);
+            // As the EventSystem does, an exception from a click handler is logged and the run goes on.
+            foreach (var handler in go.GetComponents<IPointerClickHandler>())
+                try { handler.OnPointerClick(data); } catch (Exception e) { Debug.LogException(e); }
             return;
         }
         var element = FindElement(name);
@@ -147,6 +149,15 @@ public sealed class StartSession : IDisposable
                     output.AppendLine(list.name + "/" + i + ": " + string.Join(" | ", UiToolkit.Descendants(rows[i]).OfType<Label>()
                         .Where(l => !string.IsNullOrEmpty(l.text)).Select(l => OneLine(l.text))));
             }
+        // The CD+G picture while it is shown, coarsely: one palette index (hex digit) per 6x12 tile.
+        var cdg = Scene.Karaoke != null ? Scene.Karaoke.cdgOverlay : null;
+        var cdgImage = SceneObjects().FirstOrDefault(g => g.name == "CdgImage");
+        if (cdg != null && cdgImage != null && cdgImage.activeInHierarchy && !Hidden(cdgImage))
+        {
+            var screen = (byte[])typeof(CDGPlayer).GetField("screenBuffer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cdg);
+            for (int y = 6; y < 216; y += 12)
+                output.AppendLine("cdg: " + string.Concat(Enumerable.Range(0, 50).Select(x => "0123456789ABCDEF"[screen[y * 300 + x * 6 + 3] & 15])));
+        }
         output.AppendLine("status: " + OneLine(status != null ? status.text : ""));
     }
 
@@ -177,6 +188,9 @@ public sealed class StartSession : IDisposable
         var root = InitUIToolkit.Instance != null ? InitUIToolkit.Instance.root : null;
         if (root == null) return null;
         int slash = name.LastIndexOf('/');
+        // "LIST/INDEX/NAME" is the element NAME inside that row (e.g. a collection row's star).
+        if (slash > 0 && !int.TryParse(name.Substring(slash + 1), out _) && FindElement(name.Substring(0, slash)) is VisualElement row)
+            return UiToolkit.Descendants(row).FirstOrDefault(e => e.name == name.Substring(slash + 1));
         if (slash > 0 && int.TryParse(name.Substring(slash + 1), out int index))
         {
             var list = UiToolkit.Descendants(root).OfType<ListView>().FirstOrDefault(l => l.name == name.Substring(0, slash));

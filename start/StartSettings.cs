@@ -16,6 +16,10 @@ public static class StartSettings
     public static string LogServer => Get("log-server");
     /// <summary>The web-collection server (--web-server URL), or null.</summary>
     public static string WebServer => Get("web-server");
+    /// <summary>The clip-search server that finds a video clip for a track's title (--clip-server URL), or null.</summary>
+    public static string ClipServer => Get("clip-server");
+    /// <summary>The lyrics service that makes LRC for an mp3 (--lyrics-server URL), or null.</summary>
+    public static string LyricsServer => Get("lyrics-server");
 
     /// <summary>The value of --name, or null when it was not given.</summary>
     public static string Get(string name) => values.TryGetValue(name, out var v) ? v : null;

@@ -164,6 +164,9 @@ public partial class CollectionController : MonoBehaviour
         rectTransform.position = mousePosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
+        // The menu's actions are TrackMenuContext's (issue 5): one menu, each action written once.
+        TrackMenuContext context = new TrackMenuContext { owner = this, menu = menu, name = name, path = path, created = created, item = item, buttons = buttons };
+        _trackMenu = context;
 
         bool isFav = _allTracksFavourite.list.Any(i => i.path == path);
 
@@ -180,17 +183,17 @@ public partial class CollectionController : MonoBehaviour
 
         buttons[1].onClick.AddListener(() => // Воспроизвести
         {
-            StartTrack(path);
+            context.PlayTrack();
         });
 
         buttons[2].onClick.AddListener(() => // Открыть папку
         {
-            OpenFolderAndSelectFile(path);
+            context.OpenTrackFolder();
         });
 
         buttons[3].onClick.AddListener(() => // Добавить в плейлист
         {
-            AddToPlaylist(name, path, created);
+            context.AddTrackToPlaylist();
         });
         buttons[4].onClick.AddListener(() => // Редактировать текст
         {
@@ -209,7 +212,7 @@ public partial class CollectionController : MonoBehaviour
             buttons[7].gameObject.SetActive(false);
             buttons[6].onClick.AddListener(() => // Скачать
             {
-                ApplicationData.KARAOKECONTROLLER.DownloadKFN(path);
+                context.DownloadTrack(); // with its spinner on the row
             });
         }
         else
@@ -255,9 +258,17 @@ public partial class CollectionController : MonoBehaviour
 
         buttons[8].onClick.AddListener(() => // Редактирование караоке
         {
-            OpenKaraokeEditor(path);
+            // haveLRC was read by nothing and the "Clear LRC" label opened the editor (issue 5): the
+            // button is the LRC action; the editor is button 4's.
+            NeuroLyrics(menu, item, null, path, haveLRC);
         });
         buttons[9].gameObject.SetActive(false);
+        // Pre-listen and delete from the database, TrackMenuContext's other actions, follow.
+        if (buttons.Length > 11)
+        {
+            buttons[10].onClick.AddListener(context.PreListen);
+            buttons[11].onClick.AddListener(context.DeleteFromDatabase);
+        }
     }
 
     /// <summary>
@@ -738,10 +749,11 @@ public partial class CollectionController : MonoBehaviour
     }
 
     /// <summary>
-    /// This is async void, so callers cannot await it and exceptions are not returned to them; the
-    /// table may not exist yet when the call returns.
+    /// PlaylistStatic.CreateTable is this same job under another name and calls it, so it returns a
+    /// Task that callers await (as async void, the table might not exist yet when the call
+    /// returned). The created column is the one every track tuple carries.
     /// </summary>
-    public async void CreateDatabase(string tableName = "Tracks")
+    public async System.Threading.Tasks.Task CreateDatabase(string tableName = "Tracks")
     {
         using (SqliteConnection connection = new SqliteConnection(connectionPath))
         {
@@ -756,7 +768,8 @@ public partial class CollectionController : MonoBehaviour
                             id INTEGER PRIMARY KEY AUTOINCREMENT,
                             name TEXT NOT NULL,
                             path TEXT NOT NULL,
-                            videopath TEXT DEFAULT ''
+                            videopath TEXT DEFAULT '',
+                            created TEXT DEFAULT ''
                         );";
 
                 await command.ExecuteNonQueryAsync();

@@ -280,7 +280,9 @@ public partial class CollectionController : MonoBehaviour
             {
                 ApplicationData.StringInfo.text = $"{(ApplicationData.ENGLISH ? "Adding database" : "Добавление базы")} {(report.current * 100 / report.total)}%";
             });
-            await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, candidatePaths);
+            // The progress is handed to AddTracks, which reports it, so the status line shows the
+            // percentage (it was built and handed to nothing).
+            await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, candidatePaths, progress);
             // After inserting, the list is reloaded from the table rather than appended to, so
             // memory mirrors what the table holds.
             _currentCollection.list.Clear();
@@ -304,6 +306,10 @@ public partial class CollectionController : MonoBehaviour
         {
             // Duplicates are removed only from the "Tracks" table, whatever collection is showing.
             await RemoveDuplicatePathsAsync("Tracks");
+            // The in-memory list is reloaded from the table, as AddFolderKaraoke does, so the view
+            // no longer shows the removed duplicates.
+            _allTracksCollection.list.Clear();
+            _allTracksCollection.list.AddRange(await PlaylistStatic.GetTracksAsync("Tracks"));
             MarkCollectionLookupDirty();
             ApplicationData.StringInfo.text = ApplicationData.ENGLISH ? "Duplicate removal completed successfully!" :  "Удаление повторов выполненно успешно!";
         }
@@ -360,6 +366,8 @@ public partial class CollectionController : MonoBehaviour
     public void ShowOrder()
     {
         InitializeListViewOrder();
+        // Nothing took the "blink" of a new order away (issue 5): opening the orders ends it.
+        InitUIToolkit.Instance.playlistOrderBtn.RemoveFromClassList("blink");
         InitUIToolkit.Instance.playlistPlaylistBtn.RemoveFromClassList("selected");
         InitUIToolkit.Instance.playlistOrderBtn.AddToClassList("selected");
     }
@@ -374,7 +382,8 @@ public partial class CollectionController : MonoBehaviour
             foreach (PlaylistInfo _collectionInfo in allCollectionsInfo)
             {
                 if (_collectionInfo.Name == "Tracks" || _collectionInfo.Name == "Favourites") continue;
-                Debug.Log($"Найдена таблица {this.name}");
+                // The table found is logged (it logged the component's object name).
+                Debug.Log($"Найдена таблица {_collectionInfo.Name}");
                 Debug.Log("Инициализцаия");
                 List<(string path, string Title, string created)> list = await PlaylistStatic.GetTracksAsync(_collectionInfo.Name);
                 Playlist playlist = new Playlist(_collectionInfo, list);

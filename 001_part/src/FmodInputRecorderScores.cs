@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 /// <summary>
@@ -8,14 +7,30 @@ using UnityEngine;
 public class FmodInputRecorderScores : MonoBehaviour
 {
     public bool _isRecording;
+    /// <summary>The input device; the first one when unset.</summary>
+    public string selectedInput;
 
+    private AudioClip recordedClip;
+
+    void Awake()
+    {
+        ApplicationData.fmodInputRecorderScores = this;
+    }
+
+    /// <summary>Starts recording the selected input (a minute, looping), unless it already records.</summary>
     public void StartRecordingSelectedInput()
     {
-        throw new NotImplementedException("issue 7");
+        if (_isRecording)
+            return;
+        recordedClip = Microphone.Start(selectedInput, true, 60, 44100);
+        _isRecording = recordedClip != null;
     }
 
     public void SafeStopRecordingAndRelease()
     {
-        throw new NotImplementedException("issue 7");
+        if (_isRecording)
+            Microphone.End(selectedInput);
+        _isRecording = false;
+        recordedClip = null;
     }
 }

@@ -176,7 +176,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             c.localRotation = Quaternion.identity;
 
             // ВАЖНО: не давать Layout управлять transform-ами тикера.
-            c.sizeDelta = tickerTemplate.rectTransform.sizeDelta;
+            // The template's fallback to tmp1 (below) is taken here too, so an unset template no
+            // longer throws before it.
+            c.sizeDelta = (tickerTemplate != null ? tickerTemplate : tmp1).rectTransform.sizeDelta;
 
             var le = go.GetComponent<LayoutElement>();
             if (!le) le = go.AddComponent<LayoutElement>();
@@ -626,6 +628,10 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
             Ticker_UpdateVisualByY();
             yield return null;
+
+            // Ticker_RequestCenter moves the deadline of a running slide through this field.
+            endTime100 = _tickerCenterTargetEnd100;
+            startTime100 = endTime100 - durCs;
         }
 
         _tickerCurrentLine = newLine;

@@ -180,7 +180,8 @@ public class PlayLogManager : MonoBehaviour
 
                 var httpClient = new HttpClient();
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await httpClient.PostAsync("https://playlog-server.example/api/upload_logs.php", content);
+                // The upload endpoint comes from the --log-server setting; with none the post fails and the log is kept.
+                var response = await httpClient.PostAsync(StartSettings.LogServer, content);
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 /// <summary>
@@ -7,8 +6,26 @@ using UnityEngine;
 /// </summary>
 public class PlaylistController : MonoBehaviour
 {
+    void Awake()
+    {
+        ApplicationData.playlistController = this;
+    }
+
+    /// <summary>
+    /// Takes the first entry off the queue and, with play, plays it; an empty queue ends the
+    /// playlist.
+    /// </summary>
     public void NextTrack(bool play)
     {
-        throw new NotImplementedException("issue 7");
+        var collection = ApplicationData.collectionController;
+        if (collection == null || collection._allTracksPlaylist.Count == 0)
+        {
+            ApplicationData.playPlaylist = false;
+            return;
+        }
+        var next = collection._allTracksPlaylist[0];
+        collection.RemoveTrackFromPlaylist(next.name, next.path, 0);
+        if (play)
+            ApplicationData.KARAOKECONTROLLER.StartKFN(next.path);
     }
 }

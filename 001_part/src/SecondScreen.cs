@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 /// <summary>
@@ -6,8 +5,18 @@ using UnityEngine;
 /// </summary>
 public class SecondScreen : MonoBehaviour
 {
+    /// <summary>The second display is shown.</summary>
+    public bool isOn;
+
+    void Awake()
+    {
+        ApplicationData.secondScreen = this;
+    }
+
+    /// <summary>Shows every display, the second one too (NativeDisplayController).</summary>
     public void ForceSecondDisplayOn()
     {
-        throw new NotImplementedException("issue 7");
+        NativeDisplayController.ShowAllDisplaysUnity();
+        isOn = true;
     }
 }

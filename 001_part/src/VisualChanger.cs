@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 /// <summary>
@@ -7,8 +6,16 @@ using UnityEngine;
 /// </summary>
 public class VisualChanger : MonoBehaviour
 {
+    /// <summary>The visual mode shown; 0 is the normal one.</summary>
+    public int mode;
+
+    void Awake()
+    {
+        ApplicationData.visualChanger = this;
+    }
+
     public void RestoreMode()
     {
-        throw new NotImplementedException("issue 7");
+        mode = 0;
     }
 }

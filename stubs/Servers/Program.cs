@@ -13,6 +13,10 @@ namespace StubServers
         public static readonly Dictionary<string, Func<int, string[], StubServer>> Servers =
             new Dictionary<string, Func<int, string[], StubServer>>
             {
+                ["playlog"] = (port, args) => new PlayLogServer(port, args.Length > 0 ? args[0] : null),
+                ["web-collection"] = (port, args) => new WebCollectionServer(port, args[0], args[1], args[2]),
+                ["lyrics"] = (port, args) => new LyricsServer(port, args.Length > 0 ? args[0] : null),
+                ["clip-search"] = (port, args) => new ClipSearchServer(port, args.Length > 0 ? args[0] : null),
             };
 
         public static int Main(string[] args)

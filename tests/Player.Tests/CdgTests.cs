@@ -82,10 +82,13 @@ namespace Player.Tests
                     Assert.Equal("0,0,0", Rgb(cdg.cdgTexture.GetPixel(150, 100)));
                     session.Command("wait 1.2");
                     Assert.Equal("255,0,0", Rgb(cdg.cdgTexture.GetPixel(150, 100)));
+                    Assert.Contains("cdg: " + new string('1', 50), session.Command("show"));
                     var panel = GameObject.Find("CdgPanel");
                     Assert.True(panel != null && panel.activeInHierarchy);
 
+                    int mark = Debug.Lines.Count;
                     session.Command("click StopButton");
+                    Assert.DoesNotContain(Debug.Lines.Skip(mark), l => l.Contains("Exception")); // StopBtn ran through
                     Assert.False(audio != null && audio.isPlaying);
                     Assert.False(panel.activeSelf);
                 }

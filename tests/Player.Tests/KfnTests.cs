@@ -155,6 +155,20 @@ namespace Player.Tests
         }
 
         [Fact]
+        public void Editor_OpensAKfnFromTheStartsScene()
+        {
+            var path = Temp("song.kfn");
+            File.WriteAllBytes(path, Encode());
+            using (var session = new StartSession(Path.GetDirectoryName(path)))
+            {
+                session.Scene.Collection.OpenKaraokeEditor(path);
+                var shown = session.Command("show");
+                Assert.Contains("Title: song", shown);
+                Assert.Contains("Lyrics: Hello world", shown);
+            }
+        }
+
+        [Fact]
         public void ReadZipKFN_GivesTheSourceAudioAndSongIni()
         {
             var path = Temp("song.kfn");

@@ -37,9 +37,51 @@ namespace SQL
         /// Logs in at playlistInfo.Url and fills list with the remote tracks; leaves list null on
         /// failure.
         /// </summary>
-        public Task LoginAndLoadDataAsync()
+        public async Task LoginAndLoadDataAsync()
         {
-            throw new NotImplementedException("issue 6");
+            // One request: the login's form goes to <Url>/list, and the answer is the list of
+            // tracks, each with the file's address and its created time; a refusal answers
+            // {"error": "..."}.
+            list = null;
+            try
+            {
+                var form = new UnityEngine.WWWForm();
+                form.AddField("login", playlistInfo.Login ?? "");
+                form.AddField("password", playlistInfo.Password ?? "");
+                using (var request = UnityEngine.Networking.UnityWebRequest.Post(playlistInfo.Url.TrimEnd('/') + "/list", form))
+                {
+                    await request.SendWebRequest();
+                    string body = request.downloadHandler.text;
+                    if (request.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
+                    {
+                        UnityEngine.Debug.LogWarning("Web collection " + playlistInfo.Url + ": " + request.error + " " + body);
+                        return;
+                    }
+                    var reply = UnityEngine.JsonUtility.FromJson<RemoteList>(body);
+                    list = new List<(string name, string path, string created)>();
+                    foreach (var track in reply.tracks)
+                        list.Add((track.name, track.url, track.created));
+                }
+            }
+            catch (Exception e)
+            {
+                list = null;
+                UnityEngine.Debug.LogWarning("Web collection " + playlistInfo.Url + ": " + e.Message);
+            }
+        }
+
+        [Serializable]
+        private class RemoteList
+        {
+            public List<RemoteTrack> tracks = new List<RemoteTrack>();
+        }
+
+        [Serializable]
+        private class RemoteTrack
+        {
+            public string name;
+            public string url;
+            public string created;
         }
 
         /// <summary>
@@ -47,7 +89,7 @@ namespace SQL
         /// </summary>
         public void AddTracks(string folderPath)
         {
-            throw new NotImplementedException("issue 4");
+            AddTracks(ApplicationData.FindAllExtFiles(folderPath, null));
         }
 
         /// <summary>
@@ -55,7 +97,7 @@ namespace SQL
         /// </summary>
         public void AddTracks(List<string> filePaths)
         {
-            throw new NotImplementedException("issue 4");
+            list.AddRange(PlaylistStatic.AtoListTrack(filePaths));
         }
     }
 }

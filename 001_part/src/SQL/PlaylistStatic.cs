@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
+using Cysharp.Threading.Tasks;
+using Mono.Data.Sqlite;
+using UnityEngine;
 
 namespace SQL
 {
@@ -11,62 +15,169 @@ namespace SQL
     /// </summary>
     public static class PlaylistStatic
     {
-        public static Task CreateTable(string tableName)
+        /// <summary>
+        /// The file CollectionController's own SQL opens (its connectionPath). Application.dataPath
+        /// may only be read on the main thread, so callers read this before leaving it.
+        /// </summary>
+        internal static string ConnectionPath
         {
-            throw new NotImplementedException("issue 4");
+            get { return "URI=file:" + Application.dataPath + "/Database.db"; }
         }
 
-        public static Task<List<(string name, string path, string created)>> GetTracksAsync(string tableName)
+        /// <summary>
+        /// As CollectionController.EscapeTableName does, so both address the same table.
+        /// </summary>
+        internal static string EscapeTableName(string tableName)
         {
-            throw new NotImplementedException("issue 4");
+            return "[" + tableName.Replace("'", "''").Replace("]", "]]") + "]";
+        }
+
+        internal static SqliteCommand Command(SqliteConnection connection, string sql, params (string name, object value)[] parameters)
+        {
+            SqliteCommand command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in parameters)
+                command.Parameters.AddWithValue(name, value ?? "");
+            return command;
+        }
+
+        static async Task Execute(string sql, params (string name, object value)[] parameters)
+        {
+            using (SqliteConnection connection = new SqliteConnection(ConnectionPath))
+            {
+                await connection.OpenAsync();
+                using (SqliteCommand command = Command(connection, sql, parameters))
+                    await command.ExecuteNonQueryAsync();
+            }
+        }
+
+        /// <summary>
+        /// CollectionController.CreateDatabase is the same job (PLAN.md: the missing name calls the
+        /// existing one); it opens the same file.
+        /// </summary>
+        public static Task CreateTable(string tableName)
+        {
+            return ApplicationData.collectionController.CreateDatabase(tableName);
+        }
+
+        public static async Task<List<(string name, string path, string created)>> GetTracksAsync(string tableName)
+        {
+            var tracks = new List<(string name, string path, string created)>();
+            using (SqliteConnection connection = new SqliteConnection(ConnectionPath))
+            {
+                await connection.OpenAsync();
+                using (SqliteCommand command = Command(connection, "SELECT name, path, created FROM " + EscapeTableName(tableName) + " ORDER BY id"))
+                using (var reader = await command.ExecuteReaderAsync())
+                {
+                    while (await reader.ReadAsync())
+                        tracks.Add((reader.GetString(0), reader.GetString(1), reader.IsDBNull(2) ? "" : reader.GetString(2)));
+                }
+            }
+            return tracks;
         }
 
         public static Task AddTracks(string tableName, string path)
         {
-            throw new NotImplementedException("issue 4");
+            var track = AtoListTrack(new List<string> { path })[0];
+            return Execute("INSERT INTO " + EscapeTableName(tableName) + " (name, path, created) VALUES (@name, @path, @created)",
+                ("@name", track.name), ("@path", track.path), ("@created", track.created));
         }
 
         public static Task AddTracks(string tableName, List<string> paths, IProgress<(int current, int total)> progress = null)
         {
-            throw new NotImplementedException("issue 4");
+            return AddTracks(tableName, AtoListTrack(paths), progress);
         }
 
         public static Task AddTracks(string tableName, List<(string name, string path, string created)> tracks)
         {
-            throw new NotImplementedException("issue 4");
+            return AddTracks(tableName, tracks, null);
+        }
+
+        /// <summary>
+        /// One transaction on the thread pool, so a large folder does not stall the frame; progress
+        /// is reported at each whole percent (never for an empty list: the reader divides by total).
+        /// </summary>
+        static async Task AddTracks(string tableName, List<(string name, string path, string created)> tracks, IProgress<(int current, int total)> progress)
+        {
+            string connectionPath = ConnectionPath;
+            string sql = "INSERT INTO " + EscapeTableName(tableName) + " (name, path, created) VALUES (@name, @path, @created)";
+            await UniTask.RunOnThreadPool(() =>
+            {
+                using (SqliteConnection connection = new SqliteConnection(connectionPath))
+                {
+                    connection.Open();
+                    using (var transaction = connection.BeginTransaction())
+                    {
+                        for (int i = 0; i < tracks.Count; i++)
+                        {
+                            using (SqliteCommand command = Command(connection, sql, ("@name", tracks[i].name), ("@path", tracks[i].path), ("@created", tracks[i].created)))
+                                command.ExecuteNonQuery();
+                            if (progress != null && (i + 1) * 100 / tracks.Count != i * 100 / tracks.Count)
+                                progress.Report((i + 1, tracks.Count));
+                        }
+                        transaction.Commit();
+                    }
+                }
+            });
         }
 
         public static Task DeleteTrack(string tableName, string path)
         {
-            throw new NotImplementedException("issue 4");
+            return Execute("DELETE FROM " + EscapeTableName(tableName) + " WHERE path = @path", ("@path", path));
         }
 
         public static Task ClearTable(string tableName)
         {
-            throw new NotImplementedException("issue 4");
+            return Execute("DELETE FROM " + EscapeTableName(tableName));
         }
 
         /// <summary>
         /// File paths to (name, path, created) entries; touches no engine API, so it may run on the
-        /// thread pool.
+        /// thread pool. The name is the file name without its extension, created the moment the
+        /// track enters the collection.
         /// </summary>
         public static List<(string name, string path, string created)> AtoListTrack(List<string> paths)
         {
-            throw new NotImplementedException("issue 4");
+            string created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var tracks = new List<(string name, string path, string created)>();
+            foreach (string path in paths)
+                tracks.Add((Path.GetFileNameWithoutExtension(path), path, created));
+            return tracks;
         }
 
         public static Task UpdatePathByOldPath(string tableName, string oldPath, string newPath)
         {
-            throw new NotImplementedException("issue 4");
+            return Execute("UPDATE " + EscapeTableName(tableName) + " SET path = @newPath WHERE path = @oldPath",
+                ("@newPath", newPath), ("@oldPath", oldPath));
         }
 
         /// <summary>
         /// Inserts the tracks that the table lacks and, for a path already there, keeps the entry
         /// with the newer created value.
         /// </summary>
-        public static Task UpsertIfNewerByCreated(string tableName, List<(string name, string path, string created)> tracks)
+        public static async Task UpsertIfNewerByCreated(string tableName, List<(string name, string path, string created)> tracks)
         {
-            throw new NotImplementedException("issue 4");
+            string connectionPath = ConnectionPath;
+            string table = EscapeTableName(tableName);
+            await UniTask.RunOnThreadPool(() =>
+            {
+                using (SqliteConnection connection = new SqliteConnection(connectionPath))
+                {
+                    connection.Open();
+                    using (var transaction = connection.BeginTransaction())
+                    {
+                        foreach (var track in tracks)
+                        {
+                            var values = new[] { ("@name", (object)track.name), ("@path", track.path), ("@created", track.created) };
+                            using (SqliteCommand update = Command(connection, "UPDATE " + table + " SET name = @name, created = @created WHERE path = @path AND created < @created", values))
+                                update.ExecuteNonQuery();
+                            using (SqliteCommand insert = Command(connection, "INSERT INTO " + table + " (name, path, created) SELECT @name, @path, @created WHERE NOT EXISTS (SELECT 1 FROM " + table + " WHERE path = @path)", values))
+                                insert.ExecuteNonQuery();
+                        }
+                        transaction.Commit();
+                    }
+                }
+            });
         }
     }
 }
