@@ -187,9 +187,10 @@ namespace Player.Tests
             Start();
             var go = Find("AudioTransposer");
             var mixer = go.GetComponent<AudioSource>().outputAudioMixerGroup.audioMixer;
-            Assert.True(mixer.GetFloat("Speed", out float speed) && speed == 1f);
-            go.GetComponent<AudioTransposer>().SetSpeed(1.25f);
-            go.GetComponent<AudioTransposer>().SetTranspose(-3f);
+            Assert.True(mixer.GetFloat("Speed", out float speed) && speed == 1f); // set at Start
+            var transposer = go.GetComponent<AudioTransposer>();
+            transposer.SetSpeed(1.25f);
+            transposer.SetTranspose(-3f);
             Assert.True(mixer.GetFloat("Speed", out speed) && speed == 1.25f);
             Assert.True(mixer.GetFloat("Transpose", out float semitones) && semitones == -3f);
         }
@@ -199,12 +200,13 @@ namespace Player.Tests
         {
             var mixer = new AudioMixer();
             float Get(string name) { Assert.True(mixer.GetFloat(name, out float v)); return v; }
+            var all = new[] { "MyExposedParam", "MyExposedParam 1", "MyExposedParam 2", "MyExposedParam 4", "MyExposedParam 3" }; // ratio, mix, gain, window, bypass
             VocalizeNativePitchMixer.Apply(mixer, 1.25f, 0f, mix: 2f, gainDb: 30f, windowMs: 10f);
-            Assert.Equal(new[] { 0.8f, 1f, 12f, 30f, 0f }, new[] { "MyExposedParam", "MyExposedParam 1", "MyExposedParam 2", "MyExposedParam 4", "MyExposedParam 3" }.Select(Get));
+            Assert.Equal(new[] { 0.8f, 1f, 12f, 30f, 0f }, all.Select(Get));
             VocalizeNativePitchMixer.Bypass(mixer, true);
             Assert.Equal(1f, Get("MyExposedParam 3"));
             VocalizeNativePitchMixer.Reset(mixer);
-            Assert.Equal(new[] { 1f, 1f, 0f, 80f, 1f }, new[] { "MyExposedParam", "MyExposedParam 1", "MyExposedParam 2", "MyExposedParam 4", "MyExposedParam 3" }.Select(Get));
+            Assert.Equal(new[] { 1f, 1f, 0f, 80f, 1f }, all.Select(Get));
             VocalizeNativePitchMixer.Bypass(mixer, false);
             VocalizeNativePitchMixer.Apply(mixer, 1f, 0f);  // a ratio of 1 is bypassed
             Assert.Equal(1f, Get("MyExposedParam 3"));

@@ -35,9 +35,10 @@ namespace Player.Tests
             return ms.ToArray();
         }
 
-        StartSession Play(string file)
+        StartSession Play(string file) => Play(new StartSession(Path.Combine(dir, "data")), file);
+
+        static StartSession Play(StartSession session, string file)
         {
-            var session = new StartSession(Path.Combine(dir, "data"));
             session.Command("pick " + file);
             session.Command("click OpenButton");
             return session;
@@ -96,7 +97,11 @@ namespace Player.Tests
         public void Ticker_CentreLineIsFilledAmongPlainLines()
         {
             ApplicationData.useTickerMode = true;
-            using var s = Play(Lrc(Song, 15));
+            using var s = new StartSession(Path.Combine(dir, "data"));
+            // No container and no template: the ticker is made next to tmp1, from tmp1.
+            StartScene.SetField(s.Scene.Karaoke, "tickerContainer", null, null);
+            StartScene.SetField(s.Scene.Karaoke, "tickerTemplate", null, null);
+            Play(s, Lrc(Song, 15));
             At(s, 2.2f);
             var lines = Texts(s, "TickerLine_");
             Assert.Contains(Sung, lines);
