@@ -20,8 +20,6 @@ namespace Mono.Data.Sqlite
 {
     public class SqliteException : MS.SqliteException
     {
-        public SqliteException(string message) : base(message, 1) { }
-        public SqliteException(string message, int errorCode) : base(message, errorCode) { }
         internal SqliteException(MS.SqliteException inner) : base(inner.Message, inner.SqliteErrorCode, inner.SqliteExtendedErrorCode) { }
 
         internal static T Wrap<T>(Func<T> f)
@@ -49,11 +47,6 @@ namespace Mono.Data.Sqlite
         {
             get { return base.ConnectionString; }
             set { base.ConnectionString = ToMicrosoft(value); }
-        }
-
-        public static void CreateFile(string databaseFileName)
-        {
-            using (File.Create(databaseFileName)) { }
         }
 
         // Mono's keys -> Microsoft.Data.Sqlite's keys. Unknown keys (Version, Pooling handled, ...) are dropped.
@@ -161,13 +154,6 @@ namespace Mono.Data.Sqlite
         readonly SqliteParameterCollection _parameters;
 
         public SqliteCommand() { _parameters = new SqliteParameterCollection(base.Parameters); }
-        public SqliteCommand(string commandText) : this() { CommandText = commandText; }
-        public SqliteCommand(SqliteConnection connection) : this() { Connection = connection; }
-        public SqliteCommand(string commandText, SqliteConnection connection) : this(commandText) { Connection = connection; }
-        public SqliteCommand(string commandText, SqliteConnection connection, SqliteTransaction transaction) : this(commandText, connection)
-        {
-            Transaction = transaction;
-        }
 
         public new SqliteConnection Connection
         {
@@ -215,7 +201,6 @@ namespace Mono.Data.Sqlite
 
         public override int ExecuteNonQuery() { Enlist(); return SqliteException.Wrap(() => base.ExecuteNonQuery()); }
         public override object ExecuteScalar() { Enlist(); return SqliteException.Wrap(() => base.ExecuteScalar()); }
-        public new SqliteDataReader ExecuteReader() { return ExecuteReader(CommandBehavior.Default); }
 
         public new SqliteDataReader ExecuteReader(CommandBehavior behavior)
         {
@@ -238,8 +223,6 @@ namespace Mono.Data.Sqlite
         }
 
         public new Task<SqliteDataReader> ExecuteReaderAsync() { return ExecuteReaderAsync(CommandBehavior.Default, CancellationToken.None); }
-        public new Task<SqliteDataReader> ExecuteReaderAsync(CancellationToken ct) { return ExecuteReaderAsync(CommandBehavior.Default, ct); }
-        public new Task<SqliteDataReader> ExecuteReaderAsync(CommandBehavior behavior) { return ExecuteReaderAsync(behavior, CancellationToken.None); }
 
         public new async Task<SqliteDataReader> ExecuteReaderAsync(CommandBehavior behavior, CancellationToken ct)
         {
@@ -256,13 +239,7 @@ namespace Mono.Data.Sqlite
     public class SqliteParameter : MS.SqliteParameter
     {
         public SqliteParameter() { }
-        public SqliteParameter(string name) { ParameterName = name; }
         public SqliteParameter(string name, object value) : base(name, value) { }
-        public SqliteParameter(DbType type) { DbType = type; }
-        public SqliteParameter(DbType type, object value) { DbType = type; Value = value; }
-        public SqliteParameter(string name, DbType type) { ParameterName = name; DbType = type; }
-        public SqliteParameter(string name, DbType type, int size) : this(name, type) { Size = size; }
-        public SqliteParameter(string name, DbType type, int size, string sourceColumn) : this(name, type, size) { SourceColumn = sourceColumn; }
     }
 
     // Mono's parameter collection shape over Microsoft's collection.
@@ -270,22 +247,8 @@ namespace Mono.Data.Sqlite
     {
         readonly MS.SqliteParameterCollection _inner;
         internal SqliteParameterCollection(MS.SqliteParameterCollection inner) { _inner = inner; }
-
-        public int Count { get { return _inner.Count; } }
-        public MS.SqliteParameter this[int index] { get { return _inner[index]; } set { _inner[index] = value; } }
-        public MS.SqliteParameter this[string name] { get { return _inner[name]; } set { _inner[name] = value; } }
-
-        public int Add(object parameter) { return _inner.Add(parameter); }
         public SqliteParameter Add(SqliteParameter parameter) { _inner.Add(parameter); return parameter; }
-        public SqliteParameter Add(string name, DbType type) { return Add(new SqliteParameter(name, type)); }
-        public SqliteParameter Add(string name, DbType type, int size) { return Add(new SqliteParameter(name, type, size)); }
         public SqliteParameter AddWithValue(string name, object value) { return Add(new SqliteParameter(name, value ?? DBNull.Value)); }
-        public void AddRange(Array values) { _inner.AddRange(values); }
-        public void Clear() { _inner.Clear(); }
-        public bool Contains(string name) { return _inner.Contains(name); }
-        public int IndexOf(string name) { return _inner.IndexOf(name); }
-        public void RemoveAt(int index) { _inner.RemoveAt(index); }
-        public void RemoveAt(string name) { _inner.RemoveAt(name); }
 
         public IEnumerator<MS.SqliteParameter> GetEnumerator()
         {

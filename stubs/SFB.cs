@@ -1,6 +1,6 @@
 // Stand-in for SFB (UnityStandaloneFileBrowser, the native file dialog plugin).
 // No dialog is shown: each call answers with the next path handed over by the start's `pick PATH`
-// command (StandaloneFileBrowser.Pick / NextPick); with none queued the dialog counts as cancelled
+// command (StandaloneFileBrowser.Pick); with none queued the dialog counts as cancelled
 // and returns an empty array.
 using System.Collections.Concurrent;
 
@@ -23,23 +23,11 @@ namespace SFB
         // Stand-in only: paths queued for the next dialogs, one path per dialog.
         public static readonly ConcurrentQueue<string> Picks = new ConcurrentQueue<string>();
 
-        // Stand-in only: setting queues a path; reading shows the next one without taking it (null if none).
-        public static string NextPick
-        {
-            get { return Picks.TryPeek(out var p) ? p : null; }
-            set { if (value != null) Picks.Enqueue(value); }
-        }
-
         // Stand-in only: the kind and title of the last dialog asked for, e.g. "OpenFilePanel: Open File".
         public static volatile string LastDialog;
         public static int DialogCount;
 
         public static void Pick(string path) { Picks.Enqueue(path); }
-
-        public static string[] OpenFilePanel(string title, string directory, string extension, bool multiselect)
-        {
-            return Answer("OpenFilePanel", title);
-        }
 
         public static string[] OpenFilePanel(string title, string directory, ExtensionFilter[] extensions, bool multiselect)
         {
@@ -49,12 +37,6 @@ namespace SFB
         public static string[] OpenFolderPanel(string title, string directory, bool multiselect)
         {
             return Answer("OpenFolderPanel", title);
-        }
-
-        public static string SaveFilePanel(string title, string directory, string defaultName, string extension)
-        {
-            var r = Answer("SaveFilePanel", title);
-            return r.Length > 0 ? r[0] : "";
         }
 
         static string[] Answer(string kind, string title)

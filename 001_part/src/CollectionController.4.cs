@@ -164,7 +164,7 @@ public partial class CollectionController : MonoBehaviour
         rectTransform.position = mousePosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
-        // The menu's actions are TrackMenuContext's (issue 5): one menu, each action written once.
+        // The menu's actions are TrackMenuContext's: one menu, each action written once.
         TrackMenuContext context = new TrackMenuContext { owner = this, menu = menu, name = name, path = path, created = created, item = item, buttons = buttons };
         _trackMenu = context;
 
@@ -258,7 +258,7 @@ public partial class CollectionController : MonoBehaviour
 
         buttons[8].onClick.AddListener(() => // Редактирование караоке
         {
-            // haveLRC was read by nothing and the "Clear LRC" label opened the editor (issue 5): the
+            // haveLRC was read by nothing and the "Clear LRC" label opened the editor: the
             // button is the LRC action; the editor is button 4's.
             NeuroLyrics(menu, item, null, path, haveLRC);
         });

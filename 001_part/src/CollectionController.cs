@@ -366,7 +366,7 @@ public partial class CollectionController : MonoBehaviour
     public void ShowOrder()
     {
         InitializeListViewOrder();
-        // Nothing took the "blink" of a new order away (issue 5): opening the orders ends it.
+        // Nothing took the "blink" of a new order away: opening the orders ends it.
         InitUIToolkit.Instance.playlistOrderBtn.RemoveFromClassList("blink");
         InitUIToolkit.Instance.playlistPlaylistBtn.RemoveFromClassList("selected");
         InitUIToolkit.Instance.playlistOrderBtn.AddToClassList("selected");

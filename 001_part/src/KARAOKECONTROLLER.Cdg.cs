@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 /// <summary>
-/// CD+G karaoke: a .cdg with its audio, drawn by the scene's CDGPlayer (issue 9).
+/// CD+G karaoke: a .cdg with its audio, drawn by the scene's CDGPlayer.
 /// </summary>
 public partial class KARAOKECONTROLLER : MonoBehaviour
 {

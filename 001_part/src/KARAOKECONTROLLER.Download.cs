@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Downloads of web tracks, asked for by the collection's menus and by StartKFN (issue 6); the
+/// Downloads of web tracks, asked for by the collection's menus and by StartKFN; the
 /// download itself is CollectionController.DownloadFileAsync.
 /// </summary>
 public partial class KARAOKECONTROLLER : MonoBehaviour

@@ -9,7 +9,7 @@ using UnityEngine;
 
 /// <summary>
 /// Lyrics: the lyric texts, the parsed lines, the classic / duet / ticker views and the song time
-/// they follow (issue 8). Times are in centiseconds.
+/// they follow. Times are in centiseconds.
 /// </summary>
 public partial class KARAOKECONTROLLER : MonoBehaviour
 {

@@ -13,7 +13,7 @@ using UnityEngine.Video;
 
 /// <summary>
 /// Playback: the panels of the player screen, the playback state, the per-type flows, the audio
-/// tracks, stop and fade, the background between songs (issue 7).
+/// tracks, stop and fade, the background between songs.
 /// </summary>
 public partial class KARAOKECONTROLLER : MonoBehaviour
 {
@@ -79,7 +79,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     /// <summary>Plays a file of any supported type; url is the web address it came from, if any.</summary>
     public void StartKFN(string path, string url = null)
     {
-        // A web track is downloaded first (issue 6: KARAOKECONTROLLER.Download.cs).
+        // A web track is downloaded first (KARAOKECONTROLLER.Download.cs).
         if (url == null && path != null && path.StartsWith("http", StringComparison.OrdinalIgnoreCase))
         {
             StartWebKFN(path);

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Actions of the collection's row menu that go through the player (issue 5).
+/// Actions of the collection's row menu that go through the player.
 /// </summary>
 public partial class KARAOKECONTROLLER : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UIElements controls (UI Toolkit): TextElement, Label, Button (+Clickable),
-// BaseField<T>, TextField, Toggle, ProgressBar, ScrollView, ListView, TemplateContainer,
-// VisualTreeAsset, PanelSettings and the UIDocument component.
+// BaseField<T>, TextField, ProgressBar, ListView, TemplateContainer,
+// VisualTreeAsset and the UIDocument component.
 // ListView keeps real rows: Rebuild()/RefreshItems() make one row per item with makeItem, add it as a
 // child of the list (laid out top-down, fixedItemHeight tall) and bind it with bindItem; setting
 // itemsSource refreshes the rows, setting makeItem drops them. A PointerDownEvent reaching the list
@@ -13,31 +13,21 @@ using UnityEngine;
 
 namespace UnityEngine.UIElements
 {
-    public enum SelectionType { None = 0, Single = 1, Multiple = 2 }
+    public enum SelectionType { None = 0, Single = 1 }
     public enum CollectionVirtualizationMethod { FixedHeight = 0, DynamicHeight = 1 }
-    public enum AlternatingRowBackground { None = 0, ContentOnly = 1, All = 2 }
-    public enum ListViewReorderMode { Simple = 0, Animated = 1 }
-    public enum ScrollViewMode { Vertical = 0, Horizontal = 1, VerticalAndHorizontal = 2 }
-    public enum ScrollerVisibility { Auto = 0, AlwaysVisible = 1, Hidden = 2 }
 
     public class BindableElement : VisualElement
     {
-        public string bindingPath { get; set; }
     }
 
     public class TemplateContainer : BindableElement
     {
         public TemplateContainer() { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public string templateId { get; }
     }
 
     public class TextElement : BindableElement
     {
         public virtual string text { get; set; } = "";
-        public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool isElided { get { return false; } }
     }
 
     public class Label : TextElement
@@ -49,7 +39,6 @@ namespace UnityEngine.UIElements
     public class Clickable
     {
         public Clickable(Action handler) { if (handler != null) clicked += handler; }
-        public Clickable(Action<EventBase> handler) { if (handler != null) clickedWithEventInfo += handler; }
         public event Action clicked;
         public event Action<EventBase> clickedWithEventInfo;
 
@@ -74,17 +63,6 @@ namespace UnityEngine.UIElements
             // A ClickEvent (see VisualElement.SimulateClick) presses the button.
             RegisterCallback<ClickEvent>(e => { if (e.button == 0) _clickable?.Invoke(e); });
         }
-
-        public Clickable clickable { get { return _clickable; } set { _clickable = value; } }
-
-        public event Action clicked
-        {
-            add { if (_clickable == null) _clickable = new Clickable((Action)null); _clickable.clicked += value; }
-            remove { if (_clickable != null) _clickable.clicked -= value; }
-        }
-
-        // Stand-in only: presses the button as a click would.
-        public void Press() { SimulateClick(); }
     }
 
     public abstract class BaseField<TValueType> : BindableElement, INotifyValueChanged<TValueType>
@@ -92,7 +70,6 @@ namespace UnityEngine.UIElements
         protected TValueType rawValue;
 
         public string label { get; set; }
-        public Label labelElement { get; } = new Label();
 
         // Setting a different value sends a ChangeEvent<TValueType> (previousValue, newValue) to the field.
         public virtual TValueType value
@@ -114,7 +91,6 @@ namespace UnityEngine.UIElements
     {
         public TextField() : this(null) { }
         public TextField(string label) : this(label, -1, false, false, '*') { }
-        public TextField(int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(null, maxLength, multiline, isPasswordField, maskChar) { }
 
         public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar)
         {
@@ -132,9 +108,6 @@ namespace UnityEngine.UIElements
         public bool multiline { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; }
-        public bool isReadOnly { get; set; }
-        public bool isDelayed { get; set; }
-        public string text { get { return value; } }
 
         public override void SetValueWithoutNotify(string newValue)
         {
@@ -142,22 +115,6 @@ namespace UnityEngine.UIElements
             if (maxLength >= 0 && newValue.Length > maxLength) newValue = newValue.Substring(0, maxLength);
             base.SetValueWithoutNotify(newValue);
         }
-
-        public void SelectAll() { }
-    }
-
-    public class Toggle : BaseField<bool>
-    {
-        public Toggle() : this(null) { }
-
-        public Toggle(string label)
-        {
-            this.label = label;
-            AddToClassList("unity-toggle");
-            RegisterCallback<ClickEvent>(e => { if (e.button == 0) value = !value; });
-        }
-
-        public string text { get; set; }
     }
 
     public class ProgressBar : BindableElement, INotifyValueChanged<float>
@@ -165,9 +122,6 @@ namespace UnityEngine.UIElements
         float _value;
 
         public ProgressBar() { AddToClassList("unity-progress-bar"); }
-
-        public string title { get; set; }
-        public float lowValue { get; set; } = 0f;
         public float highValue { get; set; } = 100f;
 
         public virtual float value
@@ -180,34 +134,6 @@ namespace UnityEngine.UIElements
                 _value = value;
                 SendEvent(ChangeEvent<float>.GetPooled(previous, value));
             }
-        }
-
-        public void SetValueWithoutNotify(float newValue) { _value = newValue; }
-    }
-
-    public class ScrollView : VisualElement
-    {
-        readonly VisualElement _content = new VisualElement { name = "unity-content-container" };
-
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
-
-        public ScrollView(ScrollViewMode mode)
-        {
-            this.mode = mode;
-            AddToClassList("unity-scroll-view");
-            _content.AddToClassList("unity-scroll-view__content-container");
-            hierarchy.Add(_content);
-        }
-
-        public ScrollViewMode mode { get; set; }
-        public Vector2 scrollOffset { get; set; }
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public override VisualElement contentContainer { get { return _content; } }
-
-        public void ScrollTo(VisualElement child)
-        {
-            if (child != null && _content.Contains(child)) scrollOffset = new Vector2(scrollOffset.x, child.worldBound.y - _content.worldBound.y);
         }
     }
 
@@ -251,18 +177,8 @@ namespace UnityEngine.UIElements
         public Action<VisualElement, int> unbindItem { get; set; }
         public Action<VisualElement> destroyItem { get; set; }
         public float fixedItemHeight { get; set; }
-        public int itemHeight { get { return (int)fixedItemHeight; } set { fixedItemHeight = value; } }
         public CollectionVirtualizationMethod virtualizationMethod { get; set; }
         public SelectionType selectionType { get; set; } = SelectionType.Single;
-        public bool reorderable { get; set; }
-        public ListViewReorderMode reorderMode { get; set; }
-        public bool showBorder { get; set; }
-        public AlternatingRowBackground showAlternatingRowBackgrounds { get; set; }
-        public bool showFoldoutHeader { get; set; }
-        public string headerTitle { get; set; }
-        public bool showAddRemoveFooter { get; set; }
-        public bool showBoundCollectionSize { get; set; } = true;
-        public bool horizontalScrollingEnabled { get; set; }
 
         // Stand-in only: the last index passed to ScrollToItem (null if never called).
         public int? ScrolledToIndex { get; private set; }
@@ -307,13 +223,6 @@ namespace UnityEngine.UIElements
             MarkSelection();
         }
 
-        public void RefreshItem(int index)
-        {
-            if (index < 0 || index >= _rows.Count) return;
-            unbindItem?.Invoke(_rows[index], index);
-            Bind(index);
-        }
-
         void Bind(int i)
         {
             var row = _rows[i];
@@ -351,15 +260,9 @@ namespace UnityEngine.UIElements
         }
 
         public IEnumerable<int> selectedIndices { get { return _selected.ToArray(); } }
-        public object selectedItem { get { int i = selectedIndex; return i >= 0 && i < Count ? _itemsSource[i] : null; } }
         public IEnumerable<object> selectedItems { get { return _selected.Where(i => i < Count).Select(i => _itemsSource[i]).ToArray(); } }
 
         public void SetSelection(int index) { SetSelection(index < 0 ? new int[0] : new[] { index }, true); }
-        public void SetSelection(IEnumerable<int> indices) { SetSelection(indices, true); }
-        public void SetSelectionWithoutNotify(IEnumerable<int> indices) { SetSelection(indices, false); }
-        public void ClearSelection() { SetSelection(new int[0], true); }
-        public void AddToSelection(int index) { SetSelection(_selected.Concat(new[] { index }), true); }
-        public void RemoveFromSelection(int index) { SetSelection(_selected.Where(i => i != index), true); }
 
         void SetSelection(IEnumerable<int> indices, bool notify)
         {
@@ -402,34 +305,13 @@ namespace UnityEngine.UIElements
     {
         // Stand-in only: builds the tree that CloneTree/Instantiate return (there is no UXML).
         public Action<VisualElement> StandInBuilder;
-
-        public TemplateContainer Instantiate()
-        {
-            var t = new TemplateContainer(name);
-            StandInBuilder?.Invoke(t);
-            return t;
-        }
-
-        public TemplateContainer CloneTree() { return Instantiate(); }
         public void CloneTree(VisualElement target) { StandInBuilder?.Invoke(target); }
-    }
-
-    public class StyleSheet : Object { }
-
-    public class PanelSettings : Object
-    {
-        public float scale { get; set; } = 1f;
-        public int sortingOrder { get; set; }
-        public Vector2Int referenceResolution { get; set; } = new Vector2Int(1920, 1080);
     }
 
     public class UIDocument : MonoBehaviour
     {
         VisualElement _root;
-
-        public PanelSettings panelSettings { get; set; }
         public VisualTreeAsset visualTreeAsset { get; set; }
-        public float sortingOrder { get; set; }
 
         // Made on first use: an empty element covering the screen, root of its own panel. The start
         // builds the tree under it (or visualTreeAsset.StandInBuilder does).
@@ -447,7 +329,5 @@ namespace UnityEngine.UIElements
                 return _root;
             }
         }
-
-        public IPanel runtimePanel { get { return rootVisualElement.panel; } }
     }
 }

@@ -10,20 +10,15 @@ using UnityEngine;
 namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
-    public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, DefaultAction = 3, BubbleUp = 4, DefaultActionAtTarget = 5 }
+    public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, BubbleUp = 4, DefaultActionAtTarget = 5 }
 
     [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    public enum EventModifiers { None = 0 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract class EventBase : IDisposable
@@ -33,16 +28,13 @@ namespace UnityEngine.UIElements
         public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
-        public long timestamp { get; set; }
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
         public bool dispatch { get; internal set; }
-        public virtual long eventTypeId { get { return GetType().GetHashCode(); } }
 
         public void StopPropagation() { isPropagationStopped = true; }
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() { isDefaultPrevented = true; }
         public virtual void Dispose() { }
 
         // Called on each element the event reaches (before its callbacks).
@@ -53,64 +45,20 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        public static long TypeId() { return typeof(T).GetHashCode(); }
-        public override long eventTypeId { get { return TypeId(); } }
-        public static T GetPooled() { return new T(); }
     }
 
     public interface IPointerEvent
     {
-        int pointerId { get; }
-        string pointerType { get; }
-        bool isPrimary { get; }
-        int button { get; }
-        int pressedButtons { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        Vector3 deltaPosition { get; }
-        int clickCount { get; }
-        EventModifiers modifiers { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool altKey { get; }
-        bool commandKey { get; }
-        bool actionKey { get; }
-    }
-
-    public static class PointerType
-    {
-        public static readonly string mouse = "mouse";
-        public static readonly string touch = "touch";
-        public static readonly string pen = "pen";
-        public static readonly string unknown = "";
-    }
-
-    public static class PointerId
-    {
-        public static readonly int maxPointers = 32;
-        public static readonly int invalidPointerId = -1;
-        public static readonly int mousePointerId = 0;
     }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; set; }
-        public string pointerType { get; set; } = PointerType.mouse;
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
         public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int clickCount { get; set; }
-        public float pressure { get; set; }
         public EventModifiers modifiers { get; set; }
-        public bool shiftKey { get { return (modifiers & EventModifiers.Shift) != 0; } }
-        public bool ctrlKey { get { return (modifiers & EventModifiers.Control) != 0; } }
-        public bool altKey { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool commandKey { get { return (modifiers & EventModifiers.Command) != 0; } }
-        public bool actionKey { get { return ctrlKey || commandKey; } }
 
         // Stand-in only: a pointer event at panel position `position` (y down, as in the panel).
         public static T Make(Vector2 position, int button = 0, int clickCount = 1, EventModifiers modifiers = EventModifiers.None)
@@ -121,19 +69,6 @@ namespace UnityEngine.UIElements
             e.button = button;
             e.clickCount = clickCount;
             e.modifiers = modifiers;
-            e.Init();
-            return e;
-        }
-
-        public static T GetPooled(IPointerEvent source)
-        {
-            var e = new T
-            {
-                pointerId = source.pointerId, pointerType = source.pointerType, isPrimary = source.isPrimary,
-                button = source.button, pressedButtons = source.pressedButtons, position = source.position,
-                localPosition = source.position, deltaPosition = source.deltaPosition, clickCount = source.clickCount,
-                modifiers = source.modifiers,
-            };
             e.Init();
             return e;
         }
@@ -166,9 +101,6 @@ namespace UnityEngine.UIElements
         public PointerLeaveEvent() { bubbles = false; tricklesDown = false; }
     }
 
-    public sealed class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
-    public sealed class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
-
     public interface IChangeEvent { }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>, IChangeEvent
@@ -184,44 +116,14 @@ namespace UnityEngine.UIElements
 
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
-
-    public static class INotifyValueChangedExtensions
-    {
-        public static bool RegisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler h) { h.RegisterCallback(callback); return true; }
-            return false;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler h) { h.UnregisterCallback(callback); return true; }
-            return false;
-        }
     }
 
     // Which element holds the mouse; pointer events sent anywhere go to it while it does.
     public static class MouseCaptureController
     {
         internal static IEventHandler captured;
-
-        public static bool IsMouseCaptured() { return captured != null; }
-        public static bool HasMouseCapture(this IEventHandler handler) { return handler != null && captured == handler; }
         public static void CaptureMouse(this IEventHandler handler) { captured = handler; }
         public static void ReleaseMouse(this IEventHandler handler) { if (captured == handler) captured = null; }
-        public static void ReleaseMouse() { captured = null; }
-    }
-
-    public static class PointerCaptureHelper
-    {
-        public static bool HasPointerCapture(this IEventHandler handler, int pointerId) { return handler.HasMouseCapture(); }
-        public static void CapturePointer(this IEventHandler handler, int pointerId) { handler.CaptureMouse(); }
-        public static void ReleasePointer(this IEventHandler handler, int pointerId) { handler.ReleaseMouse(); }
-        public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId) { return MouseCaptureController.captured; }
-        public static void ReleasePointer(this IPanel panel, int pointerId) { MouseCaptureController.captured = null; }
     }
 
     // Keeps an element's callbacks and runs them for one phase.
@@ -244,21 +146,8 @@ namespace UnityEngine.UIElements
             Add(typeof(TEventType), callback, e => callback((TEventType)e), useTrickleDown);
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) throw new ArgumentException("callback parameter is null");
-            Add(typeof(TEventType), callback, e => callback((TEventType)e, userArgs), useTrickleDown);
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new()
-        {
-            Remove(typeof(TEventType), callback, useTrickleDown);
-        }
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
         {
             Remove(typeof(TEventType), callback, useTrickleDown);
         }
@@ -277,15 +166,6 @@ namespace UnityEngine.UIElements
             _callbacks.RemoveAll(e => e.type == type && e.trickle == trickle && e.callback.Equals(callback));
         }
 
-        // Stand-in only: how many callbacks of this event type the element holds (for tests).
-        public int CallbackCount<TEventType>() where TEventType : EventBase<TEventType>, new()
-        {
-            return _callbacks.FindAll(e => e.type == typeof(TEventType)).Count;
-        }
-
-        public bool HasTrickleDownHandlers() { return _callbacks.Exists(e => e.trickle); }
-        public bool HasBubbleUpHandlers() { return _callbacks.Exists(e => !e.trickle); }
-
         // Runs this element's callbacks for the event's current phase.
         internal void Invoke(EventBase evt)
         {
@@ -299,11 +179,6 @@ namespace UnityEngine.UIElements
                 e.invoke(evt);
                 if (evt.isImmediatePropagationStopped) return;
             }
-        }
-
-        public virtual void HandleEvent(EventBase evt)
-        {
-            if (evt != null && !evt.isImmediatePropagationStopped) Invoke(evt);
         }
 
         public abstract void SendEvent(EventBase e);

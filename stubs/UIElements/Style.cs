@@ -1,23 +1,22 @@
 // Stand-in for UnityEngine.UIElements style values (UI Toolkit): IStyle (inline style), Length,
-// StyleLength/StyleFloat/StyleInt/StyleColor/StyleEnum<T>/StyleKeyword and the layout/text enums.
+// StyleLength/StyleFloat/StyleColor/StyleEnum<T>/StyleKeyword and the layout/text enums.
 // Values are only kept; no layout or rendering is done.
 using System;
 using UnityEngine;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined = 0, Null = 1, Auto = 2, None = 3, Initial = 4 }
+    public enum StyleKeyword { Undefined = 0 }
     public enum LengthUnit { Pixel = 0, Percent = 1 }
-    public enum FlexDirection { Column = 0, ColumnReverse = 1, Row = 2, RowReverse = 3 }
-    public enum Wrap { NoWrap = 0, Wrap = 1, WrapReverse = 2 }
-    public enum Align { Auto = 0, FlexStart = 1, Center = 2, FlexEnd = 3, Stretch = 4 }
-    public enum Justify { FlexStart = 0, Center = 1, FlexEnd = 2, SpaceBetween = 3, SpaceAround = 4, SpaceEvenly = 5 }
+    public enum FlexDirection { Row = 2 }
+    public enum Align { Center = 2, Stretch = 4 }
+    public enum Justify { Center = 1, FlexEnd = 2, SpaceBetween = 3 }
     public enum Position { Relative = 0, Absolute = 1 }
-    public enum Overflow { Visible = 0, Hidden = 1 }
-    public enum WhiteSpace { Normal = 0, NoWrap = 1 }
-    public enum TextOverflow { Clip = 0, Ellipsis = 1 }
-    public enum DisplayStyle { Flex = 0, None = 1 }
-    public enum Visibility { Visible = 0, Hidden = 1 }
+    public enum Overflow { Hidden = 1 }
+    public enum WhiteSpace { NoWrap = 1 }
+    public enum TextOverflow { Ellipsis = 1 }
+    public enum DisplayStyle { None = 1 }
+    public enum Visibility { Hidden = 1 }
     public enum PickingMode { Position = 0, Ignore = 1 }
 
     public struct Length : IEquatable<Length>
@@ -28,15 +27,10 @@ namespace UnityEngine.UIElements
 
         public Length(float value) : this(value, LengthUnit.Pixel) { }
         public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; _keyword = 0; }
-        Length(int keyword) { value = 0; unit = LengthUnit.Pixel; _keyword = keyword; }
 
         public static Length Percent(float value) { return new Length(value, LengthUnit.Percent); }
-        public static Length Auto() { return new Length(1); }
-        public static Length None() { return new Length(2); }
         public bool IsAuto() { return _keyword == 1; }
         public bool IsNone() { return _keyword == 2; }
-
-        public static implicit operator Length(float value) { return new Length(value); }
         public static bool operator ==(Length a, Length b) { return a.Equals(b); }
         public static bool operator !=(Length a, Length b) { return !a.Equals(b); }
         public bool Equals(Length other) { return value == other.value && unit == other.unit && _keyword == other._keyword; }
@@ -58,13 +52,9 @@ namespace UnityEngine.UIElements
 
         public StyleLength(float v) : this(new Length(v)) { }
         public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleLength(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleLength(float v) { return new StyleLength(v); }
         public static implicit operator StyleLength(Length v) { return new StyleLength(v); }
-        public static implicit operator StyleLength(StyleKeyword k) { return new StyleLength(k); }
-        public static bool operator ==(StyleLength a, StyleLength b) { return a.Equals(b); }
-        public static bool operator !=(StyleLength a, StyleLength b) { return !a.Equals(b); }
         public bool Equals(StyleLength o) { return value == o.value && keyword == o.keyword; }
         public override bool Equals(object obj) { return obj is StyleLength s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(value, keyword); }
@@ -77,34 +67,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFloat(StyleKeyword k) { value = 0; keyword = k; }
 
         public static implicit operator StyleFloat(float v) { return new StyleFloat(v); }
-        public static implicit operator StyleFloat(StyleKeyword k) { return new StyleFloat(k); }
-        public static bool operator ==(StyleFloat a, StyleFloat b) { return a.Equals(b); }
-        public static bool operator !=(StyleFloat a, StyleFloat b) { return !a.Equals(b); }
         public bool Equals(StyleFloat o) { return value == o.value && keyword == o.keyword; }
         public override bool Equals(object obj) { return obj is StyleFloat s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(value, keyword); }
         public override string ToString() { return keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
-    }
-
-    public struct StyleInt : IEquatable<StyleInt>
-    {
-        public int value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword k) { value = 0; keyword = k; }
-
-        public static implicit operator StyleInt(int v) { return new StyleInt(v); }
-        public static implicit operator StyleInt(StyleKeyword k) { return new StyleInt(k); }
-        public static bool operator ==(StyleInt a, StyleInt b) { return a.Equals(b); }
-        public static bool operator !=(StyleInt a, StyleInt b) { return !a.Equals(b); }
-        public bool Equals(StyleInt o) { return value == o.value && keyword == o.keyword; }
-        public override bool Equals(object obj) { return obj is StyleInt s && Equals(s); }
-        public override int GetHashCode() { return HashCode.Combine(value, keyword); }
-        public override string ToString() { return keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString(); }
     }
 
     public struct StyleColor : IEquatable<StyleColor>
@@ -113,12 +81,8 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleColor(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleColor(Color v) { return new StyleColor(v); }
-        public static implicit operator StyleColor(StyleKeyword k) { return new StyleColor(k); }
-        public static bool operator ==(StyleColor a, StyleColor b) { return a.Equals(b); }
-        public static bool operator !=(StyleColor a, StyleColor b) { return !a.Equals(b); }
         public bool Equals(StyleColor o) { return value.Equals(o.value) && keyword == o.keyword; }
         public override bool Equals(object obj) { return obj is StyleColor s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(value, keyword); }
@@ -131,23 +95,17 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleEnum<T>(T v) { return new StyleEnum<T>(v); }
-        public static implicit operator StyleEnum<T>(StyleKeyword k) { return new StyleEnum<T>(k); }
-        public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) { return a.Equals(b); }
-        public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) { return !a.Equals(b); }
         public bool Equals(StyleEnum<T> o) { return value.Equals(o.value) && keyword == o.keyword; }
         public override bool Equals(object obj) { return obj is StyleEnum<T> s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(value, keyword); }
         public override string ToString() { return keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString(); }
     }
 
-    // The inline style of an element (VisualElement.style). Only what the project sets, plus a few
-    // common neighbours (left, display, visibility, opacity, color, fontSize, flexWrap, radii).
+    // The inline style of an element (VisualElement.style). Only what the project sets.
     public interface IStyle
     {
-        StyleEnum<Align> alignContent { get; set; }
         StyleEnum<Align> alignItems { get; set; }
         StyleEnum<Align> alignSelf { get; set; }
         StyleColor backgroundColor { get; set; }
@@ -159,22 +117,14 @@ namespace UnityEngine.UIElements
         StyleFloat borderLeftWidth { get; set; }
         StyleFloat borderRightWidth { get; set; }
         StyleFloat borderTopWidth { get; set; }
-        StyleLength borderBottomLeftRadius { get; set; }
-        StyleLength borderBottomRightRadius { get; set; }
-        StyleLength borderTopLeftRadius { get; set; }
-        StyleLength borderTopRightRadius { get; set; }
         StyleLength bottom { get; set; }
-        StyleLength left { get; set; }
         StyleLength right { get; set; }
         StyleLength top { get; set; }
-        StyleColor color { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
         StyleLength flexBasis { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
         StyleFloat flexGrow { get; set; }
         StyleFloat flexShrink { get; set; }
-        StyleEnum<Wrap> flexWrap { get; set; }
-        StyleLength fontSize { get; set; }
         StyleLength height { get; set; }
         StyleLength width { get; set; }
         StyleEnum<Justify> justifyContent { get; set; }
@@ -202,7 +152,6 @@ namespace UnityEngine.UIElements
 
     internal sealed class InlineStyle : IStyle
     {
-        public StyleEnum<Align> alignContent { get; set; }
         public StyleEnum<Align> alignItems { get; set; }
         public StyleEnum<Align> alignSelf { get; set; }
         public StyleColor backgroundColor { get; set; }
@@ -214,22 +163,14 @@ namespace UnityEngine.UIElements
         public StyleFloat borderLeftWidth { get; set; }
         public StyleFloat borderRightWidth { get; set; }
         public StyleFloat borderTopWidth { get; set; }
-        public StyleLength borderBottomLeftRadius { get; set; }
-        public StyleLength borderBottomRightRadius { get; set; }
-        public StyleLength borderTopLeftRadius { get; set; }
-        public StyleLength borderTopRightRadius { get; set; }
         public StyleLength bottom { get; set; }
-        public StyleLength left { get; set; }
         public StyleLength right { get; set; }
         public StyleLength top { get; set; }
-        public StyleColor color { get; set; }
         public StyleEnum<DisplayStyle> display { get; set; }
         public StyleLength flexBasis { get; set; }
         public StyleEnum<FlexDirection> flexDirection { get; set; }
         public StyleFloat flexGrow { get; set; }
         public StyleFloat flexShrink { get; set; }
-        public StyleEnum<Wrap> flexWrap { get; set; }
-        public StyleLength fontSize { get; set; }
         public StyleLength height { get; set; }
         public StyleLength width { get; set; }
         public StyleEnum<Justify> justifyContent { get; set; }

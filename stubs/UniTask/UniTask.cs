@@ -4,12 +4,10 @@
 //   `async UniTask`, `async UniTask<T>` and `async UniTaskVoid` methods compile and run like Task methods;
 // - awaiting a UniTask from the main thread continues on the main thread; from another thread it continues
 //   where the awaited work completes (as UniTask does for work that ends off the main thread);
-// - Delay / Yield / NextFrame / WaitUntil run on the loop's simulated clock (EngineLoop.Until/NextFrame);
+// - Delay / Yield / NextFrame run on the loop's simulated clock (EngineLoop.Until/NextFrame);
 // - SwitchToThreadPool runs the rest of the method on the thread pool and counts each stretch that runs
 //   there in EngineLoop.Pending, so EngineLoop.Step waits for it; SwitchToMainThread posts the rest to the
 //   loop (EngineLoop.Post);
-// - ToUniTask()/WithCancellation() on AsyncOperation and UnityWebRequestAsyncOperation wait for isDone on the
-//   loop (a failed web request throws UnityWebRequestException, as UniTask does);
 // - Forget() and `async UniTaskVoid` log an unhandled exception with Debug.LogException
 //   (OperationCanceledException is ignored, as UniTask does by default).
 using System;
@@ -23,15 +21,7 @@ namespace Cysharp.Threading.Tasks
 {
     public enum PlayerLoopTiming
     {
-        Initialization = 0, LastInitialization = 1,
-        EarlyUpdate = 2, LastEarlyUpdate = 3,
-        FixedUpdate = 4, LastFixedUpdate = 5,
-        PreUpdate = 6, LastPreUpdate = 7,
-        Update = 8, LastUpdate = 9,
-        PreLateUpdate = 10, LastPreLateUpdate = 11,
-        PostLateUpdate = 12, LastPostLateUpdate = 13,
-        TimeUpdate = 14, LastTimeUpdate = 15,
-    }
+        Update = 8,     }
 
     public enum DelayType { DeltaTime, UnscaledDeltaTime, Realtime }
 
@@ -80,15 +70,9 @@ namespace Cysharp.Threading.Tasks
 
         public UniTask(Task task) { _task = task; }
 
-        public static readonly UniTask CompletedTask = default;
-
         public UniTaskStatus Status { get { return Continue.Status(_task); } }
 
         public Awaiter GetAwaiter() { return new Awaiter(_task); }
-
-        public Task AsTask() { return _task ?? Task.CompletedTask; }
-
-        public UniTask Preserve() { return this; }
 
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
@@ -107,40 +91,12 @@ namespace Cysharp.Threading.Tasks
 
         // ---- factories ----
 
-        public static UniTask<T> FromResult<T>(T value) { return new UniTask<T>(value); }
-        public static UniTask FromException(Exception e) { return new UniTask(Task.FromException(e)); }
-        public static UniTask<T> FromException<T>(Exception e) { return new UniTask<T>(Task.FromException<T>(e)); }
-
-        public static UniTask FromCanceled(CancellationToken ct = default)
-        {
-            return new UniTask(Task.FromCanceled(ct.IsCancellationRequested ? ct : new CancellationToken(true)));
-        }
-
-        public static UniTask Never(CancellationToken ct = default)
-        {
-            var tcs = new TaskCompletionSource<bool>();
-            if (ct.CanBeCanceled) ct.Register(() => tcs.TrySetCanceled(ct));
-            return new UniTask(tcs.Task);
-        }
-
         // ---- time and frames (simulated clock) ----
 
         public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
             CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {
             return DelayCore(millisecondsDelay / 1000f, ignoreTimeScale ? DelayType.UnscaledDeltaTime : DelayType.DeltaTime, cancellationToken);
-        }
-
-        public static UniTask Delay(TimeSpan delayTimeSpan, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
-            CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            return DelayCore((float)delayTimeSpan.TotalSeconds, ignoreTimeScale ? DelayType.UnscaledDeltaTime : DelayType.DeltaTime, cancellationToken);
-        }
-
-        public static UniTask Delay(int millisecondsDelay, DelayType delayType, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
-            CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            return DelayCore(millisecondsDelay / 1000f, delayType, cancellationToken);
         }
 
         public static UniTask Delay(TimeSpan delayTimeSpan, DelayType delayType, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
@@ -168,56 +124,15 @@ namespace Cysharp.Threading.Tasks
             ct.ThrowIfCancellationRequested();
         }
 
-        public static async UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
-        {
-            for (int i = 0; i < delayFrameCount; i++)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                await EngineLoop.NextFrame();
-            }
-            cancellationToken.ThrowIfCancellationRequested();
-        }
-
         // Continues on the main thread in the next frame.
         public static UniTask Yield() { return NextFrame(); }
-        public static UniTask Yield(PlayerLoopTiming timing) { return NextFrame(); }
-        public static UniTask Yield(CancellationToken cancellationToken) { return NextFrame(cancellationToken); }
-        public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken) { return NextFrame(cancellationToken); }
         public static UniTask NextFrame() { return new UniTask(EngineLoop.NextFrame()); }
-        public static UniTask NextFrame(PlayerLoopTiming timing) { return NextFrame(); }
-        public static UniTask NextFrame(PlayerLoopTiming timing, CancellationToken cancellationToken) { return NextFrame(cancellationToken); }
-        public static UniTask WaitForEndOfFrame() { return NextFrame(); }
-        public static UniTask WaitForFixedUpdate() { return NextFrame(); }
-
-        public static async UniTask NextFrame(CancellationToken cancellationToken)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            await EngineLoop.NextFrame();
-            cancellationToken.ThrowIfCancellationRequested();
-        }
-
-        public static async UniTask WaitUntil(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            await EngineLoop.Until(() => predicate() || cancellationToken.IsCancellationRequested);
-            cancellationToken.ThrowIfCancellationRequested();
-        }
-
-        public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
-        {
-            return WaitUntil(() => !predicate(), timing, cancellationToken);
-        }
 
         // ---- threads ----
 
         public static SwitchToThreadPoolAwaitable SwitchToThreadPool() { return default; }
 
         public static SwitchToMainThreadAwaitable SwitchToMainThread(CancellationToken cancellationToken = default)
-        {
-            return new SwitchToMainThreadAwaitable(cancellationToken);
-        }
-
-        public static SwitchToMainThreadAwaitable SwitchToMainThread(PlayerLoopTiming timing, CancellationToken cancellationToken = default)
         {
             return new SwitchToMainThreadAwaitable(cancellationToken);
         }
@@ -242,48 +157,7 @@ namespace Cysharp.Threading.Tasks
             return result;
         }
 
-        public static async UniTask RunOnThreadPool(Func<UniTask> func, bool configureAwait = true, CancellationToken cancellationToken = default)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            await SwitchToThreadPool();
-            try { await func(); }
-            finally { if (configureAwait) await SwitchToMainThread(); }
-            cancellationToken.ThrowIfCancellationRequested();
-        }
-
-        public static async UniTask<T> RunOnThreadPool<T>(Func<UniTask<T>> func, bool configureAwait = true, CancellationToken cancellationToken = default)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            await SwitchToThreadPool();
-            T result;
-            try { result = await func(); }
-            finally { if (configureAwait) await SwitchToMainThread(); }
-            cancellationToken.ThrowIfCancellationRequested();
-            return result;
-        }
-
         // ---- combinators ----
-
-        public static UniTask WhenAll(params UniTask[] tasks) { return new UniTask(Task.WhenAll(tasks.Select(t => t.AsTask()))); }
-        public static UniTask WhenAll(System.Collections.Generic.IEnumerable<UniTask> tasks) { return WhenAll(tasks.ToArray()); }
-
-        public static UniTask<T[]> WhenAll<T>(params UniTask<T>[] tasks) { return new UniTask<T[]>(Task.WhenAll(tasks.Select(t => t.AsTask()))); }
-        public static UniTask<T[]> WhenAll<T>(System.Collections.Generic.IEnumerable<UniTask<T>> tasks) { return WhenAll(tasks.ToArray()); }
-
-        public static async UniTask<int> WhenAny(params UniTask[] tasks)
-        {
-            var all = tasks.Select(t => t.AsTask()).ToArray();
-            var won = await Task.WhenAny(all);
-            await won;
-            return Array.IndexOf(all, won);
-        }
-
-        public static async UniTask<(int winArgumentIndex, T result)> WhenAny<T>(params UniTask<T>[] tasks)
-        {
-            var all = tasks.Select(t => t.AsTask()).ToArray();
-            var won = await Task.WhenAny(all);
-            return (Array.IndexOf(all, won), await won);
-        }
 
         public override string ToString() { return "UniTask(" + Status + ")"; }
     }
@@ -293,21 +167,11 @@ namespace Cysharp.Threading.Tasks
     {
         readonly Task<T> _task;
         readonly T _result;
-
-        public UniTask(T result) { _task = null; _result = result; }
         public UniTask(Task<T> task) { _task = task; _result = default; }
 
         public UniTaskStatus Status { get { return Continue.Status(_task); } }
 
         public Awaiter GetAwaiter() { return new Awaiter(_task, _result); }
-
-        public Task<T> AsTask() { return _task ?? Task.FromResult(_result); }
-
-        public UniTask AsUniTask() { return new UniTask(_task); }
-
-        public UniTask<T> Preserve() { return this; }
-
-        public static implicit operator UniTask(UniTask<T> task) { return task.AsUniTask(); }
 
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
@@ -376,24 +240,6 @@ namespace Cysharp.Threading.Tasks
         }
     }
 
-    public class UniTaskCompletionSource
-    {
-        readonly TaskCompletionSource<bool> _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        public UniTask Task { get { return new UniTask(_tcs.Task); } }
-        public bool TrySetResult() { return _tcs.TrySetResult(true); }
-        public bool TrySetException(Exception e) { return _tcs.TrySetException(e); }
-        public bool TrySetCanceled(CancellationToken ct = default) { return _tcs.TrySetCanceled(ct); }
-    }
-
-    public class UniTaskCompletionSource<T>
-    {
-        readonly TaskCompletionSource<T> _tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        public UniTask<T> Task { get { return new UniTask<T>(_tcs.Task); } }
-        public bool TrySetResult(T result) { return _tcs.TrySetResult(result); }
-        public bool TrySetException(Exception e) { return _tcs.TrySetException(e); }
-        public bool TrySetCanceled(CancellationToken ct = default) { return _tcs.TrySetCanceled(ct); }
-    }
-
     public static class UniTaskExtensions
     {
         public static void Forget(this UniTask task)
@@ -421,14 +267,6 @@ namespace Cysharp.Threading.Tasks
             try { a.GetResult(); }
             catch (Exception e) { Continue.Publish(e); }
         }
-
-        public static UniTask AsUniTask(this Task task, bool useCurrentSynchronizationContext = true) { return new UniTask(task); }
-        public static UniTask<T> AsUniTask<T>(this Task<T> task, bool useCurrentSynchronizationContext = true) { return new UniTask<T>(task); }
-        public static UniTask AsUniTask<T>(this UniTask<T> task) { return task.AsUniTask(); }
-        public static Task AsTask(this UniTask task) { return task.AsTask(); }
-        public static Task<T> AsTask<T>(this UniTask<T> task) { return task.AsTask(); }
-        public static UniTask ToUniTask(this Task task) { return new UniTask(task); }
-        public static UniTask<T> ToUniTask<T>(this Task<T> task) { return new UniTask<T>(task); }
     }
 
     // ---- async method builders (over the BCL's AsyncTaskMethodBuilder) ----
@@ -502,71 +340,4 @@ namespace Cysharp.Threading.Tasks
 namespace Cysharp.Threading.Tasks
 {
     using UnityEngine.Networking;
-
-    // Thrown by awaiting UnityWebRequestAsyncOperation.ToUniTask() when the request ends in an error.
-    public class UnityWebRequestException : Exception
-    {
-        public UnityWebRequestException(UnityWebRequest unityWebRequest)
-            : base(unityWebRequest.error + (string.IsNullOrEmpty(SafeText(unityWebRequest)) ? "" : Environment.NewLine + SafeText(unityWebRequest)))
-        {
-            UnityWebRequest = unityWebRequest;
-            Result = unityWebRequest.result;
-            Error = unityWebRequest.error;
-            Text = SafeText(unityWebRequest);
-            ResponseCode = unityWebRequest.responseCode;
-        }
-
-        public UnityWebRequest UnityWebRequest { get; }
-        public UnityWebRequest.Result Result { get; }
-        public string Error { get; }
-        public string Text { get; }
-        public long ResponseCode { get; }
-
-        static string SafeText(UnityWebRequest r)
-        {
-            try { return r.downloadHandler?.text; } catch { return null; }
-        }
-    }
-
-    // UniTask's extensions for the engine's async operations (the engine stand-in gives them GetAwaiter itself).
-    public static class UnityAsyncExtensions
-    {
-        public static async UniTask ToUniTask(this UnityEngine.AsyncOperation asyncOperation, IProgress<float> progress = null,
-            PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            await EngineLoop.Until(() => asyncOperation.isDone || cancellationToken.IsCancellationRequested);
-            cancellationToken.ThrowIfCancellationRequested();
-            progress?.Report(1f);
-        }
-
-        public static UniTask WithCancellation(this UnityEngine.AsyncOperation asyncOperation, CancellationToken cancellationToken)
-        {
-            return asyncOperation.ToUniTask(cancellationToken: cancellationToken);
-        }
-
-        public static async UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation asyncOperation, IProgress<float> progress = null,
-            PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            await EngineLoop.Until(() =>
-            {
-                progress?.Report(asyncOperation.progress);
-                return asyncOperation.isDone || cancellationToken.IsCancellationRequested;
-            });
-            var request = asyncOperation.webRequest;
-            if (cancellationToken.IsCancellationRequested && !asyncOperation.isDone)
-            {
-                request.Abort();
-                throw new OperationCanceledException(cancellationToken);
-            }
-            if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError
-                || request.result == UnityWebRequest.Result.DataProcessingError)
-                throw new UnityWebRequestException(request);
-            return request;
-        }
-
-        public static UniTask<UnityWebRequest> WithCancellation(this UnityWebRequestAsyncOperation asyncOperation, CancellationToken cancellationToken)
-        {
-            return asyncOperation.ToUniTask(cancellationToken: cancellationToken);
-        }
-    }
 }

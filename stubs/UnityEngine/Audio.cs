@@ -10,20 +10,17 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, ACC, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV, XM, XMA, VAG, AUDIOQUEUE }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+    public enum AudioType { UNKNOWN, ACC, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV }
 
     public static class AudioSettings
     {
         /// <summary>The audio clock: the engine's simulated clock, in seconds.</summary>
         public static double dspTime => Time.unscaledTimeAsDouble;
-        public static int outputSampleRate { get; set; } = 48000;
     }
 
     public sealed class AudioClip : Object
     {
         double seconds;
-        float[] buffer; // interleaved samples, made on the first SetData
         AudioClip() { }
 
         public float length => (float)seconds;
@@ -31,34 +28,11 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (channels < 1 || frequency < 1 || lengthSamples < 0) throw new ArgumentException("AudioClip.Create: bad channels, frequency or length");
             return new AudioClip { name = name ?? "", samples = lengthSamples, channels = channels, frequency = frequency, seconds = (double)lengthSamples / frequency };
-        }
-
-        /// <summary>Copies interleaved samples in at offsetSamples (per channel frame).</summary>
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || channels == 0) return false;
-            buffer ??= new float[(long)samples * channels];
-            long start = (long)offsetSamples * channels;
-            for (long i = 0; i < data.Length && start + i < buffer.Length; i++) buffer[start + i] = data[i];
-            return true;
-        }
-        /// <summary>Copies interleaved samples out from offsetSamples. A clip made from encoded bytes is not decoded:
-        /// it reads as silence.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || channels == 0) return false;
-            long start = (long)offsetSamples * channels;
-            for (long i = 0; i < data.Length; i++) data[i] = buffer != null && start + i < buffer.Length ? buffer[start + i] : 0f;
-            return true;
         }
 
         /// <summary>Stand-in: a clip over encoded audio (mp3, ogg, wav, flac, wma, m4a...). Its length, rate and
@@ -166,9 +140,6 @@ namespace UnityEngine
         public bool mute { get; set; }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public int priority { get; set; } = 128;
-        public float spatialBlend { get; set; }
-        public float panStereo { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         double Pos()
@@ -197,17 +168,10 @@ namespace UnityEngine
                 if (playing) { startPos = v; if (Now > startDsp) startDsp = Now; } else heldPos = v;
             }
         }
-        public int timeSamples
-        {
-            get => clp != null ? (int)(Pos() * clp.frequency) : 0;
-            set { if (clp != null) time = (float)value / clp.frequency; }
-        }
 
         /// <summary>Starts from the current time (0 after Stop or the clip's end, the paused place after Pause);
         /// Play on a playing source starts it again from 0.</summary>
         public void Play() => PlayScheduled(Now);
-        public void Play(ulong delay) => PlayScheduled(Now + (double)delay / (clp != null ? clp.frequency : 44100));
-        public void PlayDelayed(float delay) => PlayScheduled(Now + Math.Max(0f, delay));
         public void PlayScheduled(double time)
         {
             if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
@@ -234,10 +198,8 @@ namespace UnityEngine.Audio
         readonly List<AudioMixerGroup> groups = new List<AudioMixerGroup>();
         /// <summary>Stand-in constructor: a mixer with a "Master" group.</summary>
         public AudioMixer(string name = "Mixer") { this.name = name; new AudioMixerGroup(this, "Master"); }
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool SetFloat(string name, float value) { if (name == null) return false; values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => values.TryGetValue(name ?? "", out value);
-        public bool ClearFloat(string name) => name != null && values.Remove(name);
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
             => groups.FindAll(g => string.IsNullOrEmpty(subPath) || g.name.Contains(subPath)).ToArray();
         internal void AddGroup(AudioMixerGroup g) { if (!groups.Contains(g)) groups.Add(g); }

@@ -24,11 +24,8 @@ namespace UnityEngine
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static List<Coroutine> endOfFrame = new List<Coroutine>();
         static readonly List<(Object obj, double time)> destroyQueue = new List<(Object, double)>();
-        static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
         internal static readonly List<Transform> RootTransforms = new List<Transform>();
         static readonly object untilLock = new object();
-
-        sealed class InvokeEntry { public MonoBehaviour mb; public string method; public double due; public float repeat; }
 
         sealed class MainContext : SynchronizationContext
         {
@@ -56,7 +53,7 @@ namespace UnityEngine
             foreach (var t in RootTransforms.ToArray())
                 try { DestroyNow(t.go); } catch (Exception e) { Debug.LogException(e); }
             RootTransforms.Clear();
-            components.Clear(); coroutines.Clear(); endOfFrame.Clear(); destroyQueue.Clear(); invokes.Clear();
+            components.Clear(); coroutines.Clear(); endOfFrame.Clear(); destroyQueue.Clear();
             while (posted.TryDequeue(out _)) { }
             lock (untilLock) untils.Clear();
             Interlocked.Exchange(ref Pending, 0);
@@ -136,15 +133,6 @@ namespace UnityEngine
                 if (Ready(co)) Advance(co);
             }
             coroutines.RemoveAll(c => c.done);
-
-            foreach (var inv in invokes.ToArray())
-            {
-                if (!invokes.Contains(inv)) continue;
-                if (inv.mb.destroyed) { invokes.Remove(inv); continue; }
-                if (Time.timeD < inv.due) continue;
-                if (inv.repeat > 0) inv.due += inv.repeat; else invokes.Remove(inv);
-                CallMessage(inv.mb, inv.method, null);
-            }
 
             foreach (var c in snap)
                 if (c is Behaviour b && b.lcEnabled && b.lcStarted && !b.destroyed && b.go.liveActive)
@@ -299,14 +287,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal static void CallMessage(MonoBehaviour mb, string name, object value)
-        {
-            var m = FindMethod(mb.GetType(), name);
-            if (m == null) { Debug.LogError($"Trying to call method '{name}' on {mb.GetType().Name}, but the method was not found."); return; }
-            var r = Call(mb, m, value);
-            if (r is IEnumerator e && mb.go.activeInHierarchy) StartCoroutine(mb, e, name);
-        }
-
         // ---------------- coroutines ----------------
         sealed class FrameWait { public int frame; }
 
@@ -381,11 +361,6 @@ namespace UnityEngine
             foreach (var c in coroutines.ToArray()) if (c.owner == owner) Finish(c);
         }
 
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-            => invokes.Add(new InvokeEntry { mb = mb, method = method, due = Time.timeD + Math.Max(0f, time), repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour mb, string method) => invokes.RemoveAll(i => i.mb == mb && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => invokes.Any(i => i.mb == mb && (method == null || i.method == method));
-
         // ---------------- destroy ----------------
         internal static void ScheduleDestroy(Object obj, float t)
         {
@@ -425,7 +400,7 @@ namespace UnityEngine
         {
             if (c.destroyed) return;
             Disable(c);
-            if (c is MonoBehaviour mb) { StopAllCoroutines(mb); invokes.RemoveAll(i => i.mb == mb); }
+            if (c is MonoBehaviour mb) StopAllCoroutines(mb);
             if (c.lcAwoken)
             {
                 c.lcAwoken = false;

@@ -19,6 +19,5 @@ namespace UnityEngine
             return clip;
         }
         public static void End(string deviceName) => recording.Remove(string.IsNullOrEmpty(deviceName) ? devices[0] : deviceName);
-        public static bool IsRecording(string deviceName) => recording.ContainsKey(string.IsNullOrEmpty(deviceName) ? devices[0] : deviceName);
     }
 }

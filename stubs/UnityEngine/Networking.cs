@@ -1,7 +1,7 @@
 // Stands in for UnityEngine.Networking: UnityWebRequest (over one shared System.Net.Http.HttpClient; file:// URLs and
 // rooted paths read the file), its download/upload handlers, UnityWebRequestAsyncOperation (a coroutine yields on it,
 // `await` works on it), UnityWebRequestMultimedia and WWWForm. While a request is in flight EngineLoop.Pending counts
-// it, so the loop waits for it; the request ends (isDone, result, handlers' content, completed) on the main thread
+// it, so the loop waits for it; the request ends (isDone, result, handlers' content) on the main thread
 // in the next Step.
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,6 @@ namespace UnityEngine.Networking
     {
         readonly List<Action> continuations = new List<Action>();
         public UnityWebRequest webRequest { get; internal set; }
-        public override float progress { get => isDone ? 1f : webRequest != null ? webRequest.downloadProgress : 0f; }
 
         internal void Finish()
         {
@@ -63,17 +62,10 @@ namespace UnityEngine.Networking
         Result endResult; string endError;
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(Uri uri) { this.uri = uri; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(Uri uri, string method) { this.uri = uri; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
-        public UnityWebRequest(Uri uri, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        { this.uri = uri; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
 
         public string url { get; set; }
-        public Uri uri { get => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u : null; set => url = value?.OriginalString; }
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -81,14 +73,11 @@ namespace UnityEngine.Networking
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         /// <summary>Seconds; 0 means no time limit.</summary>
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
 
         public bool isDone { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
-        public ulong uploadedBytes => headersIn && uploadHandler?.data != null ? (ulong)uploadHandler.data.Length : 0;
         public float downloadProgress
         {
             get
@@ -98,7 +87,6 @@ namespace UnityEngine.Networking
                 return len > 0 ? Math.Min(1f, (float)Interlocked.Read(ref received) / len) : 0f;
             }
         }
-        public float uploadProgress => isDone || headersIn ? 1f : 0f;
 
         public void SetRequestHeader(string name, string value)
         {
@@ -106,14 +94,9 @@ namespace UnityEngine.Networking
             requestHeaders[name] = value ?? "";
         }
         public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders == null ? null : new Dictionary<string, string>(responseHeaders);
 
         // ---------------- factories ----------------
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Get(Uri uri) => Get(uri.OriginalString);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
         public static UnityWebRequest Post(string uri, WWWForm formData)
         {
             var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), null);
@@ -121,28 +104,7 @@ namespace UnityEngine.Networking
             if (body != null && body.Length > 0) r.uploadHandler = new UploadHandlerRaw(body) { contentType = formData.headers["Content-Type"] };
             return r;
         }
-        public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields)
-        {
-            var f = new WWWForm();
-            if (formFields != null) foreach (var kv in formFields) f.AddField(kv.Key, kv.Value);
-            return Post(uri, f);
-        }
-        /// <summary>A form post: postData is URL-encoded and sent as application/x-www-form-urlencoded.</summary>
-        public static UnityWebRequest Post(string uri, string postData) => PostWwwForm(uri, postData);
-        public static UnityWebRequest PostWwwForm(string uri, string form)
-            => Post(uri, string.IsNullOrEmpty(form) ? "" : WebUtility.UrlEncode(form), "application/x-www-form-urlencoded");
-        /// <summary>postData sent as it is (UTF-8) with the given content type.</summary>
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), null);
-            if (!string.IsNullOrEmpty(postData)) r.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData)) { contentType = contentType };
-            return r;
-        }
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData) { contentType = "application/octet-stream" });
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
         public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
-        public static string UnEscapeURL(string s) => s == null ? null : WebUtility.UrlDecode(s);
 
         // ---------------- sending ----------------
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -284,7 +246,6 @@ namespace UnityEngine.Networking
         public string error { get; protected set; }
         public byte[] data => GetData();
         public string text => GetText();
-        public byte[] nativeData => GetData();
 
         protected virtual void ReceiveContentLengthHeader(ulong contentLength) { }
         /// <summary>Called on a worker thread for each chunk of the body.</summary>
@@ -315,7 +276,6 @@ namespace UnityEngine.Networking
         protected override bool ReceiveData(byte[] data, int dataLength) { lock (ms) ms.Write(data, 0, dataLength); return true; }
         protected override byte[] GetData() { lock (ms) return isDone ? bytes ??= ms.ToArray() : ms.ToArray(); }
         internal byte[] Bytes() { lock (ms) return ms.ToArray(); }
-        public static string GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerBuffer)?.text;
     }
 
     /// <summary>Writes the body to a file (its folder is made when missing). data and text are not available.</summary>
@@ -365,10 +325,7 @@ namespace UnityEngine.Networking
         readonly string url;
         readonly AudioType type;
         public AudioClip audioClip { get; private set; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         public DownloadHandlerAudioClip(string url, AudioType audioType) { this.url = url ?? ""; type = audioType; }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri?.OriginalString, audioType) { }
         protected override bool ReceiveData(byte[] data, int dataLength) { buffer.Receive(data, dataLength); return true; }
         protected override void CompleteContent()
         {
@@ -385,7 +342,6 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress => 1f;
         public virtual void Dispose() { }
     }
 
@@ -398,7 +354,6 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
             => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.OriginalString, audioType);
     }
 }
 
@@ -413,12 +368,6 @@ namespace UnityEngine
 
         public void AddField(string fieldName, string value) => AddField(fieldName, value, Encoding.UTF8);
         public void AddField(string fieldName, string value, Encoding e) => fields.Add((fieldName, (e ?? Encoding.UTF8).GetBytes(value ?? ""), null, null));
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName = null, string mimeType = null)
-        {
-            multipart = true;
-            fields.Add((fieldName, contents ?? new byte[0], fileName ?? (fieldName + ".dat"), mimeType ?? "application/octet-stream"));
-        }
 
         public Dictionary<string, string> headers => new Dictionary<string, string>
         {

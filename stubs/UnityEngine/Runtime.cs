@@ -12,30 +12,19 @@ namespace UnityEngine
         internal static double timeD, unscaledTimeD;
         static float scale = 1f;
         public static float time => (float)timeD;
-        public static double timeAsDouble => timeD;
         public static float unscaledTime => (float)unscaledTimeD;
         public static double unscaledTimeAsDouble => unscaledTimeD;
         public static float realtimeSinceStartup => (float)unscaledTimeD;
-        public static double realtimeSinceStartupAsDouble => unscaledTimeD;
-        public static float timeSinceLevelLoad => (float)timeD;
         public static float deltaTime => EngineLoop.FrameTime * scale;
         public static float unscaledDeltaTime => EngineLoop.FrameTime;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = EngineLoop.FrameTime;
-        public static float fixedTime => (float)timeD;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
         public static int frameCount { get; private set; }
         internal static void Advance() { frameCount++; timeD += EngineLoop.FrameTime * scale; unscaledTimeD += EngineLoop.FrameTime; }
         internal static void Reset() { timeD = 0; unscaledTimeD = 0; frameCount = 0; scale = 1f; }
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-
     public static class Debug
     {
         public static readonly List<string> Lines = new List<string>();
-        public static bool isDebugBuild => false;
 
         static void Write(string level, string text)
         {
@@ -45,21 +34,9 @@ namespace UnityEngine
         }
         static string S(object o) => o == null ? "Null" : o.ToString();
         public static void Log(object message) => Write("Log", S(message));
-        public static void Log(object message, Object context) => Write("Log", S(message));
-        public static void LogFormat(string format, params object[] args) => Write("Log", string.Format(format, args));
         public static void LogWarning(object message) => Write("Warning", S(message));
-        public static void LogWarning(object message, Object context) => Write("Warning", S(message));
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args));
         public static void LogError(object message) => Write("Error", S(message));
-        public static void LogError(object message, Object context) => Write("Error", S(message));
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args));
         public static void LogException(Exception exception) => Write("Exception", exception?.ToString() ?? "Null");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Write("Assert", "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write("Assert", S(message)); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void Break() { }
     }
 
     public enum KeyCode
@@ -88,21 +65,9 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";
-        public static bool mousePresent => true;
-
-        public static bool GetKey(KeyCode key) { lock (gate) return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { lock (gate) return down.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { lock (gate) return up.Contains(key); }
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey { get { lock (gate) return held.Count > 0; } }
-        public static bool anyKeyDown { get { lock (gate) return down.Count > 0; } }
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
 
         // Stand-in setters: the start and tests press keys and buttons here; Down/Up states last for the next Step.
         public static class Feed
@@ -118,17 +83,12 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17,
-    }
-    public enum SystemLanguage { English = 10, Russian = 30, Unknown = 43 }
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7,     }
 
     public static class Application
     {
         static string root;
         public static readonly List<string> OpenedUrls = new List<string>();
-        public static bool QuitRequested { get; private set; }
 
         internal static void SetRoot(string dataRoot)
         {
@@ -140,44 +100,19 @@ namespace UnityEngine
         public static string persistentDataPath => Path.Combine(Root, "Persistent");
         public static string streamingAssetsPath => Path.Combine(Root, "Data", "StreamingAssets");
         public static string temporaryCachePath => Path.Combine(Root, "Cache");
-        public static string consoleLogPath => "";
 
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static bool isMobilePlatform => false;
-        public static string version { get; set; } = "1.0";
-        public static string unityVersion => "2022.3.0f1";
-        public static string productName { get; set; } = "Player";
-        public static string companyName { get; set; } = "DefaultCompany";
-        public static string identifier { get; set; } = "com.DefaultCompany.Player";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static event Action quitting;
 
         public static void OpenURL(string url)
         {
             lock (OpenedUrls) OpenedUrls.Add(url);
             Debug.Log("Application.OpenURL: " + url);
         }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
-        {
-            if (QuitRequested) return;
-            QuitRequested = true;
-            Debug.Log("Application.Quit(" + exitCode + ")");
-            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
-        }
     }
-
-    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
 
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
         static string id;
         public static string deviceUniqueIdentifier
         {
@@ -192,9 +127,6 @@ namespace UnityEngine
                 return id = Convert.ToHexString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(seed))).ToLowerInvariant();
             }
         }
-        public static string deviceName => Environment.MachineName;
-        public static string deviceModel => "PC";
-        public static DeviceType deviceType => DeviceType.Desktop;
         public static string operatingSystem => RuntimeInformation.OSDescription + (Environment.Is64BitOperatingSystem ? " 64bit" : "");
         public static string processorType
         {
@@ -212,49 +144,22 @@ namespace UnityEngine
                 return Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? RuntimeInformation.ProcessArchitecture.ToString();
             }
         }
-        public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => 0;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static string graphicsDeviceName => "Null Device";
-        public static string graphicsDeviceVendor => "Unity Technologies";
-        public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
-        public static int graphicsMemorySize => 0;
-    }
-
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
     }
 
     public static class Screen
     {
         static int w = 1920, h = 1080;
-        static FullScreenMode mode = FullScreenMode.FullScreenWindow;
         public static int width => w;
         public static int height => h;
         public static float dpi => 96f;
-        public static bool fullScreen { get => mode != FullScreenMode.Windowed; set => mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static FullScreenMode fullScreenMode { get => mode; set => mode = value; }
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static void SetResolution(int width, int height, bool fullscreen) { w = width; h = height; fullScreen = fullscreen; }
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = width; h = height; mode = fullscreenMode; }
-        public static Rect safeArea => new Rect(0, 0, w, h);
-        public static int sleepTimeout { get; set; }
     }
 
-    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorMode { Auto = 0 }
 
     public static class Cursor
     {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
         public static Texture2D Current { get; private set; }
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { Current = texture; }
     }

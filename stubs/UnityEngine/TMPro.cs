@@ -15,15 +15,7 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft, Top, TopRight, TopJustified, TopFlush, TopGeoAligned,
-        Left, Center, Right, Justified, Flush, CenterGeoAligned,
-        BottomLeft, Bottom, BottomRight, BottomJustified, BottomFlush, BottomGeoAligned,
-        BaselineLeft, Baseline, BaselineRight, BaselineJustified, BaselineFlush, BaselineGeoAligned,
-        MidlineLeft, Midline, MidlineRight, MidlineJustified, MidlineFlush, MidlineGeoAligned,
-        CaplineLeft, Capline, CaplineRight, CaplineJustified, CaplineFlush, CaplineGeoAligned,
-        Converted
-    }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+        Left, Center,     }
 
     public abstract class TMP_Asset : UnityEngine.Object { }
 
@@ -60,7 +52,6 @@ namespace TMPro
         public int linkTextLength;
         internal string id, linkText;
         public string GetLinkID() => id ?? "";
-        public string GetLinkText() => linkText ?? "";
     }
 
     public class TMP_TextInfo
@@ -87,48 +78,20 @@ namespace TMPro
         bool dirty = true;
 
         public virtual string text { get => raw; set { raw = value ?? ""; dirty = true; } }
-        public void SetText(string sourceText) => text = sourceText;
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping { get; set; } = true;
-        public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get => rich; set { rich = value; dirty = true; } }
         bool rich = true;
         public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         /// <summary>The text with its rich-text tags taken out.</summary>
         public string GetParsedText() { Update(); return plain; }
         public TMP_TextInfo textInfo { get { Update(); return info; } }
         public void ForceMeshUpdate() => Update();
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing = false) { if (forceTextReparsing) dirty = true; Update(); }
 
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
         public Vector2 GetPreferredValues() => Measure(GetParsedText());
-        public Vector2 GetPreferredValues(string s) => Measure(Strip(s, rich, null));
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
-        public Vector2 GetPreferredValues(string s, float width, float height) => GetPreferredValues(s);
-
-        /// <summary>True when the estimated text does not fit the rect (width when not wrapping, wrapped height otherwise).</summary>
-        public bool isTextOverflowing
-        {
-            get
-            {
-                var rt = rectTransform;
-                if (rt == null || string.IsNullOrEmpty(GetParsedText())) return false;
-                float w = rt.rect.width - margin.x - margin.z, h = rt.rect.height - margin.y - margin.w;
-                if (!enableWordWrapping) return Measure(plain).x - margin.x - margin.z > w + 0.01f;
-                float charW = CharWidthEm * fontSize, lineH = LineHeightEm * fontSize;
-                int perLine = Math.Max(1, (int)(w / Math.Max(0.01f, charW)));
-                int lines = 0;
-                foreach (var l in plain.Split('\n')) lines += Math.Max(1, (l.Length + perLine - 1) / perLine);
-                return lines * lineH > h + 0.01f;
-            }
-        }
 
         Vector2 Measure(string s)
         {
@@ -250,22 +213,17 @@ namespace TMPro
         public class OptionData
         {
             public string text { get; set; }
-            public Sprite image { get; set; }
             public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
         }
         public class DropdownEvent : UnityEvent<int> { }
 
         int val;
         List<OptionData> opts = new List<OptionData>();
-        public List<OptionData> options { get => opts; set { opts = value ?? new List<OptionData>(); RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public TMP_Text captionText { get; set; }
 
         /// <summary>The chosen index, clamped to the options; a change invokes onValueChanged.</summary>
         public int value { get => val; set => Set(value, true); }
-        public void SetValueWithoutNotify(int input) => Set(input, false);
         void Set(int v, bool notify)
         {
             v = opts.Count == 0 ? 0 : Mathf.Clamp(v, 0, opts.Count - 1);
@@ -274,9 +232,6 @@ namespace TMPro
             RefreshShownValue();
             if (notify) onValueChanged.Invoke(val);
         }
-        public void AddOptions(List<string> options) { foreach (var o in options) opts.Add(new OptionData(o)); RefreshShownValue(); }
-        public void AddOptions(List<OptionData> options) { opts.AddRange(options); RefreshShownValue(); }
-        public void ClearOptions() { opts.Clear(); val = 0; RefreshShownValue(); }
         public void RefreshShownValue()
         {
             if (captionText) captionText.text = val < opts.Count ? opts[val].text ?? "" : "";

@@ -9,16 +9,11 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold }
 
     public class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -41,7 +36,6 @@ namespace UnityEngine
             this.name = name ?? "";
             if (!string.IsNullOrEmpty(name) && File.Exists(name)) { sourcePath = Path.GetFullPath(name); this.name = Path.GetFileNameWithoutExtension(name); }
         }
-        public bool dynamic => true;
     }
 }
 
@@ -53,41 +47,25 @@ namespace UnityEngine.UI
         public virtual Color color { get => col; set => col = value; }
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
-        public virtual void SetAllDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        float fill = 1f;
-        public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => sprite; set => sprite = value; }
-        public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic
     {
         string t = "";
         public virtual string text { get => t; set => t = value ?? ""; }
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
     }
 
     public class Selectable : UIBehaviour
@@ -134,18 +112,6 @@ namespace UnityEngine.UI
         bool on;
         ToggleGroup grp;
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public Graphic graphic { get; set; }
-
-        public ToggleGroup group
-        {
-            get => grp;
-            set
-            {
-                if (grp) grp.UnregisterToggle(this);
-                grp = value;
-                if (grp) { grp.RegisterToggle(this); if (on) grp.NotifyToggleOn(this, true); }
-            }
-        }
         public bool isOn { get => on; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
@@ -171,8 +137,6 @@ namespace UnityEngine.UI
     {
         readonly List<Toggle> toggles = new List<Toggle>();
         public bool allowSwitchOff { get; set; }
-        public void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
-        public void UnregisterToggle(Toggle t) => toggles.Remove(t);
         internal bool AnyOtherOn(Toggle t) { foreach (var o in toggles) if (o != t && o && o.isOn) return true; return false; }
         public void NotifyToggleOn(Toggle t, bool sendCallback = true)
         {
@@ -184,25 +148,11 @@ namespace UnityEngine.UI
                     allowSwitchOff = keep;
                 }
         }
-        public bool AnyTogglesOn() { foreach (var o in toggles) if (o && o.isOn) return true; return false; }
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool keep = allowSwitchOff; allowSwitchOff = true;
-            foreach (var o in toggles.ToArray()) if (o) { if (sendCallback) o.isOn = false; else o.SetIsOnWithoutNotify(false); }
-            allowSwitchOff = keep;
-        }
     }
 
     /// <summary>Layout hints. Nothing lays out here; the values are kept for the code that reads them.</summary>
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 }

@@ -8,9 +8,8 @@ using System.IO;
 namespace UnityEngine.Video
 {
     public enum VideoSource { VideoClip = 0, Url = 1 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
+    public enum VideoAudioOutputMode { Direct = 2 }
+    public enum VideoAspectRatio { FitVertically = 1, FitOutside = 4 }
 
     internal readonly struct VideoInfo
     {
@@ -43,14 +42,7 @@ namespace UnityEngine.Video
     public sealed class VideoClip : Object
     {
         VideoInfo info;
-        /// <summary>Stand-in constructor: a clip over a video file, measured now.</summary>
-        public VideoClip(string path) { originalPath = path ?? ""; name = Path.GetFileNameWithoutExtension(originalPath); info = VideoInfo.Of(originalPath); }
         public string originalPath { get; }
-        public double length => info.length;
-        public double frameRate => 30.0;
-        public ulong frameCount => (ulong)(info.length * frameRate);
-        public uint width => (uint)info.width;
-        public uint height => (uint)info.height;
         internal VideoInfo Info => info;
     }
 
@@ -58,7 +50,6 @@ namespace UnityEngine.Video
     {
         public delegate void EventHandler(VideoPlayer source);
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
-        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
 
         public event EventHandler prepareCompleted;
         public event EventHandler started;
@@ -79,21 +70,10 @@ namespace UnityEngine.Video
 
         public VideoSource source { get; set; } = VideoSource.VideoClip;
         public string url { get => u; set { value ??= ""; if (value == u) return; Stop(); u = value; } }
-        public VideoClip clip { get => clp; set { if (value == clp) return; Stop(); clp = value; } }
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
-        public bool waitForFirstFrame { get; set; } = true;
-        public bool skipOnDrop { get; set; } = true;
-        public bool sendFrameReadyEvents { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
-        public VideoRenderMode renderMode { get; set; } = VideoRenderMode.CameraFarPlane;
         public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitVertically;
-        public RenderTexture targetTexture { get; set; }
-        public Camera targetCamera { get; set; }
-        public float targetCameraAlpha { get; set; } = 1f;
-        public float playbackSpeed { get => speed; set { Rebase(); speed = Math.Max(0f, value); } }
-        public bool canSetTime => true;
-        public bool canSetPlaybackSpeed => true;
 
         /// <summary>The file played: the url when source is Url, the clip's file otherwise (the other one when that one is empty).</summary>
         string Target
@@ -116,17 +96,9 @@ namespace UnityEngine.Video
 
         public bool isPrepared => prepared;
         public bool isPlaying => playing;
-        public bool isPaused => paused;
         public double length => Info.length;
-        public double frameRate => 30.0;
-        public ulong frameCount => (ulong)(length * frameRate);
-        public uint width => (uint)Info.width;
-        public uint height => (uint)Info.height;
-        public ushort audioTrackCount => (ushort)(Info.audio ? 1 : 0);
-        public ushort controlledAudioTrackCount { get; set; } = 1;
 
         double Raw() => playing ? startPos + Math.Max(0, Now - startClock) * speed : heldPos;
-        void Rebase() { if (playing) { startPos = Raw(); startClock = Now; } }
 
         public double time
         {
@@ -143,8 +115,6 @@ namespace UnityEngine.Video
                 Fire(seekCompleted);
             }
         }
-        public long frame { get => (long)(time * frameRate); set => time = value / frameRate; }
-        public float clockTime => (float)time;
 
         bool Check(string what)
         {
@@ -184,7 +154,6 @@ namespace UnityEngine.Video
             playing = false; paused = true;
         }
         public void Stop() { playing = false; paused = false; prepared = false; heldPos = 0; }
-        public void StepForward() => time = time + 1.0 / frameRate;
 
         void Fire(EventHandler h) => EngineLoop.Post(() => { try { h?.Invoke(this); } catch (Exception e) { Debug.LogException(e); } });
 
@@ -202,13 +171,8 @@ namespace UnityEngine.Video
         void OnDisable() => Stop();
 
         (bool enabled, bool mute, float volume, AudioSource target) Track(ushort i) => tracks.TryGetValue(i, out var t) ? t : (true, false, 1f, null);
-        public void EnableAudioTrack(ushort trackIndex, bool enabled) { var t = Track(trackIndex); t.enabled = enabled; tracks[trackIndex] = t; }
-        public bool IsAudioTrackEnabled(ushort trackIndex) => Track(trackIndex).enabled;
         public void SetDirectAudioMute(ushort trackIndex, bool mute) { var t = Track(trackIndex); t.mute = mute; tracks[trackIndex] = t; }
         public bool GetDirectAudioMute(ushort trackIndex) => Track(trackIndex).mute;
         public void SetDirectAudioVolume(ushort trackIndex, float volume) { var t = Track(trackIndex); t.volume = Mathf.Clamp01(volume); tracks[trackIndex] = t; }
-        public float GetDirectAudioVolume(ushort trackIndex) => Track(trackIndex).volume;
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { var t = Track(trackIndex); t.target = source; tracks[trackIndex] = t; }
-        public AudioSource GetTargetAudioSource(ushort trackIndex) => Track(trackIndex).target;
     }
 }

@@ -152,8 +152,8 @@ namespace SQL
         }
 
         /// <summary>
-        /// Inserts the tracks that the table lacks and, for a path already there, keeps the entry
-        /// with the newer created value.
+        /// Inserts the tracks that the table lacks and, for a name already there, keeps the entry
+        /// with the newer created value (a downloaded track's row holds its local path).
         /// </summary>
         public static async Task UpsertIfNewerByCreated(string tableName, List<(string name, string path, string created)> tracks)
         {
@@ -169,9 +169,9 @@ namespace SQL
                         foreach (var track in tracks)
                         {
                             var values = new[] { ("@name", (object)track.name), ("@path", track.path), ("@created", track.created) };
-                            using (SqliteCommand update = Command(connection, "UPDATE " + table + " SET name = @name, created = @created WHERE path = @path AND created < @created", values))
+                            using (SqliteCommand update = Command(connection, "UPDATE " + table + " SET path = @path, created = @created WHERE name = @name AND created < @created", values))
                                 update.ExecuteNonQuery();
-                            using (SqliteCommand insert = Command(connection, "INSERT INTO " + table + " (name, path, created) SELECT @name, @path, @created WHERE NOT EXISTS (SELECT 1 FROM " + table + " WHERE path = @path)", values))
+                            using (SqliteCommand insert = Command(connection, "INSERT INTO " + table + " (name, path, created) SELECT @name, @path, @created WHERE NOT EXISTS (SELECT 1 FROM " + table + " WHERE name = @name)", values))
                                 insert.ExecuteNonQuery();
                         }
                         transaction.Commit();

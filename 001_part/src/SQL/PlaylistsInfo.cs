@@ -21,7 +21,7 @@ namespace SQL
 
         /// <summary>
         /// Registers a collection; a name that is already registered is left as it is, so this is
-        /// safe to call at every start. An external collection (issue 6) also gives its address and
+        /// safe to call at every start. An external collection also gives its address and
         /// login.
         /// </summary>
         public static async Task AddPlaylistInfo(string name, int type, string url = "", string login = "", string password = "")
