@@ -57,11 +57,15 @@ namespace UnityEngine
             while (posted.TryDequeue(out _)) { }
             lock (untilLock) untils.Clear();
             Interlocked.Exchange(ref Pending, 0);
+            idleBusyWorkers = BusyWorkers();
             Time.Reset();
             Input.Reset();
             Application.SetRoot(dataRoot);
             PlayerPrefs.Load(System.IO.Path.Combine(System.IO.Path.GetFullPath(dataRoot), "PlayerPrefs.json"));
         }
+
+        static int idleBusyWorkers;
+        static int BusyWorkers() { ThreadPool.GetMaxThreads(out int max, out _); ThreadPool.GetAvailableThreads(out int free, out _); return max - free; }
 
         public static void Post(Action a) { if (a != null) posted.Enqueue(a); }
 
@@ -91,6 +95,8 @@ namespace UnityEngine
             else if (SynchronizationContext.Current != context && IsMainThread) SynchronizationContext.SetSynchronizationContext(context);
             var sw = System.Diagnostics.Stopwatch.StartNew();
             while (Volatile.Read(ref Pending) > 0 && sw.Elapsed.TotalSeconds < 10) Thread.Sleep(1);
+            // Work handed to the thread pool (Task.Run) ends before the clock moves on, as if it took no game time.
+            while ((ThreadPool.PendingWorkItemCount > 0 || BusyWorkers() > idleBusyWorkers) && sw.ElapsedMilliseconds < 50) Thread.Sleep(1);
             Time.Advance();
 
             int n = posted.Count;
