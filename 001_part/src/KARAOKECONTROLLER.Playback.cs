@@ -155,6 +155,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     {
         StartSingleTrack(audioPath);
         karaokeLines = ParseLrcLyrics(lyricsText);
+        // The countdown runs up to the first words of these lyrics, not of the previous track.
+        _firstWordsAtCs = karaokeLines.Count > 0 ? GetLineFirstSyllableTime(karaokeLines[0]) : 0;
         RebuildDuetStreams();
         UpdateKaraokeMode();
         panelText.GetComponent<CanvasGroup>().alpha = 1f;
@@ -165,6 +167,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     void StartAudioOnlyFlow(string audioPath)
     {
         karaokeLines = new List<KaraokeLine>();
+        _firstWordsAtCs = 0;
         StartSingleTrack(audioPath);
     }
 
