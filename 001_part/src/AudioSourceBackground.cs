@@ -11,9 +11,6 @@ using UnityEngine;
 [RequireComponent(typeof(AudioSource))]
 public class AudioSourceBackground : MonoBehaviour
 {
-    /// <summary>The folder of music; Music under persistentDataPath when unset.</summary>
-    public string musicFolder;
-
     private AudioSource audioSource;
     private List<string> files = new List<string>();
     private int current = -1;
@@ -29,7 +26,7 @@ public class AudioSourceBackground : MonoBehaviour
 
     void Start()
     {
-        string folder = string.IsNullOrEmpty(musicFolder) ? Path.Combine(Application.persistentDataPath, "Music") : musicFolder;
+        string folder = Path.Combine(Application.persistentDataPath, "Music");
         if (Directory.Exists(folder))
             files = Directory.GetFiles(folder)
                 .Where(f => new[] { ".mp3", ".wav", ".ogg", ".flac" }.Contains(Path.GetExtension(f).ToLowerInvariant()))

@@ -602,7 +602,7 @@ public partial class CollectionController : MonoBehaviour
 
     }
 
-    private string EscapeTableName(string tableName)
+    internal static string EscapeTableName(string tableName)
     {
         // The name is wrapped in brackets and a closing bracket is doubled: "a]b" becomes
         // "[a]]b]", so the table name cannot end the identifier early.

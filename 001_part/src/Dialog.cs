@@ -20,17 +20,10 @@ public class Dialog : MonoBehaviour
         if (this.content != null)
             this.content.text = content;
 
-        if (TypeModal == 2)
+        if (TypeModal == 2 && closeButton != null)
         {
-            if (closeButton != null)
-            {
-                closeButton.gameObject.SetActive(true);
-                closeButton.onClick.AddListener(() => Destroy(gameObject));
-            }
-        }
-        else
-        {
-            Debug.LogWarning("Dialog: unknown TypeModal " + TypeModal);
+            closeButton.gameObject.SetActive(true);
+            closeButton.onClick.AddListener(() => Destroy(gameObject));
         }
     }
 }

@@ -10,8 +10,6 @@ public class FmodInputRecorderScores : MonoBehaviour
     /// <summary>The input device; the first one when unset.</summary>
     public string selectedInput;
 
-    private AudioClip recordedClip;
-
     void Awake()
     {
         ApplicationData.fmodInputRecorderScores = this;
@@ -22,8 +20,7 @@ public class FmodInputRecorderScores : MonoBehaviour
     {
         if (_isRecording)
             return;
-        recordedClip = Microphone.Start(selectedInput, true, 60, 44100);
-        _isRecording = recordedClip != null;
+        _isRecording = Microphone.Start(selectedInput, true, 60, 44100) != null;
     }
 
     public void SafeStopRecordingAndRelease()
@@ -31,6 +28,5 @@ public class FmodInputRecorderScores : MonoBehaviour
         if (_isRecording)
             Microphone.End(selectedInput);
         _isRecording = false;
-        recordedClip = null;
     }
 }

@@ -25,9 +25,7 @@ public class InitUIToolkit : MonoBehaviour
     void Awake()
     {
         Instance = this;
-        // A scene that already handed the document over keeps it.
-        if (root == null)
-            BuildDocument();
+        BuildDocument();
     }
 
     /// <summary>

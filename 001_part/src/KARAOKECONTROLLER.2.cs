@@ -64,7 +64,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     public enum TickerDirection
     {
         BottomUp, // как обычно, снизу вверх (текущее поведение)
-        TopDown   // с верху вниз
+        TopDown,  // с верху вниз
+        Down = TopDown // the name the ticker code uses
     }
 
     public class KaraokeLine

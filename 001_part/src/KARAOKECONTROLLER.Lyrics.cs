@@ -412,8 +412,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     }
 
     /// <summary>
-    /// The lyric blocks of a Song.ini text: sections holding Sync0, with their ID, OffsetY, the
-    /// sync values of all SyncN lines and the TextN lines in order.
+    /// The lyric blocks of a Song.ini text: sections holding Sync0, with their OffsetY, the sync
+    /// values of all SyncN lines and the TextN lines in order.
     /// </summary>
     static List<EffBlock> ReadKfnLyricBlocks(string[] lyricsLines)
     {
@@ -433,8 +433,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             int eq = line.IndexOf('=');
             if (block == null || eq <= 0) continue;
             string key = line.Substring(0, eq).ToLowerInvariant(), value = line.Substring(eq + 1);
-            if (key == "id") int.TryParse(value, out block.ID);
-            else if (key == "offsety") int.TryParse(value, out block.OffsetY);
+            if (key == "offsety") int.TryParse(value, out block.OffsetY);
             else if (Regex.IsMatch(key, @"^sync[0-9]+$"))
             {
                 lyric |= key == "sync0";

@@ -76,16 +76,16 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
     // --- Entry ---
 
-    /// <summary>Plays a file of any supported type; url is the web address it came from, if any.</summary>
-    public void StartKFN(string path, string url = null)
+    /// <summary>Plays a file of any supported type.</summary>
+    public void StartKFN(string path)
     {
         // A web track is downloaded first (KARAOKECONTROLLER.Download.cs).
-        if (url == null && path != null && path.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+        if (path != null && path.StartsWith("http", StringComparison.OrdinalIgnoreCase))
         {
             StartWebKFN(path);
             return;
         }
-        PlayKaraokeFile(path, url);
+        PlayKaraokeFile(path);
     }
 
     /// <summary>
@@ -179,7 +179,6 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     {
         ShowTrackTitle(audioPath);
         SetupTracksUI(1);
-        SetTrackUISingle(0, true);
         StartCoroutine(LoadAudioClip(File.ReadAllBytes(audioPath), 0, true));
         ApplicationData.audioSourceBackground.FadeOut(1f);
         _mp3Active = true;

@@ -345,7 +345,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int below = BelowCount;
 
         // 1) Переназначение содержимого "без потери индекса"
-        bool moveDownInserted = ((tickerDirection == TickerDirection.TopDown ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
+        bool moveDownInserted = ((tickerDirection == TickerDirection.Down ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
 
         // Если слой уходит вверх (позиции убывают) — верхний слот становится уехавшим: убираем 0 и добавляем в конец.
         // Если слой уходит вниз (позиции растут) — нижний слот становится уехавшим: убираем last и добавляем в начало.
@@ -374,7 +374,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
         // This index and line are overwritten again after the slide by the full reassignment at
         // the end.
-        int recycledIndex = (tickerDirection == TickerDirection.TopDown) ? below : -above;
+        int recycledIndex = (tickerDirection == TickerDirection.Down) ? below : -above;
         int recycledLine = newLine + recycledIndex * FutureSign;
 
         recycled.lineIndex = recycledLine;
@@ -394,7 +394,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         // The recycled slot starts one scaled line height plus gap beyond its target, on the side
         // it enters from, so it slides in instead of jumping.
         float recycledSlotScale = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
-        float dirWorld = (tickerDirection == TickerDirection.TopDown ? 1f : -1f) * Mathf.Sign(delta);
+        float dirWorld = (tickerDirection == TickerDirection.Down ? 1f : -1f) * Mathf.Sign(delta);
         float desiredStartSlotY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotScale + tickerLineGap);
         baseY = desiredStartSlotY;
         recycled.rt.anchoredPosition = new Vector2(0f, baseY);
@@ -578,7 +578,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int startTime100 = endTime100 - durCs;
 
         // LinesUp: верхний уходит -> удаляем first, добавляем в конец
-        bool moveDownInserted = ((tickerDirection == TickerDirection.TopDown ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
+        bool moveDownInserted = ((tickerDirection == TickerDirection.Down ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
         int removedSlot = moveDownInserted ? 0 : (_ticker.Count - 1);
 
         TickerItem recycled = _ticker[removedSlot];
@@ -602,7 +602,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int recycledSlot = moveDownInserted ? (_ticker.Count - 1) : 0;
         float[] targetY = Ticker_ComputeTargetYs();
         float recycledSlotScale = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
-        float dirWorld = (tickerDirection == TickerDirection.TopDown ? 1f : -1f) * Mathf.Sign(delta);
+        float dirWorld = (tickerDirection == TickerDirection.Down ? 1f : -1f) * Mathf.Sign(delta);
         float baseY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotScale + tickerLineGap);
 
         recycled.rt.anchoredPosition = new Vector2(0f, baseY);

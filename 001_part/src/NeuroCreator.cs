@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -39,9 +38,7 @@ public class NeuroCreator
         using (var request = new UnityWebRequest(server, UnityWebRequest.kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(data)))
         {
             request.SetRequestHeader("Content-Type", "audio/mpeg");
-            var operation = request.SendWebRequest();
-            while (!operation.isDone)
-                await UniTask.Yield();
+            await request.SendWebRequest();
             if (request.result != UnityWebRequest.Result.Success)
             {
                 // The service answers a refusal with {"error": "..."}.

@@ -1,6 +1,6 @@
 // Stands in for the video-clip search (Yandex video) that the player asks for a clip of a track's title
 // (KARAOKECONTROLLER.StartYandexVideoFireAndForget). GET /search?text=QUERY answers with the bytes of the
-// first video file in FOLDER (default ./clips) whose name contains every word of the query (case ignored),
+// first file in FOLDER (default ./clips) whose name contains every word of the query (case ignored),
 // or 404 when none does. Usage: StubServers clip-search PORT [FOLDER]
 using System;
 using System.IO;

@@ -60,6 +60,7 @@ namespace UnityEngine
             idleBusyWorkers = BusyWorkers();
             Time.Reset();
             Input.Reset();
+            UIElements.MouseCaptureController.captured = null; // a new scene: nothing holds the mouse
             Application.SetRoot(dataRoot);
             PlayerPrefs.Load(System.IO.Path.Combine(System.IO.Path.GetFullPath(dataRoot), "PlayerPrefs.json"));
         }

@@ -6,8 +6,12 @@ using Xunit;
 
 namespace Player.Tests
 {
-    public class CdgTests
+    public class CdgTests : IDisposable
     {
+        readonly string root = Path.Combine(Path.GetTempPath(), "player-cdg-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
+
         // A CD+G packet: command 9, the instruction, then the data bytes from packet byte 4 on.
         // The high bits (P/Q subchannels) are set to show that only the low 6 bits count.
         static byte[] Packet(int instruction, params int[] data)
@@ -24,7 +28,7 @@ namespace Player.Tests
         [Fact]
         public void PacketsDrawTheExpectedColours()
         {
-            EngineLoop.Init(Path.Combine(Path.GetTempPath(), "player-cdg-" + Guid.NewGuid().ToString("N")));
+            EngineLoop.Init(root);
             var cdg = new GameObject("CDG").AddComponent<CDGPlayer>();
             EngineLoop.Step(); // Start makes the texture
 
@@ -82,7 +86,9 @@ namespace Player.Tests
                     Assert.Equal("0,0,0", Rgb(cdg.cdgTexture.GetPixel(150, 100)));
                     session.Command("wait 1.2");
                     Assert.Equal("255,0,0", Rgb(cdg.cdgTexture.GetPixel(150, 100)));
-                    Assert.Contains("cdg: " + new string('1', 50), session.Command("show"));
+                    string shown = session.Command("show");
+                    Assert.Contains("cdg: " + new string('1', 50), shown);
+                    Assert.Contains("TitleText: song", shown); // the track's title, as the MP3 flow shows it
                     var panel = GameObject.Find("CdgPanel");
                     Assert.True(panel != null && panel.activeInHierarchy);
 

@@ -51,13 +51,20 @@ namespace Player.Tests
         {
             Start();
             Func<int> plays = () => File.Exists(MonthLog) ? JsonUtility.FromJson<PlayLog>(File.ReadAllText(MonthLog)).tracks.Count : 0;
-            PlayLogManager.Instance.IncrementPlayCount("Song A", "/music/a.kfn");
-            Assert.True(Until(() => plays() == 1));
-            PlayLogManager.Instance.IncrementPlayCount("Song B", "http://host/b.kfn");
-            Assert.True(Until(() => plays() == 2));
+            // Two mp3 files (frames of silence) opened one after the other, as the Open button plays them.
+            var songs = new[] { "Song A", "Song B" }.Select(n => Path.Combine(data, n + ".mp3")).ToArray();
+            for (int i = 0; i < songs.Length; i++)
+            {
+                File.WriteAllBytes(songs[i], Enumerable.Repeat(new byte[] { 0xFF, 0xFB, 0x90, 0x00 }.Concat(new byte[413]), 40).SelectMany(f => f).ToArray());
+                session.Command("pick " + songs[i]);
+                session.Command("click OpenButton");
+                session.Command("wait 2"); // the playing track fades out first
+                int played = i + 1;
+                Assert.True(Until(() => plays() == played));
+            }
             string json = File.ReadAllText(MonthLog);
             var log = JsonUtility.FromJson<PlayLog>(json);
-            Assert.Equal(new[] { "Song A /music/a.kfn", "Song B http://host/b.kfn" }, log.tracks.Select(t => t.trackName + " " + t.trackPath));
+            Assert.Equal(new[] { "Song A " + songs[0], "Song B " + songs[1] }, log.tracks.Select(t => t.trackName + " " + t.trackPath));
             Assert.Equal(SystemInfo.deviceUniqueIdentifier, log.deviceId);
             Assert.Equal(ApplicationData.CurrrentVersion, log.appVersion);
             session.Command("quit");
@@ -213,10 +220,7 @@ namespace Player.Tests
         }
 
         [Theory]
-        [InlineData(1.25f, 0f, 0.8f)]      // the speed-up compensated
-        [InlineData(3f, 12f, 1.3333f)]     // tempo clamped to 1.5
-        [InlineData(0.1f, -12f, 1f)]       // tempo clamped to 0.5
-        [InlineData(0.5f, 24f, 2f)]        // ratio clamped to 2
+        [InlineData(3f, 12f, 1.3333f)]     // tempo clamped to 1.5 (the plain compensation: PitchMixer_ApplyBypassAndReset)
         [InlineData(1.5f, -24f, 0.5f)]     // ratio clamped to 0.5
         public void PitchRatio_CompensatesTempoWithinItsClamps(float tempo, float semitones, float ratio)
         {

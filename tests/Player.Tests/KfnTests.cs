@@ -12,11 +12,15 @@ using K = KARAOKECONTROLLER;
 namespace Player.Tests
 {
     // The KFN library (issue 3): test data is made here, mostly with KTypeKfn.Encode.
-    public class KfnTests
+    public class KfnTests : IDisposable
     {
         static readonly byte[] Mp3 = { 0x49, 0x44, 0x33, 1, 2, 3, 4, 5 };
+        readonly string dir = Directory.CreateTempSubdirectory("kfn-").FullName;
 
-        static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory("kfn-").FullName, name);
+        public void Dispose() => Directory.Delete(dir, true);
+
+        // A path in a folder of its own under the test's folder.
+        string Temp(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(dir, Guid.NewGuid().ToString("N"))).FullName, name);
 
         // "Hello " 1000-1500 ms, a gap, then "world" at 2000 ms; a second audio "other.mp3" comes after the main one.
         static byte[] Encode(KMCoreParams p = null)
@@ -31,7 +35,7 @@ namespace Player.Tests
             return result.Media[0].Data;
         }
 
-        static KMKaraoke Decode(byte[] data)
+        KMKaraoke Decode(byte[] data)
         {
             var path = Temp("song.kfn");
             File.WriteAllBytes(path, data);

@@ -24,14 +24,6 @@ namespace SQL
             get { return "URI=file:" + Application.dataPath + "/Database.db"; }
         }
 
-        /// <summary>
-        /// As CollectionController.EscapeTableName does, so both address the same table.
-        /// </summary>
-        internal static string EscapeTableName(string tableName)
-        {
-            return "[" + tableName.Replace("'", "''").Replace("]", "]]") + "]";
-        }
-
         internal static SqliteCommand Command(SqliteConnection connection, string sql, params (string name, object value)[] parameters)
         {
             SqliteCommand command = connection.CreateCommand();
@@ -66,7 +58,7 @@ namespace SQL
             using (SqliteConnection connection = new SqliteConnection(ConnectionPath))
             {
                 await connection.OpenAsync();
-                using (SqliteCommand command = Command(connection, "SELECT name, path, created FROM " + EscapeTableName(tableName) + " ORDER BY id"))
+                using (SqliteCommand command = Command(connection, "SELECT name, path, created FROM " + CollectionController.EscapeTableName(tableName) + " ORDER BY id"))
                 using (var reader = await command.ExecuteReaderAsync())
                 {
                     while (await reader.ReadAsync())
@@ -78,9 +70,7 @@ namespace SQL
 
         public static Task AddTracks(string tableName, string path)
         {
-            var track = AtoListTrack(new List<string> { path })[0];
-            return Execute("INSERT INTO " + EscapeTableName(tableName) + " (name, path, created) VALUES (@name, @path, @created)",
-                ("@name", track.name), ("@path", track.path), ("@created", track.created));
+            return AddTracks(tableName, new List<string> { path });
         }
 
         public static Task AddTracks(string tableName, List<string> paths, IProgress<(int current, int total)> progress = null)
@@ -100,7 +90,7 @@ namespace SQL
         static async Task AddTracks(string tableName, List<(string name, string path, string created)> tracks, IProgress<(int current, int total)> progress)
         {
             string connectionPath = ConnectionPath;
-            string sql = "INSERT INTO " + EscapeTableName(tableName) + " (name, path, created) VALUES (@name, @path, @created)";
+            string sql = "INSERT INTO " + CollectionController.EscapeTableName(tableName) + " (name, path, created) VALUES (@name, @path, @created)";
             await UniTask.RunOnThreadPool(() =>
             {
                 using (SqliteConnection connection = new SqliteConnection(connectionPath))
@@ -123,12 +113,12 @@ namespace SQL
 
         public static Task DeleteTrack(string tableName, string path)
         {
-            return Execute("DELETE FROM " + EscapeTableName(tableName) + " WHERE path = @path", ("@path", path));
+            return Execute("DELETE FROM " + CollectionController.EscapeTableName(tableName) + " WHERE path = @path", ("@path", path));
         }
 
         public static Task ClearTable(string tableName)
         {
-            return Execute("DELETE FROM " + EscapeTableName(tableName));
+            return Execute("DELETE FROM " + CollectionController.EscapeTableName(tableName));
         }
 
         /// <summary>
@@ -147,7 +137,7 @@ namespace SQL
 
         public static Task UpdatePathByOldPath(string tableName, string oldPath, string newPath)
         {
-            return Execute("UPDATE " + EscapeTableName(tableName) + " SET path = @newPath WHERE path = @oldPath",
+            return Execute("UPDATE " + CollectionController.EscapeTableName(tableName) + " SET path = @newPath WHERE path = @oldPath",
                 ("@newPath", newPath), ("@oldPath", oldPath));
         }
 
@@ -158,7 +148,7 @@ namespace SQL
         public static async Task UpsertIfNewerByCreated(string tableName, List<(string name, string path, string created)> tracks)
         {
             string connectionPath = ConnectionPath;
-            string table = EscapeTableName(tableName);
+            string table = CollectionController.EscapeTableName(tableName);
             await UniTask.RunOnThreadPool(() =>
             {
                 using (SqliteConnection connection = new SqliteConnection(connectionPath))
