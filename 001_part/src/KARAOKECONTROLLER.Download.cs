@@ -38,7 +38,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         if (ApplicationData.StringInfo != null)
             ApplicationData.StringInfo.text = (ApplicationData.ENGLISH ? "Downloading: " : "Скачивание: ") + url;
         string localPath = await DownloadFile(url, null);
-        if (localPath != null)
-            PlayKaraokeFile(localPath, url);
+        if (localPath == null)
+            return;
+        _playUrl = url;
+        PlayKaraokeFile(localPath, url);
     }
 }

@@ -85,6 +85,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             StartWebKFN(path);
             return;
         }
+        _playUrl = null;
         PlayKaraokeFile(path);
     }
 
@@ -185,12 +186,17 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         isPlaying = true;
     }
 
+    /// <summary>The URL of the web track being played from its download, for the play log.</summary>
+    string _playUrl;
+
     /// <summary>The title panel of a track that is not a KFN: the file name, the play counted.</summary>
     void ShowTrackTitle(string path)
     {
         OnStartTrackBackground();
         titleKaraoke.text = Path.GetFileNameWithoutExtension(path).Normalize(NormalizationForm.FormC).Replace("=", "-");
-        PlayLogManager.Instance.IncrementPlayCount(titleKaraoke.text, path);
+        // A downloaded web track is counted under its URL, as the KFN flows count it.
+        PlayLogManager.Instance.IncrementPlayCount(titleKaraoke.text, _playUrl ?? path);
+        _playUrl = null;
         FadePanelTitle(1f, 0.2f);
         if (ApplicationData.hideTittle)
             FadeOutPanelTitleDelayed(10f, 0.2f);
