@@ -80,7 +80,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     public class Syllable
     {
         public string Text;
-        public int StartTime; // в миллисекундах
+        public int StartTime; // в сотых долях секунды (centiseconds), как его читают все потребители
     }
 
     private class EffBlock
