@@ -185,6 +185,7 @@ public sealed class StartScene
             ("QueueButton", "Очередь", "Queue", c.ShowPlaylist),
             ("OrdersButton", "Заказы", "Orders", c.ShowOrder),
             ("ClearQueueButton", "Очистить очередь", "Clear queue", c.ClearPlaylist),
+            ("PlayQueueButton", "Играть очередь", "Play queue", () => ApplicationData.playlistController.PlayPlaylist()),
             ("ClearOrdersButton", "Очистить заказы", "Clear orders", c.ClearOrder),
             ("SettingsButton", "Настройки", "Settings", () => { Settings.SetActive(true); c.FlagOpenSettings(); }),
         })

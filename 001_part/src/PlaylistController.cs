@@ -11,6 +11,13 @@ public class PlaylistController : MonoBehaviour
         ApplicationData.playlistController = this;
     }
 
+    /// <summary>Starts the queue run: the first entry plays, the rest follow at each song's end.</summary>
+    public void PlayPlaylist()
+    {
+        ApplicationData.playPlaylist = true;
+        NextTrack(true);
+    }
+
     /// <summary>
     /// Takes the first entry off the queue and, with play, plays it; an empty queue ends the
     /// playlist.

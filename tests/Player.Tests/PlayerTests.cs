@@ -200,5 +200,27 @@ namespace Player.Tests
             Assert.Contains("clips", vp.url);
             Assert.True(vp.GetDirectAudioMute(0));
         }
+
+        [Fact]
+        public void PlayQueueButton_PlaysEachEntryInTurnPastAFailingFileToTheEmptyQueue()
+        {
+            Open();
+            File("one.wav", Wav(1));
+            File("two.wav", Wav(1));
+            s.Command("drop 1500 500 " + File("one.lrc", Encoding.UTF8.GetBytes("[00:00.20]One\n")) + " "
+                + File("junk.kfn", new byte[] { 9, 9, 9, 9, 9 }) + " " + File("two.lrc", Encoding.UTF8.GetBytes("[00:00.20]Two\n")));
+            var queue = s.Scene.Collection._allTracksPlaylist;
+            s.Command("click PlayQueueButton");
+            Assert.Contains("TitleText: one", s.Command("show"));
+            Assert.Equal(2, queue.Count);
+            s.Command("wait 1.5");
+            string shown = s.Command("show");
+            Assert.Contains("DialogText: Не удалось запустить", shown);
+            Assert.Contains("TitleText: two", shown);
+            Assert.Empty(queue);
+            s.Command("wait 1.5");
+            Assert.False(ApplicationData.playPlaylist);
+            Assert.DoesNotContain("TitleText", s.Command("show"));
+        }
     }
 }
