@@ -33,7 +33,9 @@ public sealed class StartScene
 
     void BuildAll()
     {
-        // The UI Toolkit document first: InitUIToolkit builds it in Awake, before the others start.
+        // The settings view loads the kept settings in its Awake, so it comes before every component that reads them.
+        var settingsView = Root("SettingsView").AddComponent<ViewPrefController.SettingsView>();
+        // Then the UI Toolkit document: InitUIToolkit builds it in Awake, before the others start.
         UI = Root("UIDocument").AddComponent<InitUIToolkit>();
 
         Canvas = Root("Canvas", typeof(Canvas));
@@ -151,11 +153,41 @@ public sealed class StartScene
             var tab = Node(name + "Tab", tabs, typeof(Canvas), typeof(CanvasGroup));
             Caption(Tmp(name + "Caption", tab, ru).gameObject, en);
         }
-        score.modeDropdown = Node("ScoreModeDropdown", Find(tabs, "GeneralTab"), typeof(TMP_Dropdown)).GetComponent<TMP_Dropdown>();
-        // The setting "download the tracks of web collections" (ApplicationData.DownloadWebPlaylist).
-        var downloadWeb = Node("DownloadWebPlaylistToggle", Find(tabs, "CollectionsTab"), typeof(Toggle)).GetComponent<Toggle>();
-        Caption(Tmp("DownloadWebPlaylistLabel", downloadWeb.gameObject, "Скачивать треки web-коллекций").gameObject, "Download web collection tracks");
-        downloadWeb.onValueChanged.AddListener(on => ApplicationData.DownloadWebPlaylist = on);
+        // The settings view: a toggle per kept bool setting, named after its ApplicationData field; the
+        // score modes (6 scores with the live microphone); the lyrics font and the coffee-break video folder.
+        var general = Find(tabs, "GeneralTab");
+        var collections = Find(tabs, "CollectionsTab");
+        var toggles = new List<Toggle>();
+        foreach (var (name, tab, ru, en) in new[] {
+            ("ENGLISHToggle", general, "Интерфейс на английском", "English interface"),
+            ("useTickerModeToggle", general, "Текст бегущей строкой", "Ticker lyrics"),
+            ("hideTittleToggle", general, "Скрывать название через 10 с", "Hide the title after 10 s"),
+            ("videoFromKFNPlayingToggle", general, "Показывать видео из KFN", "Play the KFN's own video"),
+            ("autoFullScreenToggle", general, "Включать второй экран", "Turn the second screen on"),
+            ("RecordingToggle", general, "Записывать выступление", "Record the performance"),
+            ("YndexTryDownloadClipToggle", general, "Искать клип к треку", "Search a video clip for the track"),
+            ("marqueeCoffeeBreakeToggle", general, "Бегущая строка в перерыве", "Marquee between songs"),
+            ("logoCoffeeBreakeToggle", general, "Логотип в перерыве", "Logo between songs"),
+            ("audioPhoneCoffeeBreakeToggle", general, "Фоновая музыка в перерыве", "Background music between songs"),
+            ("audioPhonePauseToggleCoffeeToggle", general, "Музыка продолжается с места паузы", "Music resumes where it paused"),
+            ("videoPhoneCoffeeBreakeToggle", general, "Фоновое видео в перерыве", "Background video between songs"),
+            ("videoPhoneAudioToggle", general, "Звук фонового видео", "Background video sound"),
+            ("resetFilterToggle", collections, "Сбрасывать сортировку при смене вкладки", "Reset the sort on a tab switch"),
+            ("updateTabsWhenStartToggle", collections, "Обновлять коллекции при запуске", "Refresh collections at start"),
+            ("findAllTabsToggle", collections, "Искать во всех вкладках", "Search every tab"),
+            ("DownloadWebPlaylistToggle", collections, "Скачивать треки web-коллекций", "Download web collection tracks") })
+        {
+            toggles.Add(Node(name, tab, typeof(Toggle)).GetComponent<Toggle>());
+            Caption(Tmp(name + "Label", toggles.Last().gameObject, ru).gameObject, en);
+        }
+        Caption(Tmp("ScoreModeLabel", general, "Режим оценки (6: живой микрофон)").gameObject, "Score mode (6: live microphone)");
+        score.modeDropdown = Node("ScoreModeDropdown", general, typeof(TMP_Dropdown)).GetComponent<TMP_Dropdown>();
+        score.modeDropdown.AddOptions(Enumerable.Range(0, 7).Select(i => i.ToString()).ToList());
+        Button("FontButton", general, "Шрифт текста", "Lyrics font", settingsView.ChooseFont);
+        var fontText = Tmp("FontText", general, "");
+        Button("VideoFolderButton", general, "Папка фонового видео", "Background video folder", settingsView.ChooseVideoFolder);
+        SetAll(settingsView, ("toggles", toggles.ToArray()), ("modeDropdown", score.modeDropdown), ("fontText", fontText),
+            ("videoFolderText", Tmp("VideoFolderText", general, "")));
         var link = Tmp("AboutLink", Find(tabs, "AboutTab"), "<link=\"https://example.org/\">example.org</link>");
         Add<TMP_LinkOpener>(link.gameObject);
         SetAll(Add<TabsController>(Settings), ("canvasOfTabs", tabs.GetComponent<Canvas>()), ("canvasOfButtons", tabButtons));

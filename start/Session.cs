@@ -120,10 +120,13 @@ public sealed class StartSession : IDisposable
     {
         var element = FindElement(name);
         if (element is TextField field) { field.value = text; return; }
-        var go = FindObject(name, o => o.GetComponent<TMP_Text>() != null || o.GetComponent<UIText>() != null);
+        var go = FindObject(name, o => o.GetComponent<TMP_Text>() != null || o.GetComponent<UIText>() != null || o.GetComponent<TMP_Dropdown>() != null);
         if (go == null) { output.AppendLine("error: no text field " + name); return; }
         var tmp = go.GetComponent<TMP_Text>();
-        if (tmp != null) tmp.text = text; else go.GetComponent<UIText>().text = text;
+        var dropdown = go.GetComponent<TMP_Dropdown>();
+        // A dropdown takes the index of its entry.
+        if (dropdown != null) dropdown.value = int.Parse(text, CultureInfo.InvariantCulture);
+        else if (tmp != null) tmp.text = text; else go.GetComponent<UIText>().text = text;
     }
 
     /// <summary>What the screen would show: each shown text, the rows of each list, the status line.</summary>
@@ -135,7 +138,9 @@ public sealed class StartSession : IDisposable
             if (!go.activeInHierarchy || Hidden(go)) continue;
             foreach (var c in go.GetComponents<Component>())
             {
-                string text = c is TMP_Text t ? t.text : c is UIText u && !ReferenceEquals(u, status) ? u.text : null;
+                string text = c is TMP_Text t ? t.text : c is UIText u && !ReferenceEquals(u, status) ? u.text
+                    : c is UnityEngine.UI.Toggle tg ? (tg.isOn ? "on" : "off")
+                    : c is TMP_Dropdown d && d.value < d.options.Count ? d.options[d.value].text : null;
                 if (!string.IsNullOrEmpty(text) && ((Behaviour)c).enabled) output.AppendLine(go.name + ": " + OneLine(text));
             }
         }

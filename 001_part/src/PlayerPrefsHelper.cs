@@ -12,5 +12,10 @@ namespace ViewPrefController
         {
             return PlayerPrefs.GetInt(key, defaultValue ? 1 : 0) != 0;
         }
+
+        public static void SetBool(string key, bool value)
+        {
+            PlayerPrefs.SetInt(key, value ? 1 : 0);
+        }
     }
 }

@@ -24,19 +24,19 @@ public class VideoPlayerBackground : MonoBehaviour
 
     void Start()
     {
-        // The coffee-break settings as StopBtn reads them: the toggles and the folder from PlayerPrefs.
-        ApplicationData.videoPhoneCoffeeBreakeToggle = ViewPrefController.PlayerPrefsHelper.GetBool("videoPhoneCoffeeBreakeToggle", false);
-        ApplicationData.videoPhoneAudioToggle = ViewPrefController.PlayerPrefsHelper.GetBool("videoPhoneAudioToggle", false);
-        string folder = PlayerPrefs.GetString("videoPhoneCoffeeBreakeFolder", "");
-        if (folder != "" && Directory.Exists(folder))
-        {
-            ApplicationData.videoPhoneCoffeeBreakeFolder = folder;
+        ListCoffeeBreakeFolder();
+        if (ApplicationData.videoPhoneCoffeeBreakeToggle && ApplicationData.backgroundCoffeeBreakeFiles.Count > 0)
+            PlayCoffeeBreakeFolder();
+    }
+
+    /// <summary>The coffee-break clips: the videos of the folder the settings keep.</summary>
+    public void ListCoffeeBreakeFolder()
+    {
+        string folder = ApplicationData.videoPhoneCoffeeBreakeFolder;
+        if (folder != null && Directory.Exists(folder))
             ApplicationData.backgroundCoffeeBreakeFiles = Directory.GetFiles(folder)
                 .Where(f => new[] { ".mp4", ".m4v", ".mov", ".webm" }.Contains(Path.GetExtension(f).ToLowerInvariant()))
                 .OrderBy(f => f).ToList();
-        }
-        if (ApplicationData.videoPhoneCoffeeBreakeToggle && ApplicationData.backgroundCoffeeBreakeFiles.Count > 0)
-            PlayCoffeeBreakeFolder();
     }
 
     /// <summary>The coffee-break clips one after another; nothing changes while one already plays.</summary>

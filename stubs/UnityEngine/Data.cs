@@ -55,6 +55,7 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) { lock (gate) { Clear(key); ints[key] = value; Write(); } }
         public static void SetFloat(string key, float value) { lock (gate) { Clear(key); floats[key] = value; Write(); } }
+        public static void SetString(string key, string value) { lock (gate) { Clear(key); strings[key] = value; Write(); } }
         public static int GetInt(string key, int defaultValue) { lock (gate) return ints.TryGetValue(key, out var v) ? v : defaultValue; }
         public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) { lock (gate) return floats.TryGetValue(key, out var v) ? v : defaultValue; }

@@ -221,6 +221,12 @@ namespace TMPro
         List<OptionData> opts = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public TMP_Text captionText { get; set; }
+        public List<OptionData> options => opts;
+        public void AddOptions(List<string> texts)
+        {
+            foreach (var t in texts) opts.Add(new OptionData { text = t });
+            RefreshShownValue();
+        }
 
         /// <summary>The chosen index, clamped to the options; a change invokes onValueChanged.</summary>
         public int value { get => val; set => Set(value, true); }

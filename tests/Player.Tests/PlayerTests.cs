@@ -34,7 +34,7 @@ namespace Player.Tests
             return s.Command("show");
         }
 
-        static byte[] Wav(double seconds)
+        internal static byte[] Wav(double seconds)
         {
             int n = (int)(8000 * seconds);
             var w = new MemoryStream();
@@ -58,7 +58,7 @@ namespace Player.Tests
             BitConverter.GetBytes(8 + body.Length).Reverse().Concat(Encoding.ASCII.GetBytes(type)).Concat(body).ToArray();
 
         // ftyp and a movie header of the given length: enough for the video stand-in to measure it.
-        static byte[] Mp4(int ms)
+        internal static byte[] Mp4(int ms)
         {
             byte[] Be(int v) => BitConverter.GetBytes(v).Reverse().ToArray();
             var mvhd = new byte[12].Concat(Be(1000)).Concat(Be(ms)).Concat(Be(0x10000)).Concat(new byte[] { 1, 0 }).Concat(new byte[10])
