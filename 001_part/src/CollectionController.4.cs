@@ -58,10 +58,10 @@ public partial class CollectionController : MonoBehaviour
         {
             buttons[1].onClick.AddListener(() =>
             {
-                // The order is copied into the queue with its team name and no creation time, then
-                // removed from orders by its captured index.
-                AddToPlaylist(name, path, null, teamName);
+                // The order is removed from orders by its captured index, then copied into the
+                // queue with its team name and no creation time, so the queue is what stays shown.
                 RemoveTrackFromOrder(name, path, index);
+                AddToPlaylist(name, path, null, teamName);
                 Object.Destroy(menu);
             });
         }
@@ -237,11 +237,11 @@ public partial class CollectionController : MonoBehaviour
                 {
                     if (!string.IsNullOrEmpty(fileTag.Tag.Lyrics))
                     {
-                        haveLRC = true;
                         // Lyrics that start with this marker switch the button label to "Clear
-                        // LRC".
+                        // LRC"; only those are cleared by it.
                         if (fileTag.Tag.Lyrics.StartsWith("[Vocalize Encoding Lyrics]"))
                         {
+                            haveLRC = true;
                             buttons[8].gameObject.GetComponentInChildren<TextMeshProUGUI>().text = ApplicationData.ENGLISH ? "Clear LRC" : "Очистить LRC";
                         }
                     }

@@ -24,6 +24,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         if (!File.Exists(cdgPath) || !File.Exists(audioPath))
         {
             Debug.LogError("[CDG] File not found: " + (File.Exists(cdgPath) ? audioPath : cdgPath));
+            ApplicationData.StringInfo.text = (ApplicationData.ENGLISH ? "Can't start track " : "Не удалось запустить трек ") + cdgPath;
             yield break;
         }
 

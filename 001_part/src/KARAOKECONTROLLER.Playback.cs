@@ -274,6 +274,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
                 if (request.result != UnityWebRequest.Result.Success)
                 {
                     Debug.LogWarning("[Clip] No clip for '" + query + "': " + request.error);
+                    request.downloadHandler.Dispose(); // the refusal's body is no clip: not kept
+                    File.Delete(file);
                     return;
                 }
             }

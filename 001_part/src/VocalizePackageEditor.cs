@@ -45,7 +45,8 @@ namespace Vocalize.PackageEditor
             catch (Exception e)
             {
                 Debug.LogError("[Editor] Can't open " + filePath + ": " + e.Message);
-                return;
+                title = (ApplicationData.ENGLISH ? "Can't open " : "Не удалось открыть ") + Path.GetFileName(filePath);
+                lines = e.Message;
             }
 
             ShowText("Title", title);

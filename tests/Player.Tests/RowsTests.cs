@@ -215,6 +215,22 @@ namespace Player.Tests
         }
 
         [Fact]
+        public void AnOrderAddedToTheQueueLeavesTheQueueShown()
+        {
+            using (var s = Start())
+            {
+                s.Scene.Collection.AddToOrder("Alpha", Path.Combine(music, "Alpha.mp3"), "Team A");
+                s.Scene.Collection.AddToOrder("Beta", Path.Combine(music, "Beta.mp3"), "Team B");
+                s.Command("click OrdersButton");
+                s.Command("pointer playlist-list/0 down right");
+                s.Command("click ItemMenuAddToQueue");
+                string shown = s.Command("show");
+                Assert.Contains("list playlist-list: 1 rows", shown);
+                Assert.Contains("playlist-list/0: Alpha | Team A", shown);
+            }
+        }
+
+        [Fact]
         public void DropsGoWhereTheyFallAndOpenFolderReachesTheFileManager()
         {
             string fm = Path.Combine(data, "bin");

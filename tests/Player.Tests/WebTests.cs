@@ -115,6 +115,16 @@ namespace Player.Tests
         }
 
         [Fact]
+        public void TracksOfOneTitle_AreRowsOfTheirOwn_ADownloadedRowIsNotAddedAgain()
+        {
+            File.WriteAllText(Path.Combine(tracks, "Second Song.lrc"), "[00:01.00]Hi");
+            AddWeb();
+            Do("click SettingsButton", "click CollectionsTabButton", "click DownloadWebPlaylistToggle", "click SettingsCloseButton");
+            Do("click DownloadMissingButton", "click RefreshCollectionsButton");
+            Assert.Equal(new[] { "First Song.kfn", "Second Song.lrc", "Second Song.mp3" }.Select(f => Path.Combine(ApplicationData.basePath, f)), Paths("Web"));
+        }
+
+        [Fact]
         public void DownloadOneTrack_FromTheMenu_FailureShowsTheServersError_AQueueRowAsksOnce()
         {
             AddWeb();

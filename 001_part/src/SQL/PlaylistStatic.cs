@@ -142,8 +142,9 @@ namespace SQL
         }
 
         /// <summary>
-        /// Inserts the tracks that the table lacks and, for a name already there, keeps the entry
-        /// with the newer created value (a downloaded track's row holds its local path).
+        /// Inserts the tracks that the table lacks and, for a file name already there, keeps the
+        /// entry with the newer created value (a downloaded track's row holds its local path, whose
+        /// file name the download keeps).
         /// </summary>
         public static async Task UpsertIfNewerByCreated(string tableName, List<(string name, string path, string created)> tracks)
         {
@@ -154,20 +155,32 @@ namespace SQL
                 using (SqliteConnection connection = new SqliteConnection(connectionPath))
                 {
                     connection.Open();
+                    var idsByFileName = new Dictionary<string, long>();
+                    using (SqliteCommand select = Command(connection, "SELECT id, path FROM " + table))
+                    using (var reader = select.ExecuteReader())
+                        while (reader.Read())
+                            idsByFileName[TrackFileName(reader.GetString(1))] = reader.GetInt64(0);
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var track in tracks)
                         {
-                            var values = new[] { ("@name", (object)track.name), ("@path", track.path), ("@created", track.created) };
-                            using (SqliteCommand update = Command(connection, "UPDATE " + table + " SET path = @path, created = @created WHERE name = @name AND created < @created", values))
-                                update.ExecuteNonQuery();
-                            using (SqliteCommand insert = Command(connection, "INSERT INTO " + table + " (name, path, created) SELECT @name, @path, @created WHERE NOT EXISTS (SELECT 1 FROM " + table + " WHERE name = @name)", values))
-                                insert.ExecuteNonQuery();
+                            if (idsByFileName.TryGetValue(TrackFileName(track.path), out long id))
+                                using (SqliteCommand update = Command(connection, "UPDATE " + table + " SET path = @path, created = @created WHERE id = @id AND created < @created", ("@path", track.path), ("@created", track.created), ("@id", id)))
+                                    update.ExecuteNonQuery();
+                            else
+                                using (SqliteCommand insert = Command(connection, "INSERT INTO " + table + " (name, path, created) VALUES (@name, @path, @created)", ("@name", track.name), ("@path", track.path), ("@created", track.created)))
+                                    insert.ExecuteNonQuery();
                         }
                         transaction.Commit();
                     }
                 }
             });
+        }
+
+        /// <summary>A web track's file name as its download names it, or a local path's.</summary>
+        static string TrackFileName(string path)
+        {
+            return Path.GetFileName(path.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? Uri.UnescapeDataString(new Uri(path).AbsolutePath) : path);
         }
     }
 }
