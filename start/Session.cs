@@ -93,7 +93,8 @@ public sealed class StartSession : IDisposable
         var go = FindObject(name, o => o.GetComponent<IPointerClickHandler>() != null);
         if (go != null)
         {
-            if (!go.activeInHierarchy) { output.AppendLine("error: " + name + " is not shown"); return; }
+            // A CanvasGroup that doesn't block raycasts (a hidden tab's) lets no click through to it.
+            if (!go.activeInHierarchy || go.GetComponentsInParent<CanvasGroup>(true).Any(g => g.enabled && !g.blocksRaycasts)) { output.AppendLine("error: " + name + " is not shown"); return; }
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1, position = Centre(go) };
             // As the EventSystem does, an exception from a click handler is logged and the run goes on.
             foreach (var handler in go.GetComponents<IPointerClickHandler>())
@@ -154,6 +155,12 @@ public sealed class StartSession : IDisposable
                     output.AppendLine(list.name + "/" + i + ": " + string.Join(" | ", UiToolkit.Descendants(rows[i]).OfType<Label>()
                         .Where(l => !string.IsNullOrEmpty(l.text)).Select(l => OneLine(l.text))));
             }
+        // Where a moving text stands, and the timeline's progress bar, while they are shown.
+        foreach (var go in SceneObjects().Where(g => g.activeInHierarchy && !Hidden(g) && g.GetComponent<TextMarquee>() != null))
+            output.AppendLine(go.name + " x: " + ((RectTransform)go.transform).anchoredPosition.x.ToString("0.#", CultureInfo.InvariantCulture));
+        var bar = InitUIToolkit.Instance != null ? InitUIToolkit.Instance.progressBar : null;
+        if (bar != null && bar.IsShownInHierarchy())
+            output.AppendLine("progress: " + bar.value.ToString("0.#", CultureInfo.InvariantCulture) + " of " + bar.highValue.ToString("0.#", CultureInfo.InvariantCulture));
         // The CD+G picture while it is shown, coarsely: one palette index (hex digit) per 6x12 tile.
         var cdg = Scene.Karaoke != null ? Scene.Karaoke.cdgOverlay : null;
         var cdgImage = SceneObjects().FirstOrDefault(g => g.name == "CdgImage");

@@ -24,12 +24,19 @@ public static class StartSettings
     /// <summary>The value of --name, or null when it was not given.</summary>
     public static string Get(string name) => values.TryGetValue(name, out var v) ? v : null;
 
-    /// <summary>Reads "--name value" pairs; --data sets DataRoot. Settings not given keep what they had.</summary>
+    /// <summary>Reads "--name value" pairs; --data sets DataRoot; "-name" arguments are left to CommandLine. Settings
+    /// not given keep what they had.</summary>
     public static void Parse(string[] args)
     {
         if (args == null) return;
         for (int i = 0; i < args.Length; i++)
         {
+            if (args[i].StartsWith("-") && !args[i].StartsWith("--"))
+            {
+                // -name [VALUE] is the player's own (CommandLine reads it, e.g. -mode VALUE).
+                if (i + 1 < args.Length && !args[i + 1].StartsWith("-")) i++;
+                continue;
+            }
             if (!args[i].StartsWith("--")) throw new ArgumentException("unexpected argument: " + args[i]);
             string name = args[i].Substring(2);
             if (i + 1 >= args.Length) throw new ArgumentException("--" + name + " needs a value");
