@@ -161,7 +161,7 @@ public sealed class StartSession : IDisposable
         var bar = InitUIToolkit.Instance != null ? InitUIToolkit.Instance.progressBar : null;
         if (bar != null && bar.IsShownInHierarchy())
             output.AppendLine("progress: " + bar.value.ToString("0.#", CultureInfo.InvariantCulture) + " of " + bar.highValue.ToString("0.#", CultureInfo.InvariantCulture));
-        // What is heard and played: each sounding audio source and each running video, with its volume.
+        // What is heard and played: each sounding audio source (with its volume) and each running video (muted or not).
         foreach (var a in SceneObjects().SelectMany(g => g.GetComponents<AudioSource>()).Where(a => a.isPlaying && a.clip != null))
             output.AppendLine("audio " + a.gameObject.name + ": " + a.clip.name + (a.mute ? " (muted)" : " (volume " + a.volume.ToString("0.##", CultureInfo.InvariantCulture) + ")"));
         foreach (var v in SceneObjects().SelectMany(g => g.GetComponents<UnityEngine.Video.VideoPlayer>()).Where(v => v.isPlaying))
