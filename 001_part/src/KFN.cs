@@ -134,7 +134,8 @@ namespace KFNLibrary
             foreach (var media in new[] { karaoke.Audio }.Concat(karaoke.Media))
                 Resorces.Add(new Resource { FileName = media.FileName, FileType = "Audio", Data = media.Data });
             var config = _data.AsSpan().IndexOf(Encoding.ASCII.GetBytes("[General]"));
-            Resorces.Add(new Resource { FileName = "Song.ini", FileType = "Lyrics", Data = _data.Skip(config).ToArray() });
+            // The settings are in code page 1251, as KTypeKfn reads them; the player reads UTF-8.
+            Resorces.Add(new Resource { FileName = "Song.ini", FileType = "Lyrics", Data = Encoding.UTF8.GetBytes(Encoding.GetEncoding(1251).GetString(_data, config, _data.Length - config)) });
         }
     }
 }

@@ -64,6 +64,9 @@ public class CDGPlayer : MonoBehaviour
 
     public void LoadCDGData(byte[] data)
     {
+        // The packet loop of a track already playing ends here, so only the new one advances the
+        // packet counter.
+        StopAllCoroutines();
         cdgData = data;
         currentPacket = 0;
         
@@ -327,18 +330,20 @@ public class CDGPlayer : MonoBehaviour
 
     public void UpdateFrame(double audioTime)
     {
-        // This runs only while the coroutine is not playing. It decodes just the single packet at
-        // audioTime; for example, 1.5 s gives packet 450.
+        // This runs only while the coroutine is not playing. It decodes every packet from the
+        // last one decoded up to the one at audioTime; for example, a call at 1.5 s after one at
+        // 1 s decodes packets 301 to 450.
         if (!isPlaying && cdgData != null)
         {
             // 非实时播放模式：根据音频时间手动处理
-            currentPacket = (int)(audioTime * 300);
+            int targetPacket = (int)(audioTime * 300);
             
-            if (currentPacket * 24 <= cdgData.Length - 24)
+            while (currentPacket <= targetPacket && currentPacket * 24 <= cdgData.Length - 24)
             {
                 ProcessPacket(currentPacket);
-                UpdateTexture();
+                currentPacket++;
             }
+            UpdateTexture();
         }
     }
 

@@ -62,6 +62,27 @@ namespace Player.Tests
         }
 
         [Fact]
+        public void ANewLoadRestartsThePacingAndUpdateFrameDecodesEachPacketUpToItsTime()
+        {
+            EngineLoop.Init(root);
+            var cdg = new GameObject("CDG").AddComponent<CDGPlayer>();
+            EngineLoop.Step();
+            // colour 1 = red, then a memory preset to it 1 s (packet 300) into the track
+            byte[] song = Packet(30, 0, 0, 0x3C, 0).Concat(new byte[24 * 299]).Concat(Packet(1, 1)).ToArray();
+            cdg.LoadCDGData(new byte[24 * 600]);
+            EngineLoop.Run(0.5f);
+            cdg.LoadCDGData(song);
+            EngineLoop.Run(0.7f);
+            Assert.Equal("0,0,0", Rgb(cdg.cdgTexture.GetPixel(150, 100))); // 0.7 s into the new track
+
+            cdg.Stop();
+            cdg.LoadCDGData(Packet(30, 0, 0, 0x3C, 0).Concat(Packet(1, 1)).Concat(new byte[48]).ToArray());
+            cdg.Stop();
+            cdg.UpdateFrame(0.01); // packets 0 to 3
+            Assert.Equal("255,0,0", Rgb(cdg.cdgTexture.GetPixel(150, 100)));
+        }
+
+        [Fact]
         public void CdgFileOpensWithItsMp3AndStops()
         {
             string data = Path.Combine(Path.GetTempPath(), "player-cdgflow-" + Guid.NewGuid().ToString("N"));

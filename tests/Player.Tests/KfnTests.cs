@@ -58,6 +58,20 @@ namespace Player.Tests
         }
 
         [Fact]
+        public void Encode_KeepsLineBreaksAndTheOrderOfTokensAtOneTime()
+        {
+            var kar = new KMKaraoke { Audio = new KMMedia { FileName = "song.mp3", Data = Mp3 } };
+            kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "Hello", stime = 1000, etime = 1500, eol = true });
+            kar.Lyric.Words.Add(new KMLyric.LyricWord { word = " world", stime = 2000, etime = 2500, eol = true });
+            // more tokens than an insertion sort takes, pairs of them at one time
+            for (int i = 0; i < 20; i++)
+                kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "w" + i + " ", stime = (uint)(3000 + i / 2 * 100), etime = (uint)(3000 + i / 2 * 100), eol = i == 19 });
+            var back = Decode(new KTypeKfn().Encode(kar, "x.kfn").Media[0].Data).Lyric.Words;
+            Assert.Equal(new[] { "Hello", "world" }.Concat(Enumerable.Range(0, 20).Select(i => "w" + i)), back.Select(w => w.word.Trim()));
+            Assert.Equal(new[] { true, true }, back.Take(2).Select(w => w.eol));
+        }
+
+        [Fact]
         public void Encode_SourceKeepsPrefixAndStripsCommasFromTheName()
         {
             var back = Decode(new KTypeKfn().Encode(Song("a,b.mp3", "SORC", "1,I,a,b.mp3"), "x.kfn").Media[0].Data);
@@ -101,24 +115,35 @@ namespace Player.Tests
             Assert.Contains("Text0=Secret", ini);
         }
 
-        // 0xCA "FNB", an audio block from "ID3" to its 128-byte "TAG", then the settings to the end.
-        static byte[] OlderVariant() =>
-            new byte[] { 0xCA, (byte)'F', (byte)'N', (byte)'B' }.Concat(Mp3).Concat("TAG"u8.ToArray()).Concat(new byte[125])
-                .Concat(Encoding.ASCII.GetBytes("[General]\nSource=1,I,old.mp3\n[Eff1]\nID=2\nSync0=100,200\nText0=Hi there\n")).ToArray();
+        // 0xCA "FNB", an audio block from "ID3" to its 128-byte "TAG", then the settings (code page 1251) to the end.
+        static byte[] OlderVariant()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            return new byte[] { 0xCA, (byte)'F', (byte)'N', (byte)'B' }.Concat(Mp3).Concat("TAG"u8.ToArray()).Concat(new byte[125])
+                .Concat(Encoding.GetEncoding(1251).GetBytes("[General]\nSource=1,I,old.mp3\n[Eff1]\nID=2\nSync0=100,200\nText0=Привет there\n")).ToArray();
+        }
 
         [Fact]
         public void OlderVariant_IsDecodedAndOpened()
         {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var kar = Decode(OlderVariant());
             Assert.Null(kar.SourceError);
             Assert.Equal("old_1.mp3", kar.Audio.FileName);
-            Assert.Equal(new[] { "Hi ", "there" }, kar.Lyric.Words.Select(w => w.word));
+            Assert.Equal(new[] { "Привет ", "there" }, kar.Lyric.Words.Select(w => w.word));
             Assert.Equal(2000u, kar.Lyric.Words[1].stime);
             var kfn = new KFN(OlderVariant(), "old.kfn");
             Assert.Equal(new[] { "Audio", "Lyrics" }, kfn.Resorces.Select(r => r.FileType));
             Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resorces[0]).Take(Mp3.Length));
             Assert.StartsWith("[General]", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[1])));
+            Assert.Contains("Text0=Привет there", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[1])));
+
+            // Audio that runs to the end without settings, or no audio at all: the scan ends and says so.
+            foreach (var tail in new[] { Mp3, new byte[0] })
+            {
+                var scan = System.Threading.Tasks.Task.Run(() => Decode(OlderVariant().Take(4).Concat(tail).Concat(new byte[20]).ToArray()));
+                Assert.True(scan.Wait(5000));
+                Assert.Equal("Not found audio!", scan.Result.SourceError);
+            }
         }
 
         [Fact]

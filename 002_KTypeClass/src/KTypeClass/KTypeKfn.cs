@@ -290,24 +290,26 @@ namespace KTypeClass {
 			fs.Position = 0;
 			var nextSig = new byte[3];
 			// Each pass reads 3 bytes and then steps back 2, so the scan advances one byte at a
-			// time. Scanning stops once the settings section is found.
-			while (fs.Read(nextSig, 0, nextSig.Length) > 0 && configOffset == 0) {
+			// time. Scanning stops once the settings section is found, or when fewer than 3 bytes
+			// are left.
+			while (fs.Read(nextSig, 0, nextSig.Length) == nextSig.Length && configOffset == 0) {
 				if ((nextSig[0] == 255 && nextSig[1] == 250) || (nextSig[0] == 255 && nextSig[1] == 251) ||
 					(nextSig[0] == 0x49 && nextSig[1] == 0x44 && nextSig[2] == 0x33)) {
 					var oStart = fs.Position - 3;
 					var checker = new byte[9];
 
 					// Each pass reads 9 bytes and steps back 8, moving one byte at a time until a
-					// trailing tag or the settings section ends the audio block.
-					while (fs.Read(checker, 0, checker.Length) > 0) {
+					// trailing tag or the settings section ends the audio block, or fewer than 9
+					// bytes are left.
+					while (fs.Read(checker, 0, checker.Length) == checker.Length) {
 						var is1251String = Encoding.GetEncoding(1251).GetString(checker);
 						var is8bytes = is1251String.Remove(8);
 						if (checker[0] == 0x54 && checker[1] == 0x41 && checker[2] == 0x47) {
 							// A trailing tag has a fixed size of 0x80 bytes counted from its
-							// start. The recorded end is the position just before the end of that
-							// tag.
+							// start. The recorded end is the position just past that tag, as the
+							// ends are exclusive.
 							fs.Position += 0x80 - 9;
-							audioOffsets.Add(oStart, fs.Position - 1);
+							audioOffsets.Add(oStart, fs.Position);
 							break;
 						} else if (is8bytes == "APETAGEX") {
 							try {
@@ -333,12 +335,14 @@ namespace KTypeClass {
 				} else if (nextSig[0] == 0x5B && nextSig[1] == 0x47 && nextSig[2] == 0x65) {
 					fs.Position -= 3;
 					var checker = new byte[9];
-					fs.Read(checker, 0, checker.Length);
+					// A short read near the end steps back to one byte past the match, not
+					// before it, so the scan still moves on.
+					var read = fs.Read(checker, 0, checker.Length);
 					if (Encoding.GetEncoding(1251).GetString(checker) == "[General]") {
 						configOffset = fs.Position - 9;
 						break;
 					} else
-						fs.Position -= 8;
+						fs.Position -= read - 1;
 				} else
 					fs.Position -= 2;
 			}
@@ -356,7 +360,8 @@ namespace KTypeClass {
 			var confData = new byte[fs.Length - configOffset];
 			fs.Position = configOffset;
 			fs.Read(confData, 0, confData.Length);
-			ParseConfig(KMKar.Lyric, confData);
+			// The settings of this variant are in the code page the scan above reads them in.
+			ParseConfig(KMKar.Lyric, confData, Encoding.GetEncoding(1251));
 			// The file names of the audio blocks come from the Source line of the settings,
 			// because this variant has no resource table.
 			var audioRes = GetAudioRecourceFromConfig(confData);
@@ -612,9 +617,9 @@ namespace KTypeClass {
 		/// Each section containing a Sync0 or sync0 key is one lyric track. The first becomes Words
 		/// and the rest become duets. If the INI parse fails, the lyric is left with no words.
 		/// </summary>
-		private static void ParseConfig(KMLyric Lyric, byte[] config) {
-				Lyric.Encoding = Encoding.UTF8;
-				var configString = Encoding.UTF8.GetString(config);
+		private static void ParseConfig(KMLyric Lyric, byte[] config, Encoding encoding = null) {
+				Lyric.Encoding = encoding ?? Encoding.UTF8;
+				var configString = Lyric.Encoding.GetString(config);
 				var configParser = new IniDataParser();
 				IniParser.Model.IniData iniConfig;
 				try {
@@ -873,7 +878,9 @@ namespace KTypeClass {
 				// between words after the split.
 				if (KFNLyricFirstSpace().IsMatch(w)) {
 					w = Regex.Replace(w, "^ ", "");
-					if (lyric.Count > 0) {
+					// After a token that ended a line no space is needed, and one would hide the
+					// line break.
+					if (lyric.Count > 0 && !KFNLyricEOLRegex().IsMatch(lyric.Last().Value)) {
 						var lastLine = lyric.Last();
 						lyric[lyric.Count - 1] = new KeyValuePair<uint, string>(lastLine.Key, lastLine.Value + " ");
 					}
@@ -904,7 +911,8 @@ namespace KTypeClass {
 			uint counter = 0, line = 0, eolLine = 0;
 			var sync = "Sync0=";
 			var text = "Text0=";
-			lyric.Sort((x, y) => x.Key > y.Key ? 1 : x.Key < y.Key ? -1 : 0);
+			// A stable sort: tokens with the same time keep their order.
+			lyric = lyric.OrderBy(x => x.Key).ToList();
 			// The last token is forced to end with a newline, so the final text line is closed.
 			if (!KFNLyricEOLRegex().IsMatch(lyric.Last().Value)) {
 				var last = lyric.Last();
