@@ -433,9 +433,11 @@ public partial class CollectionController : MonoBehaviour
                     return cachedType;
                 }
 
+                // An uncached web row gets the key GetTrackTypeText caches for it, so web rows
+                // sort together whether they were displayed or not.
                 if (IsWebPathFast(path))
                 {
-                    return "WEB";
+                    return "⇓";
                 }
 
                 // Example: "C:\Songs\a.kar" gives "KAR", and a path with no extension gives "".

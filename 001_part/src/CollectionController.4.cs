@@ -449,16 +449,15 @@ public partial class CollectionController : MonoBehaviour
 
     public void AddToPlaylist(string name, string path, string created = null, string teamName = "")
     {
-        // The track is added to the queue before the name check, so a nameless or "._" entry is
-        // still queued and counted; the check only skips the log, the redraw and the counter
-        // update.
-        _allTracksPlaylist.Add((name, path, created, teamName));
-
+        // A nameless or "._" entry is skipped before it is queued, so the queue, its view and
+        // its counter stay in step.
         if (string.IsNullOrEmpty(name) || name.StartsWith("._"))
         {
             Debug.LogWarning("Пропущен файл: " + name);
             return;
         }
+
+        _allTracksPlaylist.Add((name, path, created, teamName));
 
         Debug.Log(name);
         Debug.Log(path);
@@ -516,15 +515,14 @@ public partial class CollectionController : MonoBehaviour
     /// </summary>
     void AddToOrder_Internal(string name, string path, string created, string team_name)
     {
-        // As in AddToPlaylist, the order is stored before the name check, so a skipped name still
-        // stays in the list.
-        _allTracksOrder.Add((name, path, created, team_name));
-
+        // As in AddToPlaylist, a skipped name is not stored.
         if (string.IsNullOrEmpty(name) || name.StartsWith("._"))
         {
             Debug.LogWarning("Пропущен файл: " + name);
             return;
         }
+
+        _allTracksOrder.Add((name, path, created, team_name));
 
         Debug.Log(name);
         Debug.Log(path);

@@ -437,6 +437,9 @@ public partial class CollectionController : MonoBehaviour
         catch (Exception ex)
         {
             Debug.LogError($"Ошибка обновления плейлиста '{tableName}': {ex}");
+            // A failure in the folder scan lands here on the worker thread: the text is set on
+            // the main thread.
+            await UniTask.SwitchToMainThread();
             ApplicationData.StringInfo.text = (ApplicationData.ENGLISH
                 ? "[" + tableName + "] Error updating"
                 : "[" + tableName + "] Ошибка обновления");

@@ -125,12 +125,12 @@ public partial class CollectionController : MonoBehaviour
             // Item2 holds the path, matching the order used when entries are added below.
             _allTracksFavourite.list.RemoveAll(t => t.Item2 == path);
             _favouritePathSet.Remove(path);
-            // When the favourites view is showing, the row disappears from it too. The count
-            // changed, so a full Rebuild is needed.
+            // When the favourites view is showing, the row disappears from it too. The view is
+            // reloaded, as it may show a sorted or searched copy of the list.
             if(_currentCollection == _allTracksFavourite)
             {
                 _currentCollection.list.RemoveAll(t => t.Item2 == path);
-                _listViewCollection.Rebuild();
+                RefreshListViewCollectionContent();
             }
             item.Q<Label>("favourite-label").text = "☆";
             item.Q<Label>("favourite-label").RemoveFromClassList("fav");
@@ -147,7 +147,7 @@ public partial class CollectionController : MonoBehaviour
             {
                 if(!_currentCollection.list.Any(t => t.Item2 == path))
                     _currentCollection.list.Add((name, path, created));
-                _listViewCollection.Rebuild();
+                RefreshListViewCollectionContent();
             }
             item.Q<Label>("favourite-label").text = "★";
             item.Q<Label>("favourite-label").AddToClassList("fav");
@@ -458,11 +458,11 @@ public partial class CollectionController : MonoBehaviour
         _listViewPlaylist.Rebuild();
         if (scrollToLast)
         {
-            _listViewPlaylist.ScrollToItem(_allTracksPlaylist.Count);
+            _listViewPlaylist.ScrollToItem(_allTracksPlaylist.Count - 1);
         }
         else
         {
-            _listViewPlaylist.ScrollToItem(_allTracksPlaylist.Count);
+            _listViewPlaylist.ScrollToItem(0);
         }
     }
     private void RefreshListViewOrderContent(bool scrollToLast)
@@ -471,11 +471,11 @@ public partial class CollectionController : MonoBehaviour
         _listViewPlaylist.Rebuild();
         if (scrollToLast)
         {
-            _listViewPlaylist.ScrollToItem(_allTracksOrder.Count);
+            _listViewPlaylist.ScrollToItem(_allTracksOrder.Count - 1);
         }
         else
         {
-            _listViewPlaylist.ScrollToItem(_allTracksOrder.Count);
+            _listViewPlaylist.ScrollToItem(0);
         }
     }
     void RefreshListViewCollectionContent()
@@ -506,7 +506,7 @@ public partial class CollectionController : MonoBehaviour
         InitializeListViewCollection();
     }
     
-    public void OnDragDrop(List<string> listPath, Vector3 point)
+    public async void OnDragDrop(List<string> listPath, Vector3 point)
     {
         // The drop point is converted to panel space before testing it against each list's
         // worldBound. A drop outside both lists is ignored.
@@ -535,7 +535,7 @@ public partial class CollectionController : MonoBehaviour
                 else if (isInCollection)
                 {
                     var filePath = ApplicationData.FindAllExtFiles(listItem, new[] { "kfn", "vkz", "mp4", "cdg", "lrc", "mp3" });
-                    PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name,  filePath);
+                    await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name,  filePath);
                     _currentCollection.AddTracks(listItem);
                     MarkCollectionLookupDirty();
                     InitializeListViewCollection();
@@ -545,19 +545,18 @@ public partial class CollectionController : MonoBehaviour
             {
                 if (isInPlaylist)
                 {
-                    // This is a case-insensitive substring test on the whole path, not only on the
-                    // extension.
-                    if (listItem.ToLowerInvariant().Contains(".kfn") || listItem.ToLowerInvariant().Contains(".vkz") || listItem.ToLowerInvariant().Contains(".mp4") || listItem.ToLowerInvariant().Contains(".cdg") || listItem.ToLowerInvariant().Contains(".lrc") || listItem.ToLowerInvariant().Contains(".mp3"))
+                    // The file's own extension is tested, case-insensitively, not the whole path.
+                    if (new[] { ".kfn", ".vkz", ".mp4", ".cdg", ".lrc", ".mp3" }.Contains(Path.GetExtension(listItem).ToLowerInvariant()))
                     {
                         AddToPlaylist(Path.GetFileNameWithoutExtension(listItem), listItem);
                     }
                 }
                 else if (isInCollection)
                 {
-                    if (listItem.ToLowerInvariant().Contains(".kfn") || listItem.ToLowerInvariant().Contains(".vkz") || listItem.ToLowerInvariant().Contains(".mp4") || listItem.ToLowerInvariant().Contains(".cdg") || listItem.ToLowerInvariant().Contains(".lrc") || listItem.ToLowerInvariant().Contains(".mp3"))
+                    if (new[] { ".kfn", ".vkz", ".mp4", ".cdg", ".lrc", ".mp3" }.Contains(Path.GetExtension(listItem).ToLowerInvariant()))
                     {
                         List<string> list = new List<string> { listItem };
-                        PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name,  list);
+                        await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name,  list);
                         _currentCollection.AddTracks(list);
                         MarkCollectionLookupDirty();
                         InitializeListViewCollection();

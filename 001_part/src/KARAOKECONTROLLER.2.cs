@@ -49,9 +49,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             // ищем stream с codec_type: "audio" и берём codec_name
             int streamsIdx = json.IndexOf("\"codec_type\": \"audio\"", StringComparison.Ordinal);
             if (streamsIdx < 0) return null;
-            // Searches forward from the audio stream match, so the codec taken is the first
-            // codec_name after it.
-            int codecIdx = json.IndexOf("\"codec_name\"", streamsIdx, StringComparison.Ordinal);
+            // Probe output lists codec_name before codec_type in each stream, so the codec taken
+            // is the last codec_name before the audio stream match.
+            int codecIdx = json.LastIndexOf("\"codec_name\"", streamsIdx, StringComparison.Ordinal);
             if (codecIdx < 0) return null;
             int c = json.IndexOf(':', codecIdx);
             int q1 = json.IndexOf('\"', c + 1);
@@ -228,9 +228,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
                 lyricsLines = Encoding.UTF8.GetString(lyricsData).Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             }
 
-            // lyricsLines stays null when the package has no Lyrics resource, and this lookup then
-            // throws outside the try block.
-            string mainAudioName = lyricsLines.FirstOrDefault(s => s.StartsWith("Source=1,I,"))?.Substring("Source=1,I,".Length);
+            // lyricsLines stays null when the package has no Lyrics resource: the track then plays
+            // without lyrics, as the readers below take null for none.
+            string mainAudioName = lyricsLines?.FirstOrDefault(s => s.StartsWith("Source=1,I,"))?.Substring("Source=1,I,".Length);
 
             // The start delay is read from the lyrics before any audio is loaded.
             PrepareTrackStartDelayFromKfnLyrics(lyricsLines);
@@ -333,16 +333,6 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
             string[] lyricsLines = zipData.LyricsText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             PrepareTrackStartDelayFromKfnLyrics(lyricsLines);
-            if (ApplicationData.Recording)
-                ApplicationData.renderTextureRecorderWithAudio.StartRecording();
-
-            // ZIP packages carry one audio track, and it is always the main one.
-            SetupTracksUI(1);
-            SetTrackUISingle(0, true);
-            if (scoreKarManager.modeDropdown.value == 6)
-                ApplicationData.fmodInputRecorderScores.StartRecordingSelectedInput();
-            StartCoroutine(LoadAudioClip(zipData.AudioData, 0, true));
-
             ApplyAutoDuetMode(lyricsLines);
             karaokeLines = ParseKfnLyricsMergedBySyncChronology(lyricsLines);
             RebuildDuetStreams();
@@ -354,8 +344,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             RebuildDuetStreams();
             UpdateKaraokeMode();
 
-            // The audio coroutine is already running at this point, so playback may have started
-            // even when this check fails.
+            // The recording and the audio start only after this check, so a package whose lyrics
+            // can't be parsed plays nothing.
             if (karaokeLines == null || karaokeLines.Count == 0)
             {
                 ShowDialog("Error!", "Failed to parse lyrics from ZIP", "Ошибка!", "Не удалось распарсить lyrics из ZIP");
@@ -363,6 +353,16 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
                 SkipToNextTrack();
                 return;
             }
+
+            if (ApplicationData.Recording)
+                ApplicationData.renderTextureRecorderWithAudio.StartRecording();
+
+            // ZIP packages carry one audio track, and it is always the main one.
+            SetupTracksUI(1);
+            SetTrackUISingle(0, true);
+            if (scoreKarManager.modeDropdown.value == 6)
+                ApplicationData.fmodInputRecorderScores.StartRecordingSelectedInput();
+            StartCoroutine(LoadAudioClip(zipData.AudioData, 0, true));
 
             showText = false;
             ApplicationData.audioSourceBackground.FadeOut(1f);

@@ -122,17 +122,19 @@ public class PlayLogManager : MonoBehaviour
 
     private PlayLog LoadOrCreateLog()
     {
-        PlayLog log;
+        PlayLog log = null;
 
         if (File.Exists(_currentLogPath))
         {
             string existingJson = File.ReadAllText(_currentLogPath);
-            log = JsonUtility.FromJson<PlayLog>(existingJson);
+            // An empty or damaged file (an interrupted write) is started afresh below, so the
+            // month's later plays are still kept.
+            try { log = JsonUtility.FromJson<PlayLog>(existingJson); } catch (Exception) { }
             // Every play appends a new entry rather than counting, so counts come from duplicate
             // entries in the list.
-            if (log.tracks == null) log.tracks = new System.Collections.Generic.List<TrackInfo>();
+            if (log != null && log.tracks == null) log.tracks = new System.Collections.Generic.List<TrackInfo>();
         }
-        else
+        if (log == null)
         {
             // Header fields are set only when the file is created; logDate records the first play
             // of that month.
@@ -178,10 +180,10 @@ public class PlayLogManager : MonoBehaviour
                     json = File.ReadAllText(_currentLogPath);
                 }
 
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 // The upload endpoint comes from the --log-server setting; with none the post fails and the log is kept.
-                var response = await httpClient.PostAsync(StartSettings.LogServer, content);
+                using var response = await httpClient.PostAsync(StartSettings.LogServer, content);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -189,11 +191,16 @@ public class PlayLogManager : MonoBehaviour
                     Debug.Log("Server response: " + responseText);
 
                     // The file is deleted only after a success status, so a failed upload keeps
-                    // the data for a later attempt. Plays added between the read and the delete
-                    // are removed with it.
+                    // the data for a later attempt. Plays added after the read are kept for the
+                    // next upload: only the tracks that were sent are taken off.
                     lock (_fileLock)
                     {
-                        File.Delete(_currentLogPath);
+                        PlayLog log = LoadOrCreateLog();
+                        log.tracks.RemoveRange(0, Math.Min(JsonUtility.FromJson<PlayLog>(json).tracks.Count, log.tracks.Count));
+                        if (log.tracks.Count == 0)
+                            File.Delete(_currentLogPath);
+                        else
+                            SaveLog(log);
                     }
                 }
                 else

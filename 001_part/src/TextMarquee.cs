@@ -16,7 +16,7 @@ public class TextMarquee : MonoBehaviour
     private RectTransform textRectTransform;
     private string originalText;
     /// <summary>
-    /// Measured but not read by the scrolling; the exit test uses containerWidth alone.
+    /// The exit test waits for the wider of the text and the container to pass the left edge.
     /// </summary>
     private float textWidth;
     private float containerWidth;
@@ -63,19 +63,18 @@ public class TextMarquee : MonoBehaviour
         textRectTransform.anchoredPosition -= new Vector2(scrollSpeed * Time.deltaTime, 0);
 
         // Проверяем, ушел ли текст полностью за пределы контейнера
-        if (textRectTransform.anchoredPosition.x <= -containerWidth)
+        if (textRectTransform.anchoredPosition.x <= -Mathf.Max(textWidth, containerWidth))
         {
             if (loop)
             {
-                // ResetPosition below overwrites this timer with startDelay when that is positive,
-                // so endDelay then has no effect.
+                ResetPosition();
+
+                // The end delay is waited on top of the start delay that ResetPosition has set.
                 if (endDelay > 0)
                 {
+                    delayTimer = (isInDelay ? delayTimer : 0f) + endDelay;
                     isInDelay = true;
-                    delayTimer = endDelay;
                 }
-
-                ResetPosition();
             }
             else
             {

@@ -49,6 +49,8 @@ namespace Player.Tests
         [Fact]
         public void PlayLog_PlaysGoToTheMonthsFileWhichTheNextStartUploadsAndDeletes()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(MonthLog));
+            File.WriteAllText(MonthLog, ""); // an interrupted write: the month starts afresh
             Start();
             Func<int> plays = () => File.Exists(MonthLog) ? JsonUtility.FromJson<PlayLog>(File.ReadAllText(MonthLog)).tracks.Count : 0;
             // Two mp3 files (frames of silence) opened one after the other, as the Open button plays them.
@@ -74,6 +76,40 @@ namespace Player.Tests
             Start("--log-server", server.Url + "api/upload_logs.php");
             Assert.True(Until(() => !File.Exists(MonthLog)));
             Assert.Equal(json, File.ReadAllText(Path.Combine(server.Folder, "upload_0001.json")));
+        }
+
+        /// <summary>Answers each upload once the test lets it, so a play can come while one is in flight.</summary>
+        sealed class HeldServer : StubServer
+        {
+            public readonly ManualResetEventSlim Arrived = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+            public HeldServer(int port) : base(port) { }
+            protected override void Handle(System.Net.HttpListenerRequest request, System.Net.HttpListenerResponse response)
+            {
+                Arrived.Set();
+                Release.Wait(10000);
+                Reply(response, 200, "{}");
+            }
+        }
+
+        [Fact]
+        public void PlayLog_APlayDuringTheUploadIsKeptForTheNext()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(MonthLog));
+            File.WriteAllText(MonthLog, "{\"deviceId\":\"d\",\"tracks\":[{\"trackName\":\"Sent\",\"trackPath\":\"sent.mp3\"}]}");
+            using var server = new HeldServer(StubServer.FreePort());
+            Start("--log-server", server.Url);
+            Assert.True(server.Arrived.Wait(5000));
+            string song = Path.Combine(data, "Late.mp3");
+            File.WriteAllBytes(song, Enumerable.Repeat(new byte[] { 0xFF, 0xFB, 0x90, 0x00 }.Concat(new byte[413]), 40).SelectMany(f => f).ToArray());
+            session.Command("pick " + song);
+            session.Command("click OpenButton");
+            session.Command("wait 2");
+            Func<string[]> names = () => JsonUtility.FromJson<PlayLog>(File.ReadAllText(MonthLog)).tracks.Select(t => t.trackName).ToArray();
+            Assert.True(Until(() => names().Length == 2));
+            int mark = LogMark();
+            server.Release.Set();
+            Assert.True(Until(() => Logged(mark, "Server response")));
+            Assert.True(Until(() => names().SequenceEqual(new[] { "Late" })));
         }
 
         [Theory]
@@ -133,7 +169,7 @@ namespace Player.Tests
             Assert.Contains("OpenButtonLabel: Открыть\n", session.Command("show"));
         }
 
-        // The scene's marquee: container 100 wide, 50 per second, 2 s delays; the session has run 0.1 s.
+        // The scene's marquee: container 100 wide, text 144, 50 per second, 2 s delays; the session has run 0.1 s.
         [Fact]
         public void Marquee_ScrollsRightToLeftWaitsAndLoops()
         {
@@ -144,9 +180,10 @@ namespace Player.Tests
             Assert.Equal(100f, X("1.5"));          // 1.6 s: the start delay
             Assert.InRange(X("1"), 65f, 75f);      // 2.6 s: moving left
             Assert.InRange(X("2.4"), -55f, -45f);  // 5.0 s
-            Assert.Equal(100f, X("1.5"));          // 6.5 s: past -100 it came back and waits again
-            Assert.Equal(100f, X("1"));            // 7.5 s
-            Assert.InRange(X("1"), 70f, 80f);      // 8.5 s: the next round
+            Assert.InRange(X("1.5"), -130f, -120f); // 6.5 s: the long text is still leaving
+            Assert.Equal(100f, X("1"));            // 7.5 s: past -144 it came back and waits
+            Assert.Equal(100f, X("3"));            // 10.5 s: the end delay and the start delay
+            Assert.InRange(X("1"), 70f, 80f);      // 11.5 s: the next round
         }
 
         [Fact]

@@ -120,6 +120,12 @@ namespace Player.Tests
             Assert.Contains("DialogTitle: Внимание!", shown);
             Assert.Contains("TrackToggle1Label: Дорожка 1 (основная)", shown);
             Assert.True(K.isPlaying);
+
+            // A package without a Lyrics resource (its Song.ini typed as an image) plays its sound.
+            var bare = Kfn(Wav(3));
+            BitConverter.GetBytes(3).CopyTo(bare, bare.AsSpan().IndexOf("Song.ini"u8) + 8);
+            Assert.Contains("TitleText: bare", Play(File("bare.kfn", bare), 1.5));
+            Assert.True(K.isPlaying && Sources.All(a => a.isPlaying));
         }
 
         [Fact]
@@ -140,6 +146,18 @@ namespace Player.Tests
             Assert.Single(Sources);
 
             Assert.Contains("DialogText: Не удалось запустить", Play(File("locked.vkz", new byte[] { 1, 2, 3, 4 })));
+
+            // Lyrics that give no line: the dialog says so and nothing plays.
+            string mute = Path.Combine(dir, "mute.kfn");
+            using (var z = ZipFile.Open(mute, ZipArchiveMode.Create))
+            {
+                using (var w = new StreamWriter(z.CreateEntry("Song.ini").Open()))
+                    w.Write("[General]\nSource=1,I,a.wav\n");
+                using (var w = z.CreateEntry("a.wav").Open())
+                    w.Write(Wav(3));
+            }
+            Assert.Contains("DialogText: Не удалось распарсить lyrics из ZIP", Play(mute, 2));
+            Assert.Empty(Sources);
 
             File("next.wav", Wav(2));
             s.Scene.Collection.AddToPlaylist("next", File("next.lrc", Encoding.UTF8.GetBytes("[00:00.50]Next song\n")));
