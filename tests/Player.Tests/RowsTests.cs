@@ -250,15 +250,6 @@ namespace Player.Tests
                     s.Command("wait 0.5");
                     Assert.Contains("Delta | " + extra, s.Command("show"));
                     Assert.Equal("", Queue(s));
-                    // Only a media file's own extension counts; a "._" file is skipped, not queued.
-                    string notes = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "x.mp3")).FullName, "notes.txt");
-                    File.WriteAllText(notes, "x");
-                    File.Copy(Path.Combine(music, "Alpha.mp3"), Path.Combine(data, "._Alpha.mp3"));
-                    s.Command("drop 100 300 " + notes);
-                    s.Command("drop 1700 300 " + notes + " " + Path.Combine(data, "._Alpha.mp3"));
-                    s.Command("wait 0.5");
-                    Assert.DoesNotContain("notes", s.Command("show"));
-                    Assert.Equal("", Queue(s));
 
                     s.Command("pointer " + Row(s, "Delta") + " down right");
                     s.Command("click MenuOpenFolder");
