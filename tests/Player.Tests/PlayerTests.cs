@@ -132,15 +132,20 @@ namespace Player.Tests
         public void ZipKfnPlaysOneTrack_VkzAndUnknownFilesFail_ThenTheQueueMovesOn()
         {
             Open();
-            string zip = Path.Combine(dir, "zipped.kfn");
-            using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            // A ZIP KFN with the given Song.ini and its 3 s audio a.wav.
+            string ZipKfn(string name, string ini)
             {
-                using (var w = new StreamWriter(z.CreateEntry("Song.ini").Open()))
-                    w.Write("[General]\nSource=1,I,a.wav\n[Eff1]\nID=2\nSync0=300,350\nText0=Hi/_there\n");
-                using (var w = z.CreateEntry("a.wav").Open())
-                    w.Write(Wav(3));
+                string zip = Path.Combine(dir, name);
+                using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+                {
+                    using (var w = new StreamWriter(z.CreateEntry("Song.ini").Open()))
+                        w.Write(ini);
+                    using (var w = z.CreateEntry("a.wav").Open())
+                        w.Write(Wav(3));
+                }
+                return zip;
             }
-            string shown = Play(zip);
+            string shown = Play(ZipKfn("zipped.kfn", "[General]\nSource=1,I,a.wav\n[Eff1]\nID=2\nSync0=300,350\nText0=Hi/_there\n"));
             Assert.Contains("TitleText: zipped", shown);
             Assert.Contains("TrackToggle1Label: Дорожка 1 (основная)", shown);
             Assert.Single(Sources);
@@ -148,15 +153,7 @@ namespace Player.Tests
             Assert.Contains("DialogText: Не удалось запустить", Play(File("locked.vkz", new byte[] { 1, 2, 3, 4 })));
 
             // Lyrics that give no line: the dialog says so and nothing plays.
-            string mute = Path.Combine(dir, "mute.kfn");
-            using (var z = ZipFile.Open(mute, ZipArchiveMode.Create))
-            {
-                using (var w = new StreamWriter(z.CreateEntry("Song.ini").Open()))
-                    w.Write("[General]\nSource=1,I,a.wav\n");
-                using (var w = z.CreateEntry("a.wav").Open())
-                    w.Write(Wav(3));
-            }
-            Assert.Contains("DialogText: Не удалось распарсить lyrics из ZIP", Play(mute, 2));
+            Assert.Contains("DialogText: Не удалось распарсить lyrics из ZIP", Play(ZipKfn("mute.kfn", "[General]\nSource=1,I,a.wav\n"), 2));
             Assert.Empty(Sources);
 
             File("next.wav", Wav(2));
