@@ -166,9 +166,8 @@ public class PlayLogManager : MonoBehaviour
 
     public void SendLogToServer()
     {
-        // Only the current month's file is sent; files from earlier months are never read here.
-        if (!File.Exists(_currentLogPath)) return;
-
+        // Every month's file is sent, so the plays of a month that ended before its upload are reported too.
+        foreach (string logPath in Directory.GetFiles(_logsFolder, "playlog_*.json"))
         Task.Run(async () => 
         {
             try
@@ -177,7 +176,7 @@ public class PlayLogManager : MonoBehaviour
                 // Reading under the lock ensures a half-written file is never sent.
                 lock (_fileLock)
                 {
-                    json = File.ReadAllText(_currentLogPath);
+                    json = File.ReadAllText(logPath);
                 }
 
                 using var httpClient = new HttpClient();
@@ -192,13 +191,14 @@ public class PlayLogManager : MonoBehaviour
 
                     // The file is deleted only after a success status, so a failed upload keeps
                     // the data for a later attempt. Plays added after the read are kept for the
-                    // next upload: only the tracks that were sent are taken off.
+                    // next upload: only the tracks that were sent are taken off. A file of an earlier
+                    // month gets no more plays and goes whole.
                     lock (_fileLock)
                     {
-                        PlayLog log = LoadOrCreateLog();
+                        PlayLog log = logPath == _currentLogPath ? LoadOrCreateLog() : new PlayLog();
                         log.tracks.RemoveRange(0, Math.Min(JsonUtility.FromJson<PlayLog>(json).tracks.Count, log.tracks.Count));
                         if (log.tracks.Count == 0)
-                            File.Delete(_currentLogPath);
+                            File.Delete(logPath);
                         else
                             SaveLog(log);
                     }
