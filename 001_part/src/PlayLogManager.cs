@@ -191,16 +191,16 @@ public class PlayLogManager : MonoBehaviour
 
                     // The file is deleted only after a success status, so a failed upload keeps
                     // the data for a later attempt. Plays added after the read are kept for the
-                    // next upload: only the tracks that were sent are taken off. A file of an earlier
-                    // month gets no more plays and goes whole.
+                    // next upload: only the tracks that were sent are taken off, in the file that was
+                    // sent, even when the month changed during the upload.
                     lock (_fileLock)
                     {
-                        PlayLog log = logPath == _currentLogPath ? LoadOrCreateLog() : new PlayLog();
+                        PlayLog log = JsonUtility.FromJson<PlayLog>(File.ReadAllText(logPath));
                         log.tracks.RemoveRange(0, Math.Min(JsonUtility.FromJson<PlayLog>(json).tracks.Count, log.tracks.Count));
                         if (log.tracks.Count == 0)
                             File.Delete(logPath);
                         else
-                            SaveLog(log);
+                            File.WriteAllText(logPath, JsonUtility.ToJson(log, true));
                     }
                 }
                 else
