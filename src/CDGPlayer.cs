@@ -284,8 +284,6 @@ public class CDGPlayer : MonoBehaviour
         byte horizontalScroll = (byte)(data[1] & 0x3F);
         byte verticalScroll = (byte)(data[2] & 0x3F);
         
-        Color fillColor = palette[color];
-        
         Debug.Log($"Scroll Preset: Color {color}, H: {horizontalScroll}, V: {verticalScroll}");
     }
 

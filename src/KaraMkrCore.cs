@@ -195,7 +195,7 @@ public class IEncodeResult
     /// <summary>
     /// 编码错误信息 
     /// </summary>
-    public string? EnodeError { get; set; }
+    public string? EncodeError { get; set; }
     /// <summary>
     /// 媒体文件 
     /// </summary>

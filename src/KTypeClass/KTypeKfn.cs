@@ -42,7 +42,7 @@ namespace KTypeClass {
 			ResourceData audioRes = null;
 			List<ResourceData> ress = new List<ResourceData>();
 			ResourceData configRes = null;
-			ResourceData defVideoRes = null;
+			ResourceData fallbackAudioRes = null;
 			byte[] decKey = null;
 			byte[] signature = new byte[4];
 			reader.Read(signature, 0, signature.Length);
@@ -108,8 +108,7 @@ namespace KTypeClass {
 					// using the property name stored in the map. All others are kept under their
 					// four-letter name.
 					if (_meta.TryGetValue(propName, out var metaProp)) {
-						var metaValue = _meta[propName];
-						KMKar.Lyric.Meta.GetType().GetProperty(metaValue)?.SetValue(KMKar.Lyric.Meta, propVal);
+						KMKar.Lyric.Meta.GetType().GetProperty(metaProp)?.SetValue(KMKar.Lyric.Meta, propVal);
 					} else
 						KMKar.Properties.Add(propName, propVal);
 				}
@@ -120,9 +119,9 @@ namespace KTypeClass {
 			KMKar.SourceDescription += $"Resources:\n";
 			for (; resc > 0; resc--) {
 				var nameLenBA = new byte[4];
-				var srcEncoding = new byte[4];
 				var resType = new byte[4];
-				var lenNoUncrypted = new byte[4];
+				var resLength = new byte[4];
+				var encLength = new byte[4];
 				var offset = new byte[4];
 				var encrypted = new byte[4];
 				if (reader.Read(nameLenBA, 0, nameLenBA.Length) < nameLenBA.Length) {
@@ -132,25 +131,23 @@ namespace KTypeClass {
 
 				// Each resource entry is a 4-byte name length, the name, then five 4-byte fields
 				// in this order: type, length, offset, stored (encrypted) length, encrypted flag.
-				// The local variable names do not follow that order; the ResourceData assignments
-				// below do.
 				var nameLen = BitConverter.ToUInt32(nameLenBA, 0);
 				if (nameLen > reader.Length - reader.Position) {
 					KMKar.SourceError = "resource name exceeds file size";
 					return KMKar;
 				}
-				var ResName = new byte[nameLen];
-				reader.Read(ResName, 0, ResName.Length);
-				reader.Read(srcEncoding, 0, srcEncoding.Length);
+				var resName = new byte[nameLen];
+				reader.Read(resName, 0, resName.Length);
 				reader.Read(resType, 0, resType.Length);
+				reader.Read(resLength, 0, resLength.Length);
 				reader.Read(offset, 0, offset.Length);
-				reader.Read(lenNoUncrypted, 0, lenNoUncrypted.Length);
+				reader.Read(encLength, 0, encLength.Length);
 				reader.Read(encrypted, 0, encrypted.Length);
 				var isEncrypted = BitConverter.ToInt32(encrypted, 0);
-				var detectedEnc = KMTools.DetectEncoding(ResName);
-					detectedEnc = detectedEnc ?? Encoding.ASCII;
-				var fileName = new string(detectedEnc.GetChars(ResName));
-				var fileType = GetResourceType(BitConverter.ToInt32(srcEncoding, 0));
+				var detectedEnc = KMTools.DetectEncoding(resName);
+				detectedEnc = detectedEnc ?? Encoding.ASCII;
+				var fileName = new string(detectedEnc.GetChars(resName));
+				var fileType = GetResourceType(BitConverter.ToInt32(resType, 0));
 				KMKar.SourceDescription += $"\t[{fileType}] {fileName}\n";
 				if (fileType == "Audio") {
 					var audio = new ResourceData {
@@ -158,8 +155,8 @@ namespace KTypeClass {
 						NameEncoding = detectedEnc,
 						isEncrypted = (isEncrypted > 0),
 						Offset = BitConverter.ToInt32(offset, 0),
-						Length = BitConverter.ToInt32(resType, 0),
-						EncLength = BitConverter.ToInt32(lenNoUncrypted, 0)
+						Length = BitConverter.ToInt32(resLength, 0),
+						EncLength = BitConverter.ToInt32(encLength, 0)
 					};
 					ress.Add(audio);
 					// The source property is stored as "1,I,<name>". Only the name part is
@@ -167,20 +164,20 @@ namespace KTypeClass {
 					KMKar.Properties.TryGetValue("SORC", out var source);
 					if (source != null)
 						source = Regex.Replace((string)source, "^1,I,", "");
-						if (source != null && source.ToString() == fileName) {
-							audioRes = audio;
-							
-						} else if (audioRes == null) {
-							defVideoRes = audio;
-						}
-					} else if (fileType == "Video" && videoRes == null) {
+					if (source != null && source.ToString() == fileName) {
+						audioRes = audio;
+						
+					} else if (audioRes == null) {
+						fallbackAudioRes = audio;
+					}
+				} else if (fileType == "Video" && videoRes == null) {
 					videoRes = new ResourceData {
 						Name = fileName,
 						NameEncoding = detectedEnc,
 						isEncrypted = (isEncrypted > 0),
 						Offset = BitConverter.ToInt32(offset, 0),
-						Length = BitConverter.ToInt32(resType, 0),
-						EncLength = BitConverter.ToInt32(lenNoUncrypted, 0)
+						Length = BitConverter.ToInt32(resLength, 0),
+						EncLength = BitConverter.ToInt32(encLength, 0)
 					};
 				} else if (fileType == "Config") {
 					configRes = new ResourceData {
@@ -188,8 +185,8 @@ namespace KTypeClass {
 						NameEncoding = detectedEnc,
 						isEncrypted = (isEncrypted > 0),
 						Offset = BitConverter.ToInt32(offset, 0),
-						Length = BitConverter.ToInt32(resType, 0),
-						EncLength = BitConverter.ToInt32(lenNoUncrypted, 0)
+						Length = BitConverter.ToInt32(resLength, 0),
+						EncLength = BitConverter.ToInt32(encLength, 0)
 					};
 				}
 			}
@@ -197,7 +194,7 @@ namespace KTypeClass {
 			// Resource offsets count from the end of the resource table, not from the start of the
 			// file.
 			var dataStart = reader.Position;
-			var audioResource = audioRes ?? defVideoRes;
+			var audioResource = audioRes ?? fallbackAudioRes;
 			if (audioResource == null) {
 				KMKar.SourceError = "no audio";
 				return KMKar;
@@ -285,7 +282,7 @@ namespace KTypeClass {
 			};
 			// Maps the start of each audio block to its end.
 			var audioOffsets = new Dictionary<long, long>();
-			var configOffset = (long)0;
+			var configOffset = 0L;
 
 			fs.Position = 0;
 			var nextSig = new byte[3];
@@ -302,8 +299,8 @@ namespace KTypeClass {
 					// trailing tag or the settings section ends the audio block, or fewer than 9
 					// bytes are left.
 					while (fs.Read(checker, 0, checker.Length) == checker.Length) {
-						var is1251String = Encoding.GetEncoding(1251).GetString(checker);
-						var is8bytes = is1251String.Remove(8);
+						var checkerText = Encoding.GetEncoding(1251).GetString(checker);
+						var first8Chars = checkerText.Remove(8);
 						if (checker[0] == 0x54 && checker[1] == 0x41 && checker[2] == 0x47) {
 							// A trailing tag has a fixed size of 0x80 bytes counted from its
 							// start. The recorded end is the position just past that tag, as the
@@ -311,7 +308,7 @@ namespace KTypeClass {
 							fs.Position += 0x80 - 9;
 							audioOffsets.Add(oStart, fs.Position);
 							break;
-						} else if (is8bytes == "APETAGEX") {
+						} else if (first8Chars == "APETAGEX") {
 							try {
 								fs.Position = APEv2EndOffset(fs);
 							} catch (Exception e) {
@@ -326,7 +323,7 @@ namespace KTypeClass {
 							
 							audioOffsets.Add(oStart, fs.Position);
 							break;
-						} else if (is1251String == "[General]") {
+						} else if (checkerText == "[General]") {
 							configOffset = fs.Position - 9;
 							break;
 						} else
@@ -364,7 +361,7 @@ namespace KTypeClass {
 			ParseConfig(KMKar.Lyric, confData, Encoding.GetEncoding(1251));
 			// The file names of the audio blocks come from the Source line of the settings,
 			// because this variant has no resource table.
-			var audioRes = GetAudioRecourceFromConfig(confData);
+			var audioRes = GetAudioResourceFromConfig(confData);
 			if (audioRes == null) {
 				return new KMKaraoke { SourceError = "No audio source file name!" };
 			}
@@ -375,10 +372,10 @@ namespace KTypeClass {
 				var mBytes = new byte[offset.Value - offset.Key];
 				fs.Position = offset.Key;
 				fs.Read(mBytes, 0, mBytes.Length);
-				var mImplInfo = new KMTools.Media(mBytes);
-				if (mImplInfo.MediaType == KMTools.MediaType.audio)
+				var mediaInfo = new KMTools.Media(mBytes);
+				if (mediaInfo.MediaType == KMTools.MediaType.audio)
 					KMKar.SourceDescription += $"\t[Audio] {audioRes.Name}\n";
-				else if (mImplInfo.MediaType == KMTools.MediaType.video) {
+				else if (mediaInfo.MediaType == KMTools.MediaType.video) {
 					// Once a block is detected as video, the shared name switches to ".avi" for
 					// that block and for every block after it.
 					audioRes.Name = Path.GetFileNameWithoutExtension(audioRes.Name) + ".avi";
@@ -393,7 +390,7 @@ namespace KTypeClass {
 					FileName = Path.GetFileNameWithoutExtension(audioRes.Name) + '_' + n++ + Path.GetExtension(audioRes.Name),
 					Data = mBytes
 				};
-				if (mImplInfo.MediaType == KMTools.MediaType.audio && KMKar.Audio == null)
+				if (mediaInfo.MediaType == KMTools.MediaType.audio && KMKar.Audio == null)
 					KMKar.Audio = media;
 				else
 					KMKar.Media.Add(media);
@@ -426,15 +423,15 @@ namespace KTypeClass {
 
 			var itemSize = BitConverter.ToInt32(item);
 			fs.Position += 4;
-			var looper = 2048;
-			for (; fs.ReadByte() != 0 && looper > 0; looper--) { }
+			var keyBudget = 2048;
+			for (; fs.ReadByte() != 0 && keyBudget > 0; keyBudget--) { }
 
-			if (looper == 0)
+			if (keyBudget == 0)
 				return 0;
 			if (itemSize < 0 || itemSize > fs.Length - fs.Position)
 				return 0;
-			var oldKey = new byte[itemSize];
-			fs.Read(oldKey, 0, oldKey.Length);
+			var firstItemValue = new byte[itemSize];
+			fs.Read(firstItemValue, 0, firstItemValue.Length);
 			while (fs.Read(item, 0, item.Length) > 0) {
 				if (item[0] == 0x41 && item[1] == 0x50 && item[2] == 0x45 && item[3] == 0x54) {
 					fs.Position -= 4;
@@ -447,14 +444,14 @@ namespace KTypeClass {
 
 				itemSize = BitConverter.ToInt32(item);
 				fs.Position += 4;
-				for (; fs.ReadByte() != 0 && looper > 0; looper--) { }
+				for (; fs.ReadByte() != 0 && keyBudget > 0; keyBudget--) { }
 
-				if (looper == 0)
+				if (keyBudget == 0)
 					return 0;
 				if (itemSize < 0 || itemSize > fs.Length - fs.Position)
 					return 0;
-				var key = new byte[itemSize];
-				fs.Read(key, 0, key.Length);
+				var itemValue = new byte[itemSize];
+				fs.Read(itemValue, 0, itemValue.Length);
 			}
 
 			return fs.Position;
@@ -467,17 +464,17 @@ namespace KTypeClass {
 		/// </summary>
 		public IEncodeResult Encode(KMKaraoke KMKar, string fileName, KMCoreParams kparams) {
 			if (KMKar.Lyric == null || KMKar.Lyric.Words.Count == 0)
-				return new IEncodeResult { EnodeError = "no lyric" };
+				return new IEncodeResult { EncodeError = "no lyric" };
 			if (KMKar.Audio == null || KMKar.Audio.Data.Length == 0)
-				return new IEncodeResult { EnodeError = "no audio" };
+				return new IEncodeResult { EncodeError = "no audio" };
 
 			// Duets are refused unless enabled. At most 3 are allowed, because the lyric effect
 			// colour and offset tables have four lyric slots.
 			if (!kparams.kfn_enable_duets && KMKar.Lyric.Duets.Count > 0)
-				return new IEncodeResult { EnodeError = "duets disabled" };
+				return new IEncodeResult { EncodeError = "duets disabled" };
 
 			if (KMKar.Lyric.Duets.Count > 3)
-				return new IEncodeResult { EnodeError = "too much duets" };
+				return new IEncodeResult { EncodeError = "too much duets" };
 
 			var content = new List<byte>();
 			content.AddRange(Encoding.UTF8.GetBytes("KFNB"));
@@ -523,26 +520,26 @@ namespace KTypeClass {
 			// Count is the optional video, plus audio, plus each media item, plus the config.
 			uint resCount = (uint) (((KMKar.Video != null) ? 1 : 0) + 1 + mediaCount + 1);
 			content.AddRange(BitConverter.GetBytes(resCount));
-			uint configOffset = 0;
+			uint resOffset = 0;
 			if (KMKar.Video != null) {
 				var videoFileName = KMKar.Video.FileNameEncoding.GetBytes(KMKar.Video.FileName);
-				content.AddRange(WriteResource(videoFileName, 5, KMKar.Video.Data.Length, configOffset));
-				configOffset += (uint)KMKar.Video.Data.Length;
+				content.AddRange(WriteResource(videoFileName, 5, KMKar.Video.Data.Length, resOffset));
+				resOffset += (uint)KMKar.Video.Data.Length;
 			}
 
 			var audioFileName = KMKar.Audio.FileNameEncoding.GetBytes(KMKar.Audio.FileName.Replace(",", ""));
-			content.AddRange(WriteResource(audioFileName, 2, KMKar.Audio.Data.Length, configOffset));
-			configOffset += (uint)KMKar.Audio.Data.Length;
+			content.AddRange(WriteResource(audioFileName, 2, KMKar.Audio.Data.Length, resOffset));
+			resOffset += (uint)KMKar.Audio.Data.Length;
 			foreach (var media in KMKar.Media) {
-				var containFileName = media.FileNameEncoding.GetBytes(media.FileName.Replace(",", ""));
+				var mediaFileName = media.FileNameEncoding.GetBytes(media.FileName.Replace(",", ""));
 				// Extra media are written with type 2, so the decoder reads them back as audio.
-				content.AddRange(WriteResource(containFileName, 2, media.Data.Length, configOffset));
-				configOffset += (uint)media.Data.Length;
+				content.AddRange(WriteResource(mediaFileName, 2, media.Data.Length, resOffset));
+				resOffset += (uint)media.Data.Length;
 			}
 			
 			var configFileName = Encoding.ASCII.GetBytes("Song.ini");
 			var configData = CreateConfig(KMKar, kparams);
-			content.AddRange(WriteResource(configFileName, 1, configData.Length, configOffset));
+			content.AddRange(WriteResource(configFileName, 1, configData.Length, resOffset));
 			if (KMKar.Video != null)
 				content.AddRange(KMKar.Video.Data);
 			content.AddRange(KMKar.Audio.Data);
@@ -565,14 +562,14 @@ namespace KTypeClass {
 		/// The length is written twice, as plain length and as stored length, and the encrypted
 		/// flag is 0, so nothing written here is encrypted.
 		/// </summary>
-		private static byte[] WriteResource(byte[] Name, int Type, int Length, uint Offset) {
+		private static byte[] WriteResource(byte[] name, int type, int length, uint offset) {
 			var content = new List<byte>();
-			content.AddRange(BitConverter.GetBytes(Name.Length));
-			content.AddRange(Name);
-			content.AddRange(new byte[] { (byte)Type, 0, 0, 0 });
-			content.AddRange(BitConverter.GetBytes(Length));
-			content.AddRange(BitConverter.GetBytes(Offset));
-			content.AddRange(BitConverter.GetBytes(Length));
+			content.AddRange(BitConverter.GetBytes(name.Length));
+			content.AddRange(name);
+			content.AddRange(new byte[] { (byte)type, 0, 0, 0 });
+			content.AddRange(BitConverter.GetBytes(length));
+			content.AddRange(BitConverter.GetBytes(offset));
+			content.AddRange(BitConverter.GetBytes(length));
 			content.AddRange(new byte[] { 0, 0, 0, 0 });
 			return content.ToArray();
 		}
@@ -600,7 +597,7 @@ namespace KTypeClass {
 			return _kfnSourceNameRegex;
 		}
 
-		private static ResourceData GetAudioRecourceFromConfig(byte[] config) {
+		private static ResourceData GetAudioResourceFromConfig(byte[] config) {
 			var enc = KMTools.DetectEncoding(config);
 			enc = enc ?? Encoding.GetEncoding(1251);
 			var configText = enc.GetString(config);
@@ -617,9 +614,9 @@ namespace KTypeClass {
 		/// Each section containing a Sync0 or sync0 key is one lyric track. The first becomes Words
 		/// and the rest become duets. If the INI parse fails, the lyric is left with no words.
 		/// </summary>
-		private static void ParseConfig(KMLyric Lyric, byte[] config, Encoding encoding = null) {
-				Lyric.Encoding = encoding ?? Encoding.UTF8;
-				var configString = Lyric.Encoding.GetString(config);
+		private static void ParseConfig(KMLyric lyric, byte[] config, Encoding encoding = null) {
+				lyric.Encoding = encoding ?? Encoding.UTF8;
+				var configString = lyric.Encoding.GetString(config);
 				var configParser = new IniDataParser();
 				IniParser.Model.IniData iniConfig;
 				try {
@@ -642,26 +639,26 @@ namespace KTypeClass {
 				}
 
 				foreach (var block in lyricBlocks) {
-					if (Lyric.Words.Count == 0)
-						Lyric.Words = ParseLyric(block);
+					if (lyric.Words.Count == 0)
+						lyric.Words = ParseLyric(block);
 					else
-						Lyric.Duets.Add(ParseLyric(block));
+						lyric.Duets.Add(ParseLyric(block));
 				}
 
-				// Lyric.Example gets the first 4 lines of the main track, joined by newlines.
-				string first10Lines = "";
+				// lyric.Example gets the first 4 lines of the main track, joined by newlines.
+				string exampleLines = "";
 				int linesCount = 4;
-				foreach (var w in Lyric.Words) {
-					first10Lines += w.word;
+				foreach (var w in lyric.Words) {
+					exampleLines += w.word;
 					if (w.eol) {
 						linesCount--;
 						if (linesCount == 0)
 							break;
-						first10Lines += "\n";
+						exampleLines += "\n";
 					}
 				}
 
-				Lyric.Example = first10Lines;
+				lyric.Example = exampleLines;
 			}
 		
 		private static Regex KFNLyricRegex() {
@@ -716,14 +713,14 @@ namespace KTypeClass {
 					var lineMatch = textLinePattern.Match(line);
 					if (lineMatch.Groups.Count > 1) {
 						var value = lineMatch.Groups[1].Value;
-						var endOflineMark = false;
+						var endOfLineMark = false;
 						if (value.Length > 1) {
 							// A line ending in "/_" or " _" is an explicit end of line that
 							// consumes its own sync. It becomes a "$" marker.
 							if (value[value.Length - 2] == '/' || value[value.Length - 2] == ' ') {
 								if (value[value.Length - 1] == '_') {
 									value = value.Substring(0, value.Length - 2);
-									endOflineMark = true;
+									endOfLineMark = true;
 								}
 							}
 						}
@@ -743,7 +740,7 @@ namespace KTypeClass {
 
 						if (lyricSyncList.Count == c)
 							break;
-						if (endOflineMark)
+						if (endOfLineMark)
 							lyricSyncList[c] = new KeyValuePair<decimal, string>(lyricSyncList[c++].Key, "$");
 						else if (lyricSyncList.Count > c) {
 							// Without an explicit end-of-line mark, a null entry with time 0 is
@@ -773,12 +770,12 @@ namespace KTypeClass {
 								// that passes the next start, in which case it ends 10 ms before
 								// the next start. For example, a start of 1000 and a next start of
 								// 1300 give an end of 1290.
-								var _etime = (uint)(lyricSyncList[j].Key * 10);
+								var endTime = (uint)(lyricSyncList[j].Key * 10);
 								if (lyric.Last().eol) {
 									var altetime = lyric.Last().stime + eol_time_offset;
-									_etime = altetime > _etime ? _etime - 10 : altetime;
+									endTime = altetime > endTime ? endTime - 10 : altetime;
 								}
-								lyric.Last().etime = _etime;
+								lyric.Last().etime = endTime;
 							}
 
 						lyric.Add(new KMLyric.LyricWord {
@@ -813,7 +810,7 @@ namespace KTypeClass {
 			foreach (var metaProp in _meta) {
 				var metaValue = (string)KMKar.Lyric.Meta.GetType().GetProperty(metaProp.Value)
 					?.GetValue(KMKar.Lyric.Meta);
-				if (metaValue != null && propsConfig.TryGetValue(metaProp.Key, out var eh)) {
+				if (metaValue != null && propsConfig.TryGetValue(metaProp.Key, out _)) {
 					data += (propsConfig[metaProp.Key] + "=" + metaValue + "\n");
 				}
 			}
@@ -901,7 +898,7 @@ namespace KTypeClass {
 				lyric.Add(new KeyValuePair<uint, string>(word.stime, w));
 				if (word.times != null) {
 					foreach (var time in word.times) {
-						lyric.Add(new KeyValuePair<uint, string>(time, word.word.ToString()));
+						lyric.Add(new KeyValuePair<uint, string>(time, word.word));
 					}
 				}
 
@@ -1057,10 +1054,10 @@ namespace KTypeClass {
 			};
 		}
 		
-		private string GetPropDesc(string PropName) {
-			if (propsDesc.TryGetValue(PropName, out var name))
+		private string GetPropDesc(string propName) {
+			if (propsDesc.TryGetValue(propName, out var name))
 				return name;
-			return PropName;
+			return propName;
 		}
 
 		internal string GetResourceType(int type) {
@@ -1094,13 +1091,13 @@ namespace KTypeClass {
 		/// AES-128 in ECB mode with no padding. The data length must be a whole number of 16-byte
 		/// blocks.
 		/// </summary>
-		internal byte[] DecryptData(byte[] data, byte[] Key) {
+		internal byte[] DecryptData(byte[] data, byte[] key) {
 			var rk = new RijndaelManaged {
 				KeySize = 128,
 				Padding = PaddingMode.None,
 				Mode = CipherMode.ECB
 			};
-			using (var decryptor = rk.CreateDecryptor(Key, null)) {
+			using (var decryptor = rk.CreateDecryptor(key, null)) {
 				var decMem = decryptor.TransformFinalBlock(data, 0, data.Length);
 				decryptor.Dispose();
 				return decMem;

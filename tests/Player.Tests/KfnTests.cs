@@ -31,7 +31,7 @@ namespace Player.Tests
             kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "Hello ", stime = 1000, etime = 1500 });
             kar.Lyric.Words.Add(new KMLyric.LyricWord { word = "world", stime = 2000, etime = 2400, eol = true });
             var result = new KTypeKfn().Encode(kar, "song.kfn", p ?? new KMCoreParams());
-            Assert.Null(result.EnodeError);
+            Assert.Null(result.EncodeError);
             return result.Media[0].Data;
         }
 
