@@ -90,8 +90,7 @@ public partial class CollectionController : MonoBehaviour
         _currentDragGhost.SetActive(false);
         // The grey at 0.8 alpha makes the ghost look semi-transparent against the list.
         _currentDragGhost.GetComponentInChildren<UnityEngine.UI.Image>().color = new Color(0.8f, 0.8f, 0.8f, 0.8f);
-        // The ghost is hidden by now, so its texts are found only with inactive ones included (the
-        // array came back empty and the ghost showed no title).
+        // The ghost is hidden by now, so its texts are found only with inactive ones included.
         _dragGhostTexts = _currentDragGhost.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true);
     }
 

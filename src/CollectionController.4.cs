@@ -164,7 +164,7 @@ public partial class CollectionController : MonoBehaviour
         rectTransform.position = mousePosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
-        // The menu's actions are TrackMenuContext's: one menu, each action written once.
+        // The menu's actions are TrackMenuContext's.
         TrackMenuContext context = new TrackMenuContext { owner = this, menu = menu, name = name, path = path, created = created, item = item, buttons = buttons };
         _trackMenu = context;
 
@@ -258,8 +258,7 @@ public partial class CollectionController : MonoBehaviour
 
         buttons[8].onClick.AddListener(() => // Редактирование караоке
         {
-            // haveLRC was read by nothing and the "Clear LRC" label opened the editor: the
-            // button is the LRC action; the editor is button 4's.
+            // The button is the LRC action; the editor is button 4's.
             NeuroLyrics(menu, item, null, path, haveLRC);
         });
         buttons[9].gameObject.SetActive(false);
@@ -748,8 +747,7 @@ public partial class CollectionController : MonoBehaviour
 
     /// <summary>
     /// PlaylistStatic.CreateTable is this same job under another name and calls it, so it returns a
-    /// Task that callers await (as async void, the table might not exist yet when the call
-    /// returned). The created column is the one every track tuple carries.
+    /// Task that callers await. The created column is the one every track tuple carries.
     /// </summary>
     public async System.Threading.Tasks.Task CreateDatabase(string tableName = "Tracks")
     {

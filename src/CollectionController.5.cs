@@ -248,7 +248,7 @@ public partial class CollectionController : MonoBehaviour
                 if (ApplicationData.StringInfo != null)
                 {
                     float p = Mathf.Clamp01(ApplicationData.collectionController.GetCurrentDownloadProgress());
-                    // The file's progress is shown with the count (p was computed and shown nowhere).
+                    // The file's progress is shown with the count.
                     ApplicationData.StringInfo.text = ApplicationData.ENGLISH
                         ? $"Downloading web playlist: {i + 1}/{total} {(int)(p * 100)}%"
                         : $"Скачивание web плейлиста: {i + 1}/{total} {(int)(p * 100)}%";

@@ -281,7 +281,7 @@ public partial class CollectionController : MonoBehaviour
                 ApplicationData.StringInfo.text = $"{(ApplicationData.ENGLISH ? "Adding database" : "Добавление базы")} {(report.current * 100 / report.total)}%";
             });
             // The progress is handed to AddTracks, which reports it, so the status line shows the
-            // percentage (it was built and handed to nothing).
+            // percentage.
             await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, candidatePaths, progress);
             // After inserting, the list is reloaded from the table rather than appended to, so
             // memory mirrors what the table holds.
@@ -366,7 +366,7 @@ public partial class CollectionController : MonoBehaviour
     public void ShowOrder()
     {
         InitializeListViewOrder();
-        // Nothing took the "blink" of a new order away: opening the orders ends it.
+        // Opening the orders ends the "blink" of a new order.
         InitUIToolkit.Instance.playlistOrderBtn.RemoveFromClassList("blink");
         InitUIToolkit.Instance.playlistPlaylistBtn.RemoveFromClassList("selected");
         InitUIToolkit.Instance.playlistOrderBtn.AddToClassList("selected");
@@ -382,7 +382,6 @@ public partial class CollectionController : MonoBehaviour
             foreach (PlaylistInfo _collectionInfo in allCollectionsInfo)
             {
                 if (_collectionInfo.Name == "Tracks" || _collectionInfo.Name == "Favourites") continue;
-                // The table found is logged (it logged the component's object name).
                 Debug.Log($"Найдена таблица {_collectionInfo.Name}");
                 Debug.Log("Инициализцаия");
                 List<(string path, string Title, string created)> list = await PlaylistStatic.GetTracksAsync(_collectionInfo.Name);

@@ -64,8 +64,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     public enum TickerDirection
     {
         BottomUp, // как обычно, снизу вверх (текущее поведение)
-        TopDown,  // с верху вниз
-        Down = TopDown // the name the ticker code uses
+        TopDown   // с верху вниз
     }
 
     public class KaraokeLine
@@ -73,7 +72,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         public List<Syllable> Syllables = new List<Syllable>();
         public int SingerId;
         public int SourceOffsetY;
-        /// <summary>1.I: строки аккордов остаются синими без «заливки» текущего слога.</summary>
+        /// <summary>Строки аккордов остаются синими без «заливки» текущего слога.</summary>
         public bool IsChordLine;
     }
 

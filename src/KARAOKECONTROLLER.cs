@@ -176,8 +176,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             c.localRotation = Quaternion.identity;
 
             // ВАЖНО: не давать Layout управлять transform-ами тикера.
-            // The template's fallback to tmp1 (below) is taken here too, so an unset template no
-            // longer throws before it.
+            // The template falls back to tmp1 here as it does below, so an unset template does not
+            // throw.
             c.sizeDelta = (tickerTemplate != null ? tickerTemplate : tmp1).rectTransform.sizeDelta;
 
             var le = go.GetComponent<LayoutElement>();
@@ -345,7 +345,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int below = BelowCount;
 
         // 1) Переназначение содержимого "без потери индекса"
-        bool moveDownInserted = ((tickerDirection == TickerDirection.Down ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
+        bool moveDownInserted = ((tickerDirection == TickerDirection.TopDown ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
 
         // Если слой уходит вверх (позиции убывают) — верхний слот становится уехавшим: убираем 0 и добавляем в конец.
         // Если слой уходит вниз (позиции растут) — нижний слот становится уехавшим: убираем last и добавляем в начало.
@@ -374,7 +374,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
         // This index and line are overwritten again after the slide by the full reassignment at
         // the end.
-        int recycledIndex = (tickerDirection == TickerDirection.Down) ? below : -above;
+        int recycledIndex = (tickerDirection == TickerDirection.TopDown) ? below : -above;
         int recycledLine = newLine + recycledIndex * FutureSign;
 
         recycled.lineIndex = recycledLine;
@@ -394,7 +394,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         // The recycled slot starts one scaled line height plus gap beyond its target, on the side
         // it enters from, so it slides in instead of jumping.
         float recycledSlotScale = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
-        float dirWorld = (tickerDirection == TickerDirection.Down ? 1f : -1f) * Mathf.Sign(delta);
+        float dirWorld = (tickerDirection == TickerDirection.TopDown ? 1f : -1f) * Mathf.Sign(delta);
         float desiredStartSlotY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotScale + tickerLineGap);
         baseY = desiredStartSlotY;
         recycled.rt.anchoredPosition = new Vector2(0f, baseY);
@@ -578,7 +578,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int startTime100 = endTime100 - durCs;
 
         // LinesUp: верхний уходит -> удаляем first, добавляем в конец
-        bool moveDownInserted = ((tickerDirection == TickerDirection.Down ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
+        bool moveDownInserted = ((tickerDirection == TickerDirection.TopDown ? tickerLineStep : -tickerLineStep) * Mathf.Sign(delta)) > 0;
         int removedSlot = moveDownInserted ? 0 : (_ticker.Count - 1);
 
         TickerItem recycled = _ticker[removedSlot];
@@ -602,7 +602,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int recycledSlot = moveDownInserted ? (_ticker.Count - 1) : 0;
         float[] targetY = Ticker_ComputeTargetYs();
         float recycledSlotScale = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
-        float dirWorld = (tickerDirection == TickerDirection.Down ? 1f : -1f) * Mathf.Sign(delta);
+        float dirWorld = (tickerDirection == TickerDirection.TopDown ? 1f : -1f) * Mathf.Sign(delta);
         float baseY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotScale + tickerLineGap);
 
         recycled.rt.anchoredPosition = new Vector2(0f, baseY);
@@ -848,7 +848,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
                 ApplicationData.videoPlayerBackground.PlayCoffeeBreakeFolder();
             }
 
-            // 1) В STOP, когда видео выключается — вернуть звук, как в OnVideoKaraokeEnded
+            // В STOP, когда видео выключается — вернуть звук, как в OnVideoKaraokeEnded
             ApplicationData.videoPhoneAudioToggle = PlayerPrefs.HasKey("videoPhoneAudioToggle") ? ViewPrefController.PlayerPrefsHelper.GetBool("videoPhoneAudioToggle", false) : false;
             if (ApplicationData.videoPhoneAudioToggle)
             {

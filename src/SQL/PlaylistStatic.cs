@@ -44,8 +44,8 @@ namespace SQL
         }
 
         /// <summary>
-        /// CollectionController.CreateDatabase is the same job (PLAN.md: the missing name calls the
-        /// existing one); it opens the same file.
+        /// CollectionController.CreateDatabase is the same job, and this calls it; it opens the same
+        /// file.
         /// </summary>
         public static Task CreateTable(string tableName)
         {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Player.Tests
 {
-    /// <summary>Issue 4: the collection's tables, tabs, add folder, duplicates, clear, search, sort and widths.</summary>
+    /// <summary>The collection's tables, tabs, add folder, duplicates, clear, search, sort and widths.</summary>
     public class CollectionTests : IDisposable
     {
         readonly string data = Path.Combine(Path.GetTempPath(), "player-coll-" + Guid.NewGuid().ToString("N"));

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Player.Tests
 {
-    /// <summary>Issue 10: the small components, run in the start's scene where they have one.</summary>
+    /// <summary>The small components, run in the start's scene where they have one.</summary>
     public class ComponentsTests : IDisposable
     {
         readonly string data = Path.Combine(Path.GetTempPath(), "player-components-" + Guid.NewGuid().ToString("N"));

@@ -11,7 +11,7 @@ using K = KARAOKECONTROLLER;
 
 namespace Player.Tests
 {
-    // The KFN library (issue 3): test data is made here, mostly with KTypeKfn.Encode.
+    // The KFN library: test data is made here, mostly with KTypeKfn.Encode.
     public class KfnTests : IDisposable
     {
         static readonly byte[] Mp3 = { 0x49, 0x44, 0x33, 1, 2, 3, 4, 5 };

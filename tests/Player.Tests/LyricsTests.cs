@@ -8,7 +8,7 @@ using K = KARAOKECONTROLLER;
 
 namespace Player.Tests
 {
-    // Lyrics (issue 8): the parsers, and the texts on screen as a song made here plays from the start.
+    // Lyrics: the parsers, and the texts on screen as a song made here plays from the start.
     // The picker answers from the thread pool, so a song starts some frames after "click OpenButton":
     // At runs the loop to a time of the song's own track.
     public class LyricsTests : IDisposable

@@ -10,10 +10,10 @@ using Xunit;
 
 namespace Player.Tests
 {
-    // Playback (issue 7): files made here, played through the start's scene.
+    // Playback: files made here, played through the start's scene.
     public class PlayerTests : IDisposable
     {
-        readonly string dir = Directory.CreateTempSubdirectory("player7-").FullName;
+        readonly string dir = Directory.CreateTempSubdirectory("player-playback-").FullName;
         StartSession s;
 
         StartSession Open(params string[] settings) => s = new StartSession(Path.Combine(dir, "data"), settings);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Player.Tests
 {
-    /// <summary>Issue 5: collection, queue and order rows, the row menu, pre-listen, LRC, OS drops.</summary>
+    /// <summary>Collection, queue and order rows, the row menu, pre-listen, LRC, OS drops.</summary>
     public class RowsTests : IDisposable
     {
         readonly string data = Path.Combine(Path.GetTempPath(), "player-rows-" + Guid.NewGuid().ToString("N"));

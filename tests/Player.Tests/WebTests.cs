@@ -10,10 +10,10 @@ using Xunit;
 
 namespace Player.Tests
 {
-    /// <summary>Issue 6: web and folder collections and downloads, against the stub web-collection server.</summary>
+    /// <summary>Web and folder collections and downloads, against the stub web-collection server.</summary>
     public class WebTests : IDisposable
     {
-        readonly string dir = Directory.CreateTempSubdirectory("player6-").FullName;
+        readonly string dir = Directory.CreateTempSubdirectory("player-web-").FullName;
         readonly string tracks;
         WebCollectionServer server;
         StartSession s;
