@@ -275,7 +275,7 @@ public partial class CollectionController : MonoBehaviour
     /// </summary>
     private CollectionSortContext CaptureCollectionSortContext(CollectionSortColumn sortColumn)
     {
-        CollectionSortContext context = new CollectionSortContext
+        return new CollectionSortContext
         {
             CurrentCollectionName = _currentCollection?.playlistInfo?.Name ?? "",
             CurrentCollectionType = _currentCollection?.playlistInfo?.Type ?? 0,
@@ -300,8 +300,6 @@ public partial class CollectionController : MonoBehaviour
                     ? new Dictionary<string, string>(_downloadedOnlineCollectionNameByPath, StringComparer.OrdinalIgnoreCase)
                     : null
         };
-
-        return context;
     }
 
     private static void SortCollectionListInPlace(
@@ -741,9 +739,9 @@ public partial class CollectionController : MonoBehaviour
         divider.style.right = 0;
         divider.style.top = 0;
         divider.style.bottom = 0;
-        divider.style.width = 1;
-        divider.style.minWidth = 1;
-        divider.style.maxWidth = 1;
+        divider.style.width = CollectionColumnDividerWidth;
+        divider.style.minWidth = CollectionColumnDividerWidth;
+        divider.style.maxWidth = CollectionColumnDividerWidth;
         divider.style.backgroundColor = CollectionColumnDividerColor;
         // The divider ignores picking, so pointer events reach the cell under it.
         divider.pickingMode = PickingMode.Ignore;

@@ -31,11 +31,11 @@ public partial class CollectionController : MonoBehaviour
 
         // A fixed 180px width with an equal minimum keeps the info columns from shrinking, so long
         // titles are cut with an ellipsis instead.
-        VisualElement conteinerForInfo = new VisualElement();
-        conteinerForInfo.style.flexDirection = FlexDirection.Row;
-        conteinerForInfo.style.width = 180f;
-        conteinerForInfo.style.minWidth = 180f;
-        conteinerForInfo.style.right = 10f;
+        VisualElement containerForInfo = new VisualElement();
+        containerForInfo.style.flexDirection = FlexDirection.Row;
+        containerForInfo.style.width = 180f;
+        containerForInfo.style.minWidth = 180f;
+        containerForInfo.style.right = 10f;
 
         var typeLabel = new Label
         {
@@ -44,7 +44,7 @@ public partial class CollectionController : MonoBehaviour
         };
         typeLabel.style.width = CollectionColumnMinWidth;
         typeLabel.style.unityTextAlign = TextAnchor.MiddleLeft;
-        conteinerForInfo.Add(typeLabel);
+        containerForInfo.Add(typeLabel);
 
         var onlineForInfo = new Label
         {
@@ -53,7 +53,7 @@ public partial class CollectionController : MonoBehaviour
         };
         onlineForInfo.style.width = 20f;
         onlineForInfo.style.unityTextAlign = TextAnchor.MiddleCenter;
-        conteinerForInfo.Add(onlineForInfo);
+        containerForInfo.Add(onlineForInfo);
 
         var teamForInfo = new Label
         {
@@ -65,10 +65,10 @@ public partial class CollectionController : MonoBehaviour
         teamForInfo.style.whiteSpace = WhiteSpace.NoWrap;
         teamForInfo.style.textOverflow = TextOverflow.Ellipsis;
         teamForInfo.style.unityTextAlign = TextAnchor.MiddleRight;
-        conteinerForInfo.Add(teamForInfo);
+        containerForInfo.Add(teamForInfo);
 
         root.Add(nameLabel);
-        root.Add(conteinerForInfo);
+        root.Add(containerForInfo);
 
         root.AddToClassList("playlist-item");
 
@@ -115,7 +115,7 @@ public partial class CollectionController : MonoBehaviour
             return;
         }
 
-        var (title, path, folder) = data[index];
+        var (title, path, created) = data[index];
         // An entry with no title and no path is left unbound and gets no handlers.
         if (title == null && path == null)
         {
@@ -136,7 +136,7 @@ public partial class CollectionController : MonoBehaviour
         {
             // When the track maps to a named collection, that short name is shown centred;
             // otherwise the raw path is shown left-aligned.
-            bool shortenName = TryGetCollectionNameForTrack((title, path, folder), out var collectionName);
+            bool shortenName = TryGetCollectionNameForTrack((title, path, created), out var collectionName);
             sourceLabel.text = shortenName ? collectionName : (path ?? "");
             sourceLabel.tooltip = sourceLabel.text;
             sourceLabel.style.unityTextAlign = shortenName ? TextAnchor.MiddleCenter : TextAnchor.MiddleLeft;
@@ -185,9 +185,9 @@ public partial class CollectionController : MonoBehaviour
             item.Q<Label>("favourite-label").RemoveFromClassList("fav");
         }
 
-        // Four-part layout (path, title, index, folder); UpdateItemPath and UpdateItem rely on
+        // Four-part layout (path, title, index, created); UpdateItemPath and UpdateItem rely on
         // this order.
-        item.userData = (path, title, index, folder);
+        item.userData = (path, title, index, created);
 
         item.RegisterCallback<PointerDownEvent>(OnPointerDownEvent);
         item.RegisterCallback<PointerMoveEvent>(OnPointerMove);
@@ -246,34 +246,34 @@ public partial class CollectionController : MonoBehaviour
         _mp3VocalizeLyricsCacheByPath.Remove(newPath);
         MarkCollectionLookupDirty();
 
-        // Playlist rows store a five-part tuple (path, title, index, extension, team) and
+        // Playlist rows store a five-part tuple (path, title, index, created, team) and
         // collection rows a four-part one, so the tuple shape tells which list this row belongs
         // to.
         if (item.userData is ValueTuple<string, string, int, string, string> orderData)
         {
-            var (oldPathOrder, titleOrder, indexOrder, extensionOrder, teamOrder) = orderData;
+            var (oldPathOrder, titleOrder, indexOrder, createdOrder, teamOrder) = orderData;
             RememberDownloadedOnlineCollectionPath(oldPathOrder, newPath);
             if (_listViewPlaylist.itemsSource == _allTracksOrder)
             {
                 // The stored index is used only if that slot still holds the old path; if the list
                 // was reordered or changed since the bind, the old path is looked up by value
                 // instead.
-                int indexOrder2 = indexOrder >= 0 && indexOrder < _allTracksOrder.Count &&
+                int indexInOrderList = indexOrder >= 0 && indexOrder < _allTracksOrder.Count &&
                                   _allTracksOrder[indexOrder].Item2 == oldPathOrder
                     ? indexOrder
                     : _allTracksOrder.FindIndex(x => x.Item2 == oldPathOrder);
-                if (indexOrder2 != -1)
+                if (indexInOrderList != -1)
                 {
-                    _allTracksOrder[indexOrder2] =
-                        (_allTracksOrder[indexOrder2].Item1, newPath, _allTracksOrder[indexOrder2].Item3,
-                            _allTracksOrder[indexOrder2].Item4);
+                    _allTracksOrder[indexInOrderList] =
+                        (_allTracksOrder[indexInOrderList].Item1, newPath, _allTracksOrder[indexInOrderList].Item3,
+                            _allTracksOrder[indexInOrderList].Item4);
                 }
 
                 // If the old path is no longer in the list, the row keeps its previous index so
                 // the rebind still reads a valid slot or bails out on the range check.
-                item.userData = (newPath, titleOrder, indexOrder2 != -1 ? indexOrder2 : indexOrder, extensionOrder,
+                item.userData = (newPath, titleOrder, indexInOrderList != -1 ? indexInOrderList : indexOrder, createdOrder,
                     teamOrder);
-                BindTrackOrderPlaylistItem(item, indexOrder2 != -1 ? indexOrder2 : indexOrder);
+                BindTrackOrderPlaylistItem(item, indexInOrderList != -1 ? indexInOrderList : indexOrder);
                 return;
             }
 
@@ -293,7 +293,7 @@ public partial class CollectionController : MonoBehaviour
                 }
 
                 item.userData = (newPath, titleOrder, indexPlaylist != -1 ? indexPlaylist : indexOrder,
-                    extensionOrder, teamOrder);
+                    createdOrder, teamOrder);
                 BindTrackPlaylistItem(item, indexPlaylist != -1 ? indexPlaylist : indexOrder);
                 return;
             }
@@ -301,7 +301,7 @@ public partial class CollectionController : MonoBehaviour
 
         if (item.userData is ValueTuple<string, string, int, string> collectionData)
         {
-            var (oldPath, title, index, folder) = collectionData;
+            var (oldPath, title, index, created) = collectionData;
             RememberDownloadedOnlineCollectionPath(oldPath, newPath);
             // The current collection and the list shown in the view are updated separately, so
             // both must be patched to keep the new path after a refresh.
@@ -326,10 +326,10 @@ public partial class CollectionController : MonoBehaviour
                     : data.FindIndex(x => x.Item2 == oldPath);
                 if (indexCollection != -1)
                 {
-                    // Title and folder are taken from the row's userData and not from the list
+                    // Title and created are taken from the row's userData and not from the list
                     // entry, so the entry is rewritten as a whole.
-                    data[indexCollection] = (title, newPath, folder);
-                    item.userData = (newPath, title, indexCollection, folder);
+                    data[indexCollection] = (title, newPath, created);
+                    item.userData = (newPath, title, indexCollection, created);
                     BindTrackCollectionItem(item, indexCollection);
                     // After one row is rebound, the whole view is refreshed so other rows bound to
                     // the same entry also show the new path.
@@ -340,7 +340,7 @@ public partial class CollectionController : MonoBehaviour
 
             // Fallback when the entry is gone from the view: only the row's own data is updated
             // and the online badge is cleared, because the new path is local.
-            item.userData = (newPath, title, index, folder);
+            item.userData = (newPath, title, index, created);
             var onlineLabelFallback = item.Q<Label>("online-label");
             if (onlineLabelFallback != null)
             {
@@ -356,7 +356,7 @@ public partial class CollectionController : MonoBehaviour
     public void UpdateItem(VisualElement item)
     {
         // This cast throws if the row holds the five-part playlist layout.
-        var (oldPath, title, index, folder) = ((string, string, int, string))item.userData;
+        var (oldPath, title, index, created) = ((string, string, int, string))item.userData;
         BindTrackCollectionItem(item, index);
     }
 
@@ -378,9 +378,9 @@ public partial class CollectionController : MonoBehaviour
             return;
         }
 
-        var (title, path, extension, team) = data[index];
+        var (title, path, created, team) = data[index];
         item.Q<Label>("name-label").text = title;
-        item.userData = (path, title, index, extension, team);
+        item.userData = (path, title, index, created, team);
 
         item.Q<Label>("back-label").text = team;
 
@@ -430,7 +430,7 @@ public partial class CollectionController : MonoBehaviour
             return;
         }
 
-        var (title, path, extension, team) = data[index];
+        var (title, path, created, team) = data[index];
         item.Q<Label>("name-label").text = title;
         item.tooltip = path;
         var teamOrderLabel = item.Q<Label>("team-label");
@@ -439,7 +439,7 @@ public partial class CollectionController : MonoBehaviour
             teamOrderLabel.text = team ?? "";
         }
 
-        item.userData = (path, title, index, extension, team);
+        item.userData = (path, title, index, created, team);
 
         if (path.Contains("http://") || path.Contains("https://"))
         {

@@ -33,7 +33,7 @@ public partial class CollectionController : MonoBehaviour
         // Unity screen coordinates count y from the bottom, so y is flipped to place the menu near
         // the cursor, offset by a sixth of its size.
         float mY = Screen.height - screenPosition.y;
-        Vector2 mousePosition = new Vector2((float)(screenPosition.x + rectTransform.rect.width / 6), (float)(mY + rectTransform.rect.height / 6));
+        Vector2 mousePosition = new Vector2(screenPosition.x + rectTransform.rect.width / 6, mY + rectTransform.rect.height / 6);
         rectTransform.position = mousePosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
@@ -160,7 +160,7 @@ public partial class CollectionController : MonoBehaviour
         GameObject menu = Object.Instantiate(contextMenuPrefab, dialogTransform);
         RectTransform rectTransform = menu.GetComponent<RectTransform>();
         float mY = Screen.height - screenPosition.y;
-        Vector2 mousePosition = new Vector2((float)(screenPosition.x + rectTransform.rect.width / 6), (float)(mY + rectTransform.rect.height / 6));
+        Vector2 mousePosition = new Vector2(screenPosition.x + rectTransform.rect.width / 6, mY + rectTransform.rect.height / 6);
         rectTransform.position = mousePosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
@@ -178,7 +178,7 @@ public partial class CollectionController : MonoBehaviour
 
         buttons[0].onClick.AddListener(() => // Выключить
         {
-            Shutdown();
+            CloseTrackMenu();
         });
 
         buttons[1].onClick.AddListener(() => // Воспроизвести
@@ -296,7 +296,7 @@ public partial class CollectionController : MonoBehaviour
     }
 
     /// <summary>
-    /// This coroutine runs until it is stopped from outside; SmootRotateStop only resets the
+    /// This coroutine runs until it is stopped from outside; SmoothRotateStop only resets the
     /// rotation and does not stop it.
     /// </summary>
     IEnumerator SmoothRotate(Label label, float speed = 180f)
@@ -314,7 +314,7 @@ public partial class CollectionController : MonoBehaviour
         }
     }
 
-    void SmootRotateStop(Label label)
+    void SmoothRotateStop(Label label)
     {
         label.transform.rotation = Quaternion.identity;
     }
@@ -329,16 +329,13 @@ public partial class CollectionController : MonoBehaviour
                                                    .Replace('\\', Path.DirectorySeparatorChar));
 
         // Only an existing file is revealed; any other case shows a dialog and returns.
-        bool exists = File.Exists(safeFullPath);
-        if (!exists)
-        {
+        if (!File.Exists(safeFullPath))
         {
             // --- Если файл не найден, показываем диалоговое окно ---
             var dialog = Object.Instantiate(dialogPrefab, dialogTransform);
             if (ApplicationData.ENGLISH) dialog.GetComponent<Dialog>().Setup("Attention!", "File not found", 2);
             else dialog.GetComponent<Dialog>().Setup("Внимание!", "Файл не найден", 2);
-        }
-        return;
+            return;
         }
 
         string folder = Path.GetDirectoryName(safeFullPath);
@@ -467,10 +464,9 @@ public partial class CollectionController : MonoBehaviour
 
     public void AddToOrder(string name, string path, string team_name)
     {
-        var now = DateTime.UtcNow;
         // The round-trip "o" format in UTC with the invariant culture gives a timestamp that sorts
         // as text and reads the same on any system locale.
-        string dbNow = now.ToString("o", CultureInfo.InvariantCulture);
+        string dbNow = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
 
         AddToOrder_Internal(name, path, dbNow, team_name);
     }
@@ -629,11 +625,11 @@ public partial class CollectionController : MonoBehaviour
 
             if (ApplicationData.globalKaraokeLists != null)
             {
-                foreach (var list in ApplicationData.globalKaraokeLists)
+                foreach (var playlist in ApplicationData.globalKaraokeLists)
                 {
-                    if (list?.list != null)
+                    if (playlist?.list != null)
                     {
-                        allTabsSnapshot.AddRange(list.list);
+                        allTabsSnapshot.AddRange(playlist.list);
                     }
                 }
             }
@@ -782,9 +778,9 @@ public partial class CollectionController : MonoBehaviour
             string[] extensions = { "kfn", "vkz", "cdg", "mp4", "lrc", "mp3" };
             // Each extension gets its own GetFiles call, so the results are grouped by extension,
             // not by name.
-            foreach (var files in extensions)
+            foreach (var extension in extensions)
             {
-                foreach (var file in Directory.GetFiles(path, $"*.{files}"))
+                foreach (var file in Directory.GetFiles(path, $"*.{extension}"))
                 {
                     // Files whose names start with "._" are skipped, as the log message states.
                     if (Path.GetFileName(file).StartsWith("._"))

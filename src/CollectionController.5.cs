@@ -21,8 +21,8 @@ using System.Threading;
 public partial class CollectionController : MonoBehaviour
 {
 
-    public List<(string name, string path, string label, string created)> _allTracksPlaylist = new List<(string name, string path, string label, string created)>();
-    public List<(string name, string path, string label, string created)> _allTracksOrder = new List<(string name, string path, string label, string created)>();
+    public List<(string name, string path, string created, string team)> _allTracksPlaylist = new List<(string name, string path, string created, string team)>();
+    public List<(string name, string path, string created, string team)> _allTracksOrder = new List<(string name, string path, string created, string team)>();
     private bool _collectionSortAscending = true;
     private float _collectionNameColumnWidth = 360f;
     private float _collectionSourceColumnWidth = 360f;
@@ -326,15 +326,15 @@ public partial class CollectionController : MonoBehaviour
         return _activeRequest.downloadProgress;
     }
 
-    private async UniTask<bool> RefreshSinglePlaylistAsync(Playlist clickedKarList)
+    private async UniTask<bool> RefreshSinglePlaylistAsync(Playlist playlist)
     {
         // Returns true only when the playlist was reloaded; the caller counts the result as
         // success or error.
-        if (clickedKarList == null || clickedKarList.playlistInfo == null)
+        if (playlist == null || playlist.playlistInfo == null)
             return false;
 
-        string tableName = clickedKarList.playlistInfo.Name;
-        int type = clickedKarList.playlistInfo.Type;
+        string tableName = playlist.playlistInfo.Name;
+        int type = playlist.playlistInfo.Type;
 
         try
         {
@@ -348,9 +348,9 @@ public partial class CollectionController : MonoBehaviour
                     : "[" + tableName + "] Авторизация и загрузка web коллекции...");
 
                 Playlist remotePlaylist = new Playlist(
-                    clickedKarList.playlistInfo.Url,
-                    clickedKarList.playlistInfo.Login,
-                    clickedKarList.playlistInfo.Password,
+                    playlist.playlistInfo.Url,
+                    playlist.playlistInfo.Login,
+                    playlist.playlistInfo.Password,
                     "_playlist");
 
                 // Login and loading happen on a new Playlist object, so the playlist already shown
@@ -374,9 +374,9 @@ public partial class CollectionController : MonoBehaviour
                 var updatedTracks = await PlaylistStatic.GetTracksAsync(tableName);
                 // The in-memory list is cleared and filled again from the table, so it matches the
                 // database after the merge.
-                clickedKarList.list.Clear();
+                playlist.list.Clear();
                 if (updatedTracks != null)
-                    clickedKarList.list.AddRange(updatedTracks);
+                    playlist.list.AddRange(updatedTracks);
 
                 if (ApplicationData.DownloadWebPlaylist)
                     ApplicationData.collectionController.StartDownloadMissingWebTracks();
@@ -390,7 +390,7 @@ public partial class CollectionController : MonoBehaviour
             {
                 // Type 2 is a local folder: the table is emptied and filled from a fresh scan, so
                 // tracks deleted from disk disappear from the collection.
-                string localPath = clickedKarList.playlistInfo.Url;
+                string localPath = playlist.playlistInfo.Url;
                 if (string.IsNullOrWhiteSpace(localPath) || !System.IO.Directory.Exists(localPath))
                 {
                     ApplicationData.StringInfo.text = (ApplicationData.ENGLISH
@@ -421,9 +421,9 @@ public partial class CollectionController : MonoBehaviour
                 await PlaylistStatic.AddTracks(tableName, localTracks);
 
                 var updatedTracks = await PlaylistStatic.GetTracksAsync(tableName);
-                clickedKarList.list.Clear();
+                playlist.list.Clear();
                 if (updatedTracks != null)
-                    clickedKarList.list.AddRange(updatedTracks);
+                    playlist.list.AddRange(updatedTracks);
 
                 ApplicationData.StringInfo.text = (ApplicationData.ENGLISH
                     ? "[" + tableName + "] Local base updated"
@@ -555,7 +555,7 @@ public partial class CollectionController : MonoBehaviour
             await PlaylistStatic.DeleteTrack(owner._currentCollection.playlistInfo.Name, path);
             ApplicationData.StringInfo.text = ApplicationData.ENGLISH
                 ? "Track successfully removed from database"
-                : "Трек успешно удалён из базы"; ;
+                : "Трек успешно удалён из базы";
             UnityEngine.Object.Destroy(menu);
         }
         internal void OpenTrackFolder()
@@ -577,7 +577,7 @@ public partial class CollectionController : MonoBehaviour
             UnityEngine.Object.Destroy(menu);
             await ApplicationData.KARAOKECONTROLLER.DownloadFile(path, item);
             owner.StopCoroutine(rotation);
-            owner.SmootRotateStop(item.Q<Label>("back-label"));
+            owner.SmoothRotateStop(item.Q<Label>("back-label"));
             // A null errorMessage on the karaoke controller means success: the label changes and
             // the button at index 6 is hidden; otherwise the download icon comes back so the user
             // can retry.

@@ -36,7 +36,7 @@ public partial class CollectionController : MonoBehaviour
         public string CurrentCollectionName;
         public int CurrentCollectionType;
         public List<Playlist> GlobalCollections;
-        public List<(string Name, string Source, string Type)> FavouriteTracks;
+        public List<(string Name, string Path, string Date)> FavouriteTracks;
         public Dictionary<string, string> TrackTypeCacheSnapshot;
         public Dictionary<string, bool> Mp3VocalizeLyricsCacheSnapshot;
         public Dictionary<string, string> DownloadedOnlineCollectionNameSnapshot;
@@ -91,7 +91,7 @@ public partial class CollectionController : MonoBehaviour
         await ApplicationData.NeuroCreator.SendFile(path);
 
         StopCoroutine(coroutine);
-        this.SmootRotateStop(item.Q<Label>("online-label"));
+        this.SmoothRotateStop(item.Q<Label>("online-label"));
         // A null errorMessage is the only success signal read from NeuroCreator here.
         if (ApplicationData.NeuroCreator.errorMessage == null)
         {

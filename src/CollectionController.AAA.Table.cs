@@ -26,7 +26,7 @@ public partial class CollectionController
 
                 // A null list name becomes an empty string, so the track is still present in the
                 // map.
-                var listType = playlist.playlistInfo.Name ?? "";
+                var listName = playlist.playlistInfo.Name ?? "";
                 var tracks = playlist.list;
                 if (tracks == null)
                     continue;
@@ -38,7 +38,7 @@ public partial class CollectionController
 
                     // If a path appears in several qualifying playlists, the one enumerated last
                     // wins.
-                    _onlineCollectionNameByPath[track.path] = listType;
+                    _onlineCollectionNameByPath[track.path] = listName;
                 }
             }
         }
@@ -165,26 +165,26 @@ public partial class CollectionController
         if (_listViewCollection != null)
         {
             _listViewCollection.style.marginTop = 0f;
-            _listViewCollection.style.marginRight = 5f;
-            _listViewCollection.style.marginBottom = 5f;
-            _listViewCollection.style.marginLeft = 5f;
-            _listViewCollection.style.paddingTop = 0f;
-            _listViewCollection.style.paddingRight = 4f;
-            _listViewCollection.style.paddingBottom = 4f;
-            _listViewCollection.style.paddingLeft = 0f;
+            _listViewCollection.style.marginRight = CollectionTableMarginRight;
+            _listViewCollection.style.marginBottom = CollectionTableMarginBottom;
+            _listViewCollection.style.marginLeft = CollectionTableMarginLeft;
+            _listViewCollection.style.paddingTop = CollectionTablePaddingTop;
+            _listViewCollection.style.paddingRight = CollectionTablePaddingRight;
+            _listViewCollection.style.paddingBottom = CollectionTablePaddingBottom;
+            _listViewCollection.style.paddingLeft = CollectionTablePaddingLeft;
             SetCollectionTableBorder(_listViewCollection, true, true, true, true);
         }
 
         if (_collectionTableHeader != null)
         {
-            _collectionTableHeader.style.marginTop = 0f;
-            _collectionTableHeader.style.marginRight = 5f;
+            _collectionTableHeader.style.marginTop = CollectionTableMarginTop;
+            _collectionTableHeader.style.marginRight = CollectionTableMarginRight;
             _collectionTableHeader.style.marginBottom = 0f;
-            _collectionTableHeader.style.marginLeft = 5f;
-            _collectionTableHeader.style.paddingTop = 0f;
-            _collectionTableHeader.style.paddingRight = 4f;
-            _collectionTableHeader.style.paddingBottom = 4f;
-            _collectionTableHeader.style.paddingLeft = 0f;
+            _collectionTableHeader.style.marginLeft = CollectionTableMarginLeft;
+            _collectionTableHeader.style.paddingTop = CollectionTablePaddingTop;
+            _collectionTableHeader.style.paddingRight = CollectionTablePaddingRight;
+            _collectionTableHeader.style.paddingBottom = CollectionTablePaddingBottom;
+            _collectionTableHeader.style.paddingLeft = CollectionTablePaddingLeft;
             SetCollectionTableBorder(_collectionTableHeader, true, true, true, true);
         }
     }
@@ -194,10 +194,10 @@ public partial class CollectionController
         if (element == null)
             return;
 
-        element.style.borderTopWidth = top ? 1f : 0f;
-        element.style.borderRightWidth = right ? 1f : 0f;
-        element.style.borderBottomWidth = bottom ? 1f : 0f;
-        element.style.borderLeftWidth = left ? 1f : 0f;
+        element.style.borderTopWidth = top ? CollectionTableBorderWidth : 0f;
+        element.style.borderRightWidth = right ? CollectionTableBorderWidth : 0f;
+        element.style.borderBottomWidth = bottom ? CollectionTableBorderWidth : 0f;
+        element.style.borderLeftWidth = left ? CollectionTableBorderWidth : 0f;
         element.style.borderTopColor = CollectionTableBorderColor;
         element.style.borderRightColor = CollectionTableBorderColor;
         element.style.borderBottomColor = CollectionTableBorderColor;

@@ -10,7 +10,7 @@ public partial class CollectionController : MonoBehaviour
     /// </summary>
     private const float DragThreshold = 5f;
     /// <summary>
-    /// The row menu on show; its Shutdown button closes it.
+    /// The row menu on show; its button 0 closes it.
     /// </summary>
     private TrackMenuContext _trackMenu;
 
@@ -24,7 +24,7 @@ public partial class CollectionController : MonoBehaviour
         if (evt.button == 1)
         {
             // The new menu takes the place of one still open.
-            Shutdown();
+            CloseTrackMenu();
             ShowContextMenu(evt.position, title, path, created, item);
             return;
         }
@@ -93,7 +93,7 @@ public partial class CollectionController : MonoBehaviour
     /// <summary>
     /// A second press on the same row within DoubleClickTime (or one the system counts as double).
     /// </summary>
-    private bool IsDoubleClick(int clickCount, (string title, int tag) data)
+    private bool IsDoubleClick(int clickCount, (string title, int index) data)
     {
         bool isDouble = clickCount > 1 || (_lastClickedData == data && Time.unscaledTime - _lastClickTime <= DoubleClickTime);
         _lastClickTime = Time.unscaledTime;
@@ -226,7 +226,7 @@ public partial class CollectionController : MonoBehaviour
     /// <summary>
     /// Button 0 of the row menu: closes the menu, as TrackMenuContext.CloseMenu does.
     /// </summary>
-    void Shutdown()
+    void CloseTrackMenu()
     {
         _trackMenu?.CloseMenu();
     }

@@ -20,11 +20,11 @@ public partial class CollectionController : MonoBehaviour
     /// <summary>
     /// Downloads a web track into TempDownloadWebFolder and returns the local path (null on
     /// failure, with errorMessage set: the server's JSON error, else the request's). With a row it
-    /// calls UpdateItemPath. flag is true for a download of its own (a row's, a menu's): only the
+    /// calls UpdateItemPath. ownDownload is true for a download of its own (a row's, a menu's): only the
     /// queue's downloads (false) report through downloadedFilePath ("" on failure) and then
     /// downloadCompleted, so that another download ending meanwhile does not end the queue's wait.
     /// </summary>
-    public async UniTask<string> DownloadFileAsync(string url, VisualElement item, bool flag)
+    public async UniTask<string> DownloadFileAsync(string url, VisualElement item, bool ownDownload)
     {
         if (!_downloadsByUrl.TryGetValue(url, out var download))
             _downloadsByUrl[url] = download = FetchIntoDownloadFolderAsync(url);
@@ -37,7 +37,7 @@ public partial class CollectionController : MonoBehaviour
         }
         else if (item != null)
             UpdateItemPath(item, localPath);
-        if (!flag)
+        if (!ownDownload)
         {
             downloadedFilePath = localPath ?? "";
             downloadCompleted = true;

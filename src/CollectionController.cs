@@ -70,7 +70,7 @@ public partial class CollectionController : MonoBehaviour
     private bool _isListViewCollectionInitialized;
     private bool _isListViewPlaylistInitialized;
     private bool _isListViewOrderInitialized;
-    private (string title, int tag)? _lastClickedData;
+    private (string title, int index)? _lastClickedData;
     bool isDownloading;
     public bool downloadCompleted ;
 
@@ -204,7 +204,7 @@ public partial class CollectionController : MonoBehaviour
             return;
         }
 
-        List<(string path, string Title, string created)> source = playlist.list;
+        List<(string name, string path, string created)> source = playlist.list;
         if (source == null)
         {
             _listViewCollection.itemsSource = null;
@@ -222,12 +222,12 @@ public partial class CollectionController : MonoBehaviour
             return;
         }
 
-        (int token, int cursorToken) operationTokens = BeginCollectionFilterOperation(
+        (int filterVersion, int infoVersion) operationTokens = BeginCollectionFilterOperation(
             "Sorting collection...",
             "Сортировка коллекции...");
         // The sort works on a copy. The playlist's own list keeps its stored order, and the
         // ListView never sees a list that is half sorted.
-        List<(string path, string Title, string created)> snapshot = new List<(string path, string Title, string created)>(source);
+        List<(string name, string path, string created)> snapshot = new List<(string name, string path, string created)>(source);
         // Column, direction and context are read on the main thread before leaving it, so header
         // clicks during the sort cannot change what this run sorts by.
         CollectionSortColumn sortColumn = _collectionSortColumn;
@@ -258,7 +258,7 @@ public partial class CollectionController : MonoBehaviour
             // This only closes the filter operation this call started, and only while it is still
             // marked running. It covers an early return or an exception, and it leaves a newer
             // operation's state alone.
-            if (operationTokens.token == _collectionFilterOperationVersion && _isCollectionFilterOperationRunning)
+            if (operationTokens.filterVersion == _collectionFilterOperationVersion && _isCollectionFilterOperationRunning)
             {
                 CompleteCollectionFilterOperation(
                     operationTokens,
@@ -336,7 +336,7 @@ public partial class CollectionController : MonoBehaviour
         await PlaylistsInfo.AddPlaylistInfo("Tracks", 0);
         await PlaylistsInfo.AddPlaylistInfo("Favourites", 0);
         PlaylistInfo tracksCollectionInfo = new PlaylistInfo("Tracks", 0);
-        List<(string path, string Title, string created)> list = await PlaylistStatic.GetTracksAsync("Tracks");
+        List<(string name, string path, string created)> list = await PlaylistStatic.GetTracksAsync("Tracks");
         _allTracksCollection = new Playlist(tracksCollectionInfo, list);
         PlaylistInfo favouriteCollectionInfo = new PlaylistInfo("Favourites", 0);
         list = await PlaylistStatic.GetTracksAsync("Favourites");
@@ -379,13 +379,13 @@ public partial class CollectionController : MonoBehaviour
         // at least one external collection.
         if (allCollectionsInfo.Count > 2)
         {
-            foreach (PlaylistInfo _collectionInfo in allCollectionsInfo)
+            foreach (PlaylistInfo collectionInfo in allCollectionsInfo)
             {
-                if (_collectionInfo.Name == "Tracks" || _collectionInfo.Name == "Favourites") continue;
-                Debug.Log($"Найдена таблица {_collectionInfo.Name}");
+                if (collectionInfo.Name == "Tracks" || collectionInfo.Name == "Favourites") continue;
+                Debug.Log($"Найдена таблица {collectionInfo.Name}");
                 Debug.Log("Инициализцаия");
-                List<(string path, string Title, string created)> list = await PlaylistStatic.GetTracksAsync(_collectionInfo.Name);
-                Playlist playlist = new Playlist(_collectionInfo, list);
+                List<(string name, string path, string created)> list = await PlaylistStatic.GetTracksAsync(collectionInfo.Name);
+                Playlist playlist = new Playlist(collectionInfo, list);
                 ApplicationData.globalKaraokeLists.Add(playlist);
                 MarkCollectionLookupDirty();
             }
@@ -509,7 +509,7 @@ public partial class CollectionController : MonoBehaviour
     {
         // The drop point is converted to panel space before testing it against each list's
         // worldBound. A drop outside both lists is ignored.
-        Vector2 mousePosition = _root.WorldToLocal((Vector2)point);
+        Vector2 mousePosition = _root.WorldToLocal(point);
         Vector2 panelPosition = ScreenToPanel(mousePosition);
         Rect playlistRect = _listViewPlaylist.worldBound;
         Rect collectionRect = _listViewCollection.worldBound;
@@ -533,8 +533,8 @@ public partial class CollectionController : MonoBehaviour
                 }
                 else if (isInCollection)
                 {
-                    var filePath = ApplicationData.FindAllExtFiles(listItem, new[] { "kfn", "vkz", "mp4", "cdg", "lrc", "mp3" });
-                    await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name,  filePath);
+                    var filesPath = ApplicationData.FindAllExtFiles(listItem, new[] { "kfn", "vkz", "mp4", "cdg", "lrc", "mp3" });
+                    await PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name,  filesPath);
                     _currentCollection.AddTracks(listItem);
                     MarkCollectionLookupDirty();
                     InitializeListViewCollection();

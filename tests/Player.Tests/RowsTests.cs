@@ -207,7 +207,7 @@ namespace Player.Tests
                 s.Command("pointer playlist-list/0 down right");
                 Assert.Contains("ItemMenuTitle: Заказ", s.Command("show"));
                 s.Command("click ItemMenuAddToQueue");
-                Assert.Equal(("Alpha", "Team A"), s.Scene.Collection._allTracksPlaylist.Select(t => (t.name, t.created)).Single());
+                Assert.Equal(("Alpha", "Team A"), s.Scene.Collection._allTracksPlaylist.Select(t => (t.name, t.team)).Single());
                 Assert.Equal("Заказы", orders.text);
                 s.Command("click QueueButton");
                 Assert.Contains("playlist-list/0: Alpha | Team A", s.Command("show"));
