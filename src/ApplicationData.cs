@@ -18,7 +18,7 @@ public static class ApplicationData
     // --- Product ---
 
     /// <summary>Version string; also the PlayerPrefs key of the once-per-version welcome dialog.</summary>
-    public static string CurrrentVersion = "1.0.0";
+    public static string CurrentVersion = "1.0.0";
 
     /// <summary>Product name, used as a log prefix ("VocalizePackageEditor not found").</summary>
     public static string ProductName = "Vocalize";
@@ -35,7 +35,7 @@ public static class ApplicationData
     public static CollectionController collectionController;
 
     public static TextMeshProUGUI textCountdown;
-    public static TextMeshProUGUI tittleKaraoke;
+    public static TextMeshProUGUI titleKaraoke;
     public static TextMeshProUGUI tmp1KaraokeLine;
     public static TextMeshProUGUI tmp2KaraokeLine;
     public static TextMeshProUGUI tmp1KaraokeLineDuet;

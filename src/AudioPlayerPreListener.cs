@@ -43,7 +43,7 @@ public class AudioPlayerPreListener : MonoBehaviour
             try
             {
                 KFN kfn = new KFN(path);
-                KFN.Resource audio = kfn.Resorces.First(r => r.FileType == "Audio");
+                KFN.Resource audio = kfn.Resources.First(r => r.FileType == "Audio");
                 audioPath = Path.Combine(Application.temporaryCachePath, "prelisten" + Path.GetExtension(audio.FileName));
                 Directory.CreateDirectory(Application.temporaryCachePath);
                 File.WriteAllBytes(audioPath, kfn.GetDataFromResource(audio));

@@ -36,22 +36,22 @@ public class CommandLine : MonoBehaviour
 
         // The version string itself is the PlayerPrefs key, so the welcome dialog shows once for
         // each new version and never again for that one.
-        if (!PlayerPrefs.HasKey(ApplicationData.CurrrentVersion))
+        if (!PlayerPrefs.HasKey(ApplicationData.CurrentVersion))
         {
             var dialog = Instantiate(dialogPrefab, dialogCanvas);
             if (ApplicationData.ENGLISH)
             {
                 dialog.GetComponent<Dialog>()
-                    .Setup(title: "Welcome to Vocalise " + ApplicationData.CurrrentVersion, content: "One-time intrusive invitation to support the author\n\rEnjoy!" , TypeModal:2);
+                    .Setup(title: "Welcome to Vocalise " + ApplicationData.CurrentVersion, content: "One-time intrusive invitation to support the author\n\rEnjoy!" , TypeModal:2);
             }
             else
             {
                 dialog.GetComponent<Dialog>()
-                    .Setup(title: "Добро пожаловать в Vocalise " + ApplicationData.CurrrentVersion, content: "Однократное навязчивое приглашаение поддержать автора\n\rПриятного пользования!" , TypeModal:2);
+                    .Setup(title: "Добро пожаловать в Vocalise " + ApplicationData.CurrentVersion, content: "Однократное навязчивое приглашаение поддержать автора\n\rПриятного пользования!" , TypeModal:2);
             }
             // Marked as shown right after the dialog is created, not when it is closed, so
             // quitting with it open still counts.
-            PlayerPrefs.SetInt(ApplicationData.CurrrentVersion, 1);
+            PlayerPrefs.SetInt(ApplicationData.CurrentVersion, 1);
         }
         
         PlayLogManager.Instance.SendLogToServer();

@@ -220,7 +220,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             PlayLogManager.Instance.IncrementPlayCount(titleKaraoke.text, url ?? filePath);
 
             string[] lyricsLines = null;
-            var lyricsResource = kfn.Resorces.FirstOrDefault(r => r.FileType == "Lyrics");
+            var lyricsResource = kfn.Resources.FirstOrDefault(r => r.FileType == "Lyrics");
             if (lyricsResource != null)
             {
                 byte[] lyricsData = kfn.GetDataFromResource(lyricsResource);
@@ -236,7 +236,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             if (ApplicationData.Recording)
                 ApplicationData.renderTextureRecorderWithAudio.StartRecording();
 
-            var audioResources = kfn.Resorces.Where(r => r.FileType == "Audio").ToList();
+            var audioResources = kfn.Resources.Where(r => r.FileType == "Audio").ToList();
             int trackCount = audioResources.Count;
             Debug.Log(string.Format("[KFN] audioResources.Count = {0}", audioResources.Count));
             SetupTracksUI(trackCount);

@@ -208,7 +208,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
     /// </summary>
     void PlayKFNVideoIfExists(KFNLibrary.KFN kfn, string[] lyricsLines)
     {
-        var video = kfn.Resorces.FirstOrDefault(r => r.FileType == "Video");
+        var video = kfn.Resources.FirstOrDefault(r => r.FileType == "Video");
         if (video == null)
             return;
         string file = Path.Combine(Application.temporaryCachePath, "kfn-video", Path.GetFileName(video.FileName));

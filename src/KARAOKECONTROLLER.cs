@@ -44,9 +44,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             return false;
         }
 
-        int titleLi = li;
-        int titleSi = si;
-        float titleProgress = progress;
+        int shownLi = li;
+        int shownSi = si;
+        float shownProgress = progress;
         bool leadPreview = false;
 
         // Между строками первое слово/заметное пение не должно ждать полностью
@@ -74,9 +74,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
                 // Lead preview replaces the current line with the next one, unfilled (syllable 0,
                 // progress 0).
-                titleLi = li + 1;
-                titleSi = 0;
-                titleProgress = 0f;
+                shownLi = li + 1;
+                shownSi = 0;
+                shownProgress = 0f;
                 leadPreview = true;
             }
         }
@@ -99,27 +99,27 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
         // Even line indexes sing in slot 2 and odd ones in slot 1. The other slot holds the
         // upcoming line, so the two slots alternate from line to line.
-        bool currentOnLine1 = (titleLi % 2 == 0);
+        bool currentInSlot2 = (shownLi % 2 == 0);
 
-        if (currentOnLine1)
+        if (currentInSlot2)
         {
             if (leadPreview)
-                SetFutureSlot(renderer2, text2, GetPlainLineTextLocal(lines[titleLi]));
+                SetFutureSlot(renderer2, text2, GetPlainLineTextLocal(lines[shownLi]));
             else
-                SetActiveSlot(renderer2, text2, lines[titleLi], titleSi, titleProgress);
+                SetActiveSlot(renderer2, text2, lines[shownLi], shownSi, shownProgress);
         }
         else
         {
             if (leadPreview)
-                SetFutureSlot(renderer1, text1, GetPlainLineTextLocal(lines[titleLi]));
+                SetFutureSlot(renderer1, text1, GetPlainLineTextLocal(lines[shownLi]));
             else
-                SetActiveSlot(renderer1, text1, lines[titleLi], titleSi, titleProgress);
+                SetActiveSlot(renderer1, text1, lines[shownLi], shownSi, shownProgress);
         }
 
-        if (titleLi + 1 < lines.Count)
+        if (shownLi + 1 < lines.Count)
         {
-            int currentLastEnd = GetLineLastSyllableTime(lines[titleLi]);
-            int nextFirstStart = GetLineFirstSyllableTime(lines[titleLi + 1]);
+            int currentLastEnd = GetLineLastSyllableTime(lines[shownLi]);
+            int nextFirstStart = GetLineFirstSyllableTime(lines[shownLi + 1]);
             int pauseSize = nextFirstStart - currentLastEnd;
 
             // The following line is shown in the free slot when previewing, when the pause after
@@ -131,8 +131,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
             if (showNextPreview)
             {
-                string futureText = GetPlainLineTextLocal(lines[titleLi + 1]);
-                if (currentOnLine1)
+                string futureText = GetPlainLineTextLocal(lines[shownLi + 1]);
+                if (currentInSlot2)
                     SetFutureSlot(renderer1, text1, futureText);
                 else
                     SetFutureSlot(renderer2, text2, futureText);
@@ -266,8 +266,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             float sc = Mathf.Lerp(1f, 1f - tickerSizeSpread, dist01);
             _ticker[i].rt.localScale = new Vector3(sc, sc, 1f);
 
-            float a = Mathf.Lerp(1f, tickerEdgeAlpha, dist01);
-            _ticker[i].cg.alpha = a;
+            _ticker[i].cg.alpha = Mathf.Lerp(1f, tickerEdgeAlpha, dist01);
         }
     }
 
@@ -393,10 +392,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         int recycledSlot = moveDownInserted ? (_ticker.Count - 1) : 0;
         // The recycled slot starts one scaled line height plus gap beyond its target, on the side
         // it enters from, so it slides in instead of jumping.
-        float recycledSlotScale = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
+        float recycledSlotHeight = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
         float dirWorld = (tickerDirection == TickerDirection.TopDown ? 1f : -1f) * Mathf.Sign(delta);
-        float desiredStartSlotY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotScale + tickerLineGap);
-        baseY = desiredStartSlotY;
+        baseY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotHeight + tickerLineGap);
         recycled.rt.anchoredPosition = new Vector2(0f, baseY);
 
         // Снимаем начальные Y для плавного добега в целевую позицию
@@ -601,9 +599,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         // иначе поднимается слот целиком и возможен заезд на соседние блоки.
         int recycledSlot = moveDownInserted ? (_ticker.Count - 1) : 0;
         float[] targetY = Ticker_ComputeTargetYs();
-        float recycledSlotScale = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
+        float recycledSlotHeight = Ticker_BaseLineHeight() * Ticker_ScaleForIndex(recycledSlot);
         float dirWorld = (tickerDirection == TickerDirection.TopDown ? 1f : -1f) * Mathf.Sign(delta);
-        float baseY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotScale + tickerLineGap);
+        float baseY = targetY[recycledSlot] - Mathf.Sign(dirWorld) * (recycledSlotHeight + tickerLineGap);
 
         recycled.rt.anchoredPosition = new Vector2(0f, baseY);
         recycled.cg.alpha = 0f;
@@ -615,7 +613,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         // stopped or restarted.
         while (_tickerNow100 < endTime100)
         {
-            float local = Mathf.InverseLerp(startTime100, endTime100, (float)_tickerNow100);
+            float local = Mathf.InverseLerp(startTime100, endTime100, _tickerNow100);
             float s = tickerEase != null
                 ? tickerEase.Evaluate(Mathf.Clamp01(local))
                 : Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(local));
@@ -719,7 +717,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
 
     /// <summary>
     /// True only within PRE_SHOW_BEFORE_START_CS before the first syllable. Once the first syllable
-    /// time has passed, msToFirst is negative and this returns false.
+    /// time has passed, csToFirst is negative and this returns false.
     /// </summary>
     private bool ShouldPreviewFirstWords(List<KaraokeLine> lines, float curTime100)
     {
@@ -729,9 +727,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         if (lines[0].Syllables == null || lines[0].Syllables.Count == 0)
             return false;
 
-        int msToFirst = lines[0].Syllables[0].StartTime - (int)curTime100;
+        int csToFirst = lines[0].Syllables[0].StartTime - (int)curTime100;
 
-        return msToFirst >= 0 && msToFirst <= PRE_SHOW_BEFORE_START_CS;
+        return csToFirst >= 0 && csToFirst <= PRE_SHOW_BEFORE_START_CS;
     }
 
     void Start()
@@ -745,7 +743,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         ApplicationData.tmp1KaraokeLine = tmp1;
         ApplicationData.tmp2KaraokeLine = tmp2;
 
-        ApplicationData.tittleKaraoke = titleKaraoke;
+        ApplicationData.titleKaraoke = titleKaraoke;
 
         ApplicationData.tmp1KaraokeLineDuet = tmp1_Duet;
         ApplicationData.tmp2KaraokeLineDuet = tmp2_Duet;
@@ -834,9 +832,9 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             {
                 if (ApplicationData.videoPlayerBackground?.videoPlayer != null)
                 {
-                    var _vPlayer = ApplicationData.videoPlayerBackground.videoPlayer;
-                    _vPlayer.loopPointReached -= OnVideoKaraokeEnded;
-                    _vPlayer.Stop();
+                    var vp = ApplicationData.videoPlayerBackground.videoPlayer;
+                    vp.loopPointReached -= OnVideoKaraokeEnded;
+                    vp.Stop();
                 }
             }
             catch { /* ignore */ }
@@ -876,10 +874,10 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         // block was skipped.
         if (_vkActive && ApplicationData.videoPlayerBackground != null && ApplicationData.videoPlayerBackground.videoPlayer != null)
         {
-            var _vPlayer = ApplicationData.videoPlayerBackground.videoPlayer;
+            var vp = ApplicationData.videoPlayerBackground.videoPlayer;
             try
             {
-                _vPlayer.loopPointReached -= OnVideoKaraokeEnded; _vPlayer.Stop();
+                vp.loopPointReached -= OnVideoKaraokeEnded; vp.Stop();
             }
             catch
             {

@@ -53,7 +53,7 @@ public class PlayLogManager : MonoBehaviour
     {
         _logsFolder = Path.Combine(Application.persistentDataPath, "PlayLogs");
         _deviceId = GetDeviceId();
-        _appVersion = ApplicationData.CurrrentVersion;
+        _appVersion = ApplicationData.CurrentVersion;
 
         Directory.CreateDirectory(_logsFolder);
         UpdateCurrentLogPath();

@@ -32,7 +32,7 @@ namespace KFNLibrary
         private readonly long _dataStart;
         private byte[] _key;
 
-        public List<Resource> Resorces { get; } = new List<Resource>();
+        public List<Resource> Resources { get; } = new List<Resource>();
 
         public KFN(string path) : this(File.ReadAllBytes(path), path) { }
 
@@ -75,7 +75,7 @@ namespace KFNLibrary
                     var name = reader.ReadBytes(reader.ReadInt32());
                     var type = reader.ReadInt32();
                     var typeName = _kfn.GetResourceType(type);
-                    Resorces.Add(new Resource
+                    Resources.Add(new Resource
                     {
                         FileName = KMTools.DetectEncoding(name).GetString(name),
                         FileType = typeName == "Config" ? "Lyrics" : typeName,
@@ -86,7 +86,7 @@ namespace KFNLibrary
                     });
                 }
                 _dataStart = stream.Position;
-                foreach (var res in Resorces)
+                foreach (var res in Resources)
                     if (!KTypeKfn.IsWithinStream(stream, _dataStart + res.Offset, res.Encrypted ? res.StoredLength : res.Length))
                         throw new InvalidDataException("Resource " + res.FileName + " exceeds file size: " + path);
             }
@@ -132,10 +132,10 @@ namespace KFNLibrary
                 throw new InvalidDataException(karaoke.SourceError + ": " + path);
 
             foreach (var media in new[] { karaoke.Audio }.Concat(karaoke.Media))
-                Resorces.Add(new Resource { FileName = media.FileName, FileType = "Audio", Data = media.Data });
-            var config = _data.AsSpan().IndexOf(Encoding.ASCII.GetBytes("[General]"));
+                Resources.Add(new Resource { FileName = media.FileName, FileType = "Audio", Data = media.Data });
+            var configStart = _data.AsSpan().IndexOf(Encoding.ASCII.GetBytes("[General]"));
             // The settings are in code page 1251, as KTypeKfn reads them; the player reads UTF-8.
-            Resorces.Add(new Resource { FileName = "Song.ini", FileType = "Lyrics", Data = Encoding.UTF8.GetBytes(Encoding.GetEncoding(1251).GetString(_data, config, _data.Length - config)) });
+            Resources.Add(new Resource { FileName = "Song.ini", FileType = "Lyrics", Data = Encoding.UTF8.GetBytes(Encoding.GetEncoding(1251).GetString(_data, configStart, _data.Length - configStart)) });
         }
     }
 }

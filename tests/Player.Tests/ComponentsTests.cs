@@ -68,7 +68,7 @@ namespace Player.Tests
             var log = JsonUtility.FromJson<PlayLog>(json);
             Assert.Equal(new[] { "Song A " + songs[0], "Song B " + songs[1] }, log.tracks.Select(t => t.trackName + " " + t.trackPath));
             Assert.Equal(SystemInfo.deviceUniqueIdentifier, log.deviceId);
-            Assert.Equal(ApplicationData.CurrrentVersion, log.appVersion);
+            Assert.Equal(ApplicationData.CurrentVersion, log.appVersion);
             session.Command("quit");
             session.Dispose();
 

@@ -110,7 +110,7 @@ namespace Player.Tests
             var data = EncryptConfig(new KTypeKfn().Encode(Song("song.mp3", "FLID", "0123456789ABCDEF"), "x.kfn").Media[0].Data, key);
             Assert.Equal("Secret", Assert.Single(Decode(data).Lyric.Words).word);
             var kfn = new KFN(data, "x.kfn");
-            var ini = Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces.Single(r => r.FileType == "Lyrics")));
+            var ini = Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resources.Single(r => r.FileType == "Lyrics")));
             Assert.StartsWith("[General]", ini);
             Assert.Contains("Text0=Secret", ini);
         }
@@ -132,10 +132,10 @@ namespace Player.Tests
             Assert.Equal(new[] { "Привет ", "there" }, kar.Lyric.Words.Select(w => w.word));
             Assert.Equal(2000u, kar.Lyric.Words[1].stime);
             var kfn = new KFN(OlderVariant(), "old.kfn");
-            Assert.Equal(new[] { "Audio", "Lyrics" }, kfn.Resorces.Select(r => r.FileType));
-            Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resorces[0]).Take(Mp3.Length));
-            Assert.StartsWith("[General]", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[1])));
-            Assert.Contains("Text0=Привет there", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[1])));
+            Assert.Equal(new[] { "Audio", "Lyrics" }, kfn.Resources.Select(r => r.FileType));
+            Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resources[0]).Take(Mp3.Length));
+            Assert.StartsWith("[General]", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resources[1])));
+            Assert.Contains("Text0=Привет there", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resources[1])));
 
             // Audio that runs to the end without settings, or no audio at all: the scan ends and says so.
             foreach (var tail in new[] { Mp3, new byte[0] })
@@ -154,10 +154,10 @@ namespace Player.Tests
             File.WriteAllBytes(path, data);
             foreach (var kfn in new[] { new KFN(path), new KFN(data, path) })
             {
-                Assert.Equal(new[] { "song.mp3", "other.mp3", "Song.ini" }, kfn.Resorces.Select(r => r.FileName));
-                Assert.Equal(new[] { "Audio", "Audio", "Lyrics" }, kfn.Resorces.Select(r => r.FileType));
-                Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resorces[0]));
-                Assert.Contains("Source=1,I,song.mp3", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resorces[2])));
+                Assert.Equal(new[] { "song.mp3", "other.mp3", "Song.ini" }, kfn.Resources.Select(r => r.FileName));
+                Assert.Equal(new[] { "Audio", "Audio", "Lyrics" }, kfn.Resources.Select(r => r.FileType));
+                Assert.Equal(Mp3, kfn.GetDataFromResource(kfn.Resources[0]));
+                Assert.Contains("Source=1,I,song.mp3", Encoding.UTF8.GetString(kfn.GetDataFromResource(kfn.Resources[2])));
             }
             Assert.ThrowsAny<Exception>(() => new KFN(data.Take(data.Length - 10).ToArray(), path));
             Assert.ThrowsAny<Exception>(() => new KFN(new byte[] { 1, 2, 3, 4, 5 }, path));

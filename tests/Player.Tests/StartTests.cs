@@ -19,7 +19,7 @@ namespace Player.Tests
                 {
                     string shown = first.Command("show");
                     Assert.Contains("DialogTitle: ", shown);
-                    Assert.Contains("Vocalise " + ApplicationData.CurrrentVersion, shown);
+                    Assert.Contains("Vocalise " + ApplicationData.CurrentVersion, shown);
                     first.Command("click DialogCloseButton");
                     Assert.DoesNotContain("DialogTitle:", first.Command("show"));
                     first.Command("quit");
