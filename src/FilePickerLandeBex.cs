@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using SFB;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
-using Text = System.Text.Encoding;
+using Encoding = System.Text.Encoding;
 
 public static class FilePickerLandeBex
 {
@@ -118,7 +118,7 @@ public static class FilePickerLandeBex
             RedirectStandardOutput = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            StandardOutputEncoding = Text.UTF8
+            StandardOutputEncoding = Encoding.UTF8
         };
 
         try
@@ -140,9 +140,9 @@ public static class FilePickerLandeBex
     public static async Task<string> ExecuteAppleScriptAsync(string[] fileExts)
     {
         // For example, { "kfn", "mp3" } becomes {"kfn", "mp3"} in AppleScript list syntax.
-        var ext = "{" + string.Join(", ", fileExts.Select(ext => $"\"{ext}\"")) + "}";
+        var extList = "{" + string.Join(", ", fileExts.Select(ext => $"\"{ext}\"")) + "}";
         var script = $@"
-            choose file of type {ext} with prompt ""Выберите файл""
+            choose file of type {extList} with prompt ""Выберите файл""
             set chosenFile to result
             POSIX path of chosenFile
         ";
@@ -153,7 +153,7 @@ public static class FilePickerLandeBex
             RedirectStandardOutput = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            StandardOutputEncoding = Text.UTF8
+            StandardOutputEncoding = Encoding.UTF8
         };
 
         try

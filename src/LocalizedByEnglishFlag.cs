@@ -23,7 +23,7 @@ public class LocalizedByEnglishFlag : MonoBehaviour
 	 /// <summary>
 	 /// Starts at the flag's value so Update reapplies only after the flag actually flips.
 	 /// </summary>
-	 private bool hasChngedEnglishFlag = ApplicationData.ENGLISH;
+	 private bool appliedEnglishFlag = ApplicationData.ENGLISH;
 
     private void Awake()
     {
@@ -39,8 +39,8 @@ public class LocalizedByEnglishFlag : MonoBehaviour
     }
 	private void Update(){
 	// Polled every frame; no event signals a language change.
-	if (ApplicationData.ENGLISH!=hasChngedEnglishFlag){
-	hasChngedEnglishFlag =ApplicationData.ENGLISH;
+	if (ApplicationData.ENGLISH!=appliedEnglishFlag){
+	appliedEnglishFlag =ApplicationData.ENGLISH;
 	Apply();
 	}
 	}
@@ -62,10 +62,7 @@ public class LocalizedByEnglishFlag : MonoBehaviour
 
         // With the flag off the cached default is restored, so the cache must hold the non-English
         // caption.
-        string value =
-            ApplicationData.ENGLISH ? englishText : defaultTextCached;
-
-        SetText(value);
+        SetText(ApplicationData.ENGLISH ? englishText : defaultTextCached);
     }
 
     [ContextMenu("Cache Default Text")]
