@@ -77,7 +77,7 @@ namespace UnityEngine.UIElements
 
         internal override void OnReach(VisualElement element)
         {
-            localPosition = element.WorldToLocal((Vector2)position);
+            localPosition = element.WorldToLocal(position);
         }
     }
 

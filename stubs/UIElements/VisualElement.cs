@@ -232,8 +232,6 @@ namespace UnityEngine.UIElements
             if (button == 0) SendEvent(ClickEvent.Make(at, button, clickCount));
         }
 
-        // ---- scheduling ----
-
         public override string ToString()
         {
             var s = GetType().Name;
@@ -277,7 +275,7 @@ namespace UnityEngine.UIElements
             if (name != null) _filters.Add(e => e.name == name);
             if (classes != null)
                 foreach (var c in classes)
-                    if (c != null) { var cls = c; _filters.Add(e => e.ClassListContains(cls)); }
+                    if (c != null) _filters.Add(e => e.ClassListContains(c));
         }
         public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate) { _filters.Add(e => selectorPredicate((T)e)); return this; }
 

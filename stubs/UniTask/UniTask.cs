@@ -21,7 +21,8 @@ namespace Cysharp.Threading.Tasks
 {
     public enum PlayerLoopTiming
     {
-        Update = 8,     }
+        Update = 8
+    }
 
     public enum DelayType { DeltaTime, UnscaledDeltaTime, Realtime }
 
@@ -89,8 +90,6 @@ namespace Cysharp.Threading.Tasks
             }
         }
 
-        // ---- factories ----
-
         // ---- time and frames (simulated clock) ----
 
         public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
@@ -156,8 +155,6 @@ namespace Cysharp.Threading.Tasks
             cancellationToken.ThrowIfCancellationRequested();
             return result;
         }
-
-        // ---- combinators ----
 
         public override string ToString() { return "UniTask(" + Status + ")"; }
     }
@@ -335,9 +332,4 @@ namespace Cysharp.Threading.Tasks
             where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine
         { _inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine); }
     }
-}
-
-namespace Cysharp.Threading.Tasks
-{
-    using UnityEngine.Networking;
 }

@@ -33,11 +33,3 @@ namespace UnityEngine
         public ContextMenu(string itemName) { menuItem = itemName; }
     }
 }
-
-namespace UnityEngine.Serialization
-{
-}
-
-namespace UnityEngine.Scripting
-{
-}

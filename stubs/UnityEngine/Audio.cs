@@ -84,14 +84,14 @@ namespace UnityEngine
 
         static string Sniff(byte[] d)
         {
-            string a(int at, int n) => d.Length >= at + n ? Encoding.ASCII.GetString(d, at, n) : "";
-            if (a(0, 3) == "ID3" || d[0] == 0xFF && (d[1] & 0xE0) == 0xE0) return ".mp3";
-            if (a(0, 4) == "OggS") return ".ogg";
-            if (a(0, 4) == "RIFF" && a(8, 4) == "WAVE") return ".wav";
-            if (a(0, 4) == "fLaC") return ".flac";
+            string Ascii(int at, int n) => d.Length >= at + n ? Encoding.ASCII.GetString(d, at, n) : "";
+            if (Ascii(0, 3) == "ID3" || d[0] == 0xFF && (d[1] & 0xE0) == 0xE0) return ".mp3";
+            if (Ascii(0, 4) == "OggS") return ".ogg";
+            if (Ascii(0, 4) == "RIFF" && Ascii(8, 4) == "WAVE") return ".wav";
+            if (Ascii(0, 4) == "fLaC") return ".flac";
             if (d[0] == 0x30 && d[1] == 0x26 && d[2] == 0xB2 && d[3] == 0x75) return ".wma";
-            if (a(4, 4) == "ftyp") return ".m4a";
-            if (a(0, 4) == "FORM") return ".aiff";
+            if (Ascii(4, 4) == "ftyp") return ".m4a";
+            if (Ascii(0, 4) == "FORM") return ".aiff";
             return null;
         }
 
@@ -126,17 +126,17 @@ namespace UnityEngine
     /// past the clip's end it stops (time back to 0) unless loop is set.</summary>
     public sealed class AudioSource : Behaviour
     {
-        AudioClip clp;
+        AudioClip currentClip;
         bool playing, paused;
         double startDsp, startPos, heldPos;
-        float vol = 1f, pit = 1f;
+        float currentVolume = 1f, currentPitch = 1f;
 
         static double Now => AudioSettings.dspTime;
-        double Length => clp != null ? clp.lengthD : 0;
+        double Length => currentClip != null ? currentClip.lengthD : 0;
 
-        public AudioClip clip { get => clp; set { if (clp != value) { Stop(); clp = value; } } }
-        public float volume { get => vol; set => vol = Mathf.Clamp01(value); }
-        public float pitch { get => pit; set { Rebase(); pit = Mathf.Clamp(value, -3f, 3f); } }
+        public AudioClip clip { get => currentClip; set { if (currentClip != value) { Stop(); currentClip = value; } } }
+        public float volume { get => currentVolume; set => currentVolume = Mathf.Clamp01(value); }
+        public float pitch { get => currentPitch; set { Rebase(); currentPitch = Mathf.Clamp(value, -3f, 3f); } }
         public bool mute { get; set; }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
@@ -145,7 +145,7 @@ namespace UnityEngine
         double Pos()
         {
             if (!playing) return heldPos;
-            double p = startPos + Math.Max(0, Now - startDsp) * Math.Max(0f, pit), len = Length;
+            double p = startPos + Math.Max(0, Now - startDsp) * Math.Max(0f, currentPitch), len = Length;
             if (loop && len > 0) return p % len;
             if (p >= len) { playing = false; heldPos = 0; return 0; }
             return p;
@@ -175,7 +175,7 @@ namespace UnityEngine
         public void PlayScheduled(double time)
         {
             if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
-            if (clp == null) return;
+            if (currentClip == null) return;
             startPos = isPlaying ? 0 : heldPos;
             startDsp = Math.Max(time, Now);
             playing = true; paused = false;
@@ -184,7 +184,7 @@ namespace UnityEngine
         public void Pause() { if (!isPlaying) return; heldPos = Pos(); playing = false; paused = true; }
         public void UnPause() { if (!paused) return; paused = false; startPos = heldPos; startDsp = Now; playing = true; }
 
-        void OnEnable() { if (playOnAwake && clp != null && !playing) Play(); }
+        void OnEnable() { if (playOnAwake && currentClip != null && !playing) Play(); }
         void OnDisable() => Stop();
     }
 }

@@ -112,9 +112,8 @@ namespace UnityEngine
             foreach (var f in SerializedFields(t))
             {
                 var p = info.CreateJsonPropertyInfo(f.FieldType, f.Name);
-                var field = f;
-                p.Get = o => field.GetValue(o);
-                p.Set = (o, v) => field.SetValue(o, v);
+                p.Get = o => f.GetValue(o);
+                p.Set = (o, v) => f.SetValue(o, v);
                 info.Properties.Add(p);
             }
             if (info.CreateObject == null && !t.IsAbstract && !t.IsValueType && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)

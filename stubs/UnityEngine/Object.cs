@@ -26,7 +26,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
             => EngineLoop.InstantiateObject(original, parent, instantiateInWorldSpace, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate(original, parent, false);
 
         public static void Destroy(Object obj) => EngineLoop.ScheduleDestroy(obj, 0f);
         public static void DontDestroyOnLoad(Object target) { }

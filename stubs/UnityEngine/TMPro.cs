@@ -15,7 +15,8 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft, Top, TopRight, TopJustified, TopFlush, TopGeoAligned,
-        Left, Center,     }
+        Left, Center
+    }
 
     public abstract class TMP_Asset : UnityEngine.Object { }
 

@@ -18,8 +18,8 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        float a = 1f;
-        public float alpha { get => a; set => a = Mathf.Clamp01(value); }
+        float currentAlpha = 1f;
+        public float alpha { get => currentAlpha; set => currentAlpha = Mathf.Clamp01(value); }
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
@@ -64,8 +64,8 @@ namespace UnityEngine.UI
 
     public class Text : MaskableGraphic
     {
-        string t = "";
-        public virtual string text { get => t; set => t = value ?? ""; }
+        string currentText = "";
+        public virtual string text { get => currentText; set => currentText = value ?? ""; }
     }
 
     public class Selectable : UIBehaviour

@@ -57,8 +57,8 @@ namespace UnityEngine.Video
         public event EventHandler seekCompleted;
         public event ErrorEventHandler errorReceived;
 
-        string u = "";
-        VideoClip clp;
+        string currentUrl = "";
+        VideoClip currentClip;
         VideoInfo info;
         string measured; // the source the info was measured for
         bool playing, paused, prepared;
@@ -69,7 +69,7 @@ namespace UnityEngine.Video
         static double Now => AudioSettings.dspTime;
 
         public VideoSource source { get; set; } = VideoSource.VideoClip;
-        public string url { get => u; set { value ??= ""; if (value == u) return; Stop(); u = value; } }
+        public string url { get => currentUrl; set { value ??= ""; if (value == currentUrl) return; Stop(); currentUrl = value; } }
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
@@ -80,7 +80,7 @@ namespace UnityEngine.Video
         {
             get
             {
-                string a = u, b = clp != null ? clp.originalPath : "";
+                string a = currentUrl, b = currentClip != null ? currentClip.originalPath : "";
                 return source == VideoSource.Url ? (a != "" ? a : b) : (b != "" ? b : a);
             }
         }
@@ -89,7 +89,7 @@ namespace UnityEngine.Video
             get
             {
                 string t = Target;
-                if (measured != t) { info = clp != null && t == clp.originalPath ? clp.Info : VideoInfo.Of(t); measured = t; }
+                if (measured != t) { info = currentClip != null && t == currentClip.originalPath ? currentClip.Info : VideoInfo.Of(t); measured = t; }
                 return info;
             }
         }
