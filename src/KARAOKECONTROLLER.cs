@@ -65,7 +65,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
                 // The next line is previewed only in the last 200 cs (2 s) before its first
                 // syllable, and only when lead preview is allowed. Example: next first syllable at
                 // 5000, time 4700, so the slots stay empty; at 4850 the preview appears.
-                if (!allowLeadPreview || curTime100 < (nextFirst - 200f))
+                if (!allowLeadPreview || curTime100 < (nextFirst - PRE_SHOW_BEFORE_START_CS))
                 {
                     ClearSlot(renderer1, text1);
                     ClearSlot(renderer2, text2);
@@ -127,7 +127,7 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
             bool showNextPreview =
                 leadPreview ||
                 pauseSize <= 500 ||
-                (allowLeadPreview && (nextFirstStart - curTime100) <= 200f);
+                (allowLeadPreview && (nextFirstStart - curTime100) <= PRE_SHOW_BEFORE_START_CS);
 
             if (showNextPreview)
             {
