@@ -40,7 +40,7 @@ namespace KTypeClass {
 		using (var reader = new FileStream(file.FullName, FileMode.Open, FileAccess.Read)) {
 			ResourceData videoRes = null;
 			ResourceData audioRes = null;
-			List<ResourceData> ress = new List<ResourceData>();
+			List<ResourceData> audioResList = new List<ResourceData>();
 			ResourceData configRes = null;
 			ResourceData fallbackAudioRes = null;
 			byte[] decKey = null;
@@ -158,7 +158,7 @@ namespace KTypeClass {
 						Length = BitConverter.ToInt32(resLength, 0),
 						EncLength = BitConverter.ToInt32(encLength, 0)
 					};
-					ress.Add(audio);
+					audioResList.Add(audio);
 					// The source property is stored as "1,I,<name>". Only the name part is
 					// compared with the resource name, and a match picks the main audio.
 					KMKar.Properties.TryGetValue("SORC", out var source);
@@ -214,7 +214,7 @@ namespace KTypeClass {
 			// Every audio resource other than the chosen one is loaded into Media. Identity is
 			// offset, length and name together. Empty resources and resources that run past the
 			// end of the file are skipped without an error.
-			foreach (var res in ress) {
+			foreach (var res in audioResList) {
 				if (res.Offset != audioResource.Offset ||
 					res.Length != audioResource.Length ||
 					res.Name != audioResource.Name) {
@@ -772,8 +772,8 @@ namespace KTypeClass {
 								// 1300 give an end of 1290.
 								var endTime = (uint)(lyricSyncList[j].Key * 10);
 								if (lyric.Last().eol) {
-									var altetime = lyric.Last().stime + eol_time_offset;
-									endTime = altetime > endTime ? endTime - 10 : altetime;
+									var eolEndTime = lyric.Last().stime + eol_time_offset;
+									endTime = eolEndTime > endTime ? endTime - 10 : eolEndTime;
 								}
 								lyric.Last().etime = endTime;
 							}
@@ -836,13 +836,12 @@ namespace KTypeClass {
 				lyricEff += LyricEffect(KMKar.Lyric.Duets[i], kparams, i+effnum, hasVideo);
 			}
 
-			var effect = data;
 			if (hasVideo)
-				effect += VideoEffect(KMKar.Video.FileName, 1);
-			effect += lyricEff;
+				data += VideoEffect(KMKar.Video.FileName, 1);
+			data += lyricEff;
 
 			// Encoded as UTF-8 without a byte-order mark.
-			return new UTF8Encoding(false).GetBytes(effect);
+			return new UTF8Encoding(false).GetBytes(data);
 		}
 
 		private static string LyricEffect(List<KMLyric.LyricWord> words, KMCoreParams kparams, int effNum, bool hasVideo) {
@@ -867,7 +866,7 @@ namespace KTypeClass {
 			uint textCount = 1;
 			uint lastEndTime = 0;
 			foreach (var word in words) {
-				var w = word.word.ToString();
+				var w = word.word;
 				
 				if (w == "")
 					continue;
@@ -878,8 +877,8 @@ namespace KTypeClass {
 					// After a token that ended a line no space is needed, and one would hide the
 					// line break.
 					if (lyric.Count > 0 && !KFNLyricEOLRegex().IsMatch(lyric.Last().Value)) {
-						var lastLine = lyric.Last();
-						lyric[lyric.Count - 1] = new KeyValuePair<uint, string>(lastLine.Key, lastLine.Value + " ");
+						var lastToken = lyric.Last();
+						lyric[lyric.Count - 1] = new KeyValuePair<uint, string>(lastToken.Key, lastToken.Value + " ");
 					}
 				}
 
