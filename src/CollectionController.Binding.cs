@@ -249,19 +249,19 @@ public partial class CollectionController : MonoBehaviour
         // Playlist rows store a five-part tuple (path, title, index, created, team) and
         // collection rows a four-part one, so the tuple shape tells which list this row belongs
         // to.
-        if (item.userData is ValueTuple<string, string, int, string, string> orderData)
+        if (item.userData is ValueTuple<string, string, int, string, string> playlistRow)
         {
-            var (oldPathOrder, titleOrder, indexOrder, createdOrder, teamOrder) = orderData;
-            RememberDownloadedOnlineCollectionPath(oldPathOrder, newPath);
+            var (oldPath, title, index, created, team) = playlistRow;
+            RememberDownloadedOnlineCollectionPath(oldPath, newPath);
             if (_listViewPlaylist.itemsSource == _allTracksOrder)
             {
                 // The stored index is used only if that slot still holds the old path; if the list
                 // was reordered or changed since the bind, the old path is looked up by value
                 // instead.
-                int indexInOrderList = indexOrder >= 0 && indexOrder < _allTracksOrder.Count &&
-                                  _allTracksOrder[indexOrder].Item2 == oldPathOrder
-                    ? indexOrder
-                    : _allTracksOrder.FindIndex(x => x.Item2 == oldPathOrder);
+                int indexInOrderList = index >= 0 && index < _allTracksOrder.Count &&
+                                  _allTracksOrder[index].Item2 == oldPath
+                    ? index
+                    : _allTracksOrder.FindIndex(x => x.Item2 == oldPath);
                 if (indexInOrderList != -1)
                 {
                     _allTracksOrder[indexInOrderList] =
@@ -271,9 +271,9 @@ public partial class CollectionController : MonoBehaviour
 
                 // If the old path is no longer in the list, the row keeps its previous index so
                 // the rebind still reads a valid slot or bails out on the range check.
-                item.userData = (newPath, titleOrder, indexInOrderList != -1 ? indexInOrderList : indexOrder, createdOrder,
-                    teamOrder);
-                BindTrackOrderPlaylistItem(item, indexInOrderList != -1 ? indexInOrderList : indexOrder);
+                item.userData = (newPath, title, indexInOrderList != -1 ? indexInOrderList : index, created,
+                    team);
+                BindTrackOrderPlaylistItem(item, indexInOrderList != -1 ? indexInOrderList : index);
                 return;
             }
 
@@ -282,19 +282,19 @@ public partial class CollectionController : MonoBehaviour
             // pick which one to patch.
             if (_listViewPlaylist.itemsSource == _allTracksPlaylist)
             {
-                int indexPlaylist = indexOrder >= 0 && indexOrder < _allTracksPlaylist.Count &&
-                                    _allTracksPlaylist[indexOrder].Item2 == oldPathOrder
-                    ? indexOrder
-                    : _allTracksPlaylist.FindIndex(x => x.Item2 == oldPathOrder);
+                int indexPlaylist = index >= 0 && index < _allTracksPlaylist.Count &&
+                                    _allTracksPlaylist[index].Item2 == oldPath
+                    ? index
+                    : _allTracksPlaylist.FindIndex(x => x.Item2 == oldPath);
                 if (indexPlaylist != -1)
                 {
                     _allTracksPlaylist[indexPlaylist] = (_allTracksPlaylist[indexPlaylist].Item1, newPath,
                         _allTracksPlaylist[indexPlaylist].Item3, _allTracksPlaylist[indexPlaylist].Item4);
                 }
 
-                item.userData = (newPath, titleOrder, indexPlaylist != -1 ? indexPlaylist : indexOrder,
-                    createdOrder, teamOrder);
-                BindTrackPlaylistItem(item, indexPlaylist != -1 ? indexPlaylist : indexOrder);
+                item.userData = (newPath, title, indexPlaylist != -1 ? indexPlaylist : index,
+                    created, team);
+                BindTrackPlaylistItem(item, indexPlaylist != -1 ? indexPlaylist : index);
                 return;
             }
         }

@@ -33,8 +33,8 @@ public partial class CollectionController : MonoBehaviour
         // Unity screen coordinates count y from the bottom, so y is flipped to place the menu near
         // the cursor, offset by a sixth of its size.
         float mY = Screen.height - screenPosition.y;
-        Vector2 mousePosition = new Vector2(screenPosition.x + rectTransform.rect.width / 6, mY + rectTransform.rect.height / 6);
-        rectTransform.position = mousePosition;
+        Vector2 menuPosition = new Vector2(screenPosition.x + rectTransform.rect.width / 6, mY + rectTransform.rect.height / 6);
+        rectTransform.position = menuPosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
         // The order menu prefab may have fewer buttons, so each button is wired only when it
@@ -160,8 +160,8 @@ public partial class CollectionController : MonoBehaviour
         GameObject menu = Object.Instantiate(contextMenuPrefab, dialogTransform);
         RectTransform rectTransform = menu.GetComponent<RectTransform>();
         float mY = Screen.height - screenPosition.y;
-        Vector2 mousePosition = new Vector2(screenPosition.x + rectTransform.rect.width / 6, mY + rectTransform.rect.height / 6);
-        rectTransform.position = mousePosition;
+        Vector2 menuPosition = new Vector2(screenPosition.x + rectTransform.rect.width / 6, mY + rectTransform.rect.height / 6);
+        rectTransform.position = menuPosition;
 
         Button[] buttons = menu.GetComponentsInChildren<Button>();
         // The menu's actions are TrackMenuContext's.

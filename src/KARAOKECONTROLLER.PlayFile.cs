@@ -47,11 +47,11 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
         private static string ExtractFirstAudioCodec(string json)
         {
             // ищем stream с codec_type: "audio" и берём codec_name
-            int streamsIdx = json.IndexOf("\"codec_type\": \"audio\"", StringComparison.Ordinal);
-            if (streamsIdx < 0) return null;
+            int audioTypeIdx = json.IndexOf("\"codec_type\": \"audio\"", StringComparison.Ordinal);
+            if (audioTypeIdx < 0) return null;
             // Probe output lists codec_name before codec_type in each stream, so the codec taken
             // is the last codec_name before the audio stream match.
-            int codecIdx = json.LastIndexOf("\"codec_name\"", streamsIdx, StringComparison.Ordinal);
+            int codecIdx = json.LastIndexOf("\"codec_name\"", audioTypeIdx, StringComparison.Ordinal);
             if (codecIdx < 0) return null;
             int c = json.IndexOf(':', codecIdx);
             int q1 = json.IndexOf('\"', c + 1);
@@ -237,9 +237,8 @@ public partial class KARAOKECONTROLLER : MonoBehaviour
                 ApplicationData.renderTextureRecorderWithAudio.StartRecording();
 
             var audioResources = kfn.Resources.Where(r => r.FileType == "Audio").ToList();
-            int trackCount = audioResources.Count;
             Debug.Log(string.Format("[KFN] audioResources.Count = {0}", audioResources.Count));
-            SetupTracksUI(trackCount);
+            SetupTracksUI(audioResources.Count);
 
             for (int i = 0; i < audioResources.Count; i++)
             {
